@@ -1,0 +1,9 @@
+using System;
+
+/// <summary>
+/// Behaves exactly like AutoTriggerElement.
+/// </summary>
+[Serializable]
+public class SFXElement : AutoTriggerElement {
+
+}
