@@ -106,7 +106,7 @@ public class ChapterPanel : MonoBehaviour
 
             foreach (string campaignName in campaignNames) {
                 campaignPanel.addChild(new PrivoDorToggle(FentetecUtils.TruncateString(campaignName, 18), "updateButton")
-                    .setOnGetValue((oldval, data) => {
+                    .setOnGetValue((bool oldval, string data) => {
                         return (false);
                     }, campaignName)
                     .setOnClick((data) => {

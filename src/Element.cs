@@ -90,7 +90,7 @@ public class Element : EventBase {
 	/// <summary>
 	/// A second Play on an active element does nothing. waitTime is not used here.
 	/// </summary>
-	public virtual void Play(float waitTime, bool sendMixpanelEvent = false) {
+	public virtual void Play(float waitTime = 0, bool sendMixpanelEvent = false) {
 		if (this.isActive == true) {
 			return;
 		}
@@ -367,7 +367,7 @@ public class Element : EventBase {
 	/// This returns null when the entry has no sample. Otherwise the sound comes back at once, but
 	/// it is added to activeSounds and played only when the clip callback runs, which may be later.
 	/// </summary>
-	protected virtual ActiveSound makeSound(PlaylistEntry playlistItem, bool play, Action<ActiveSound> callback) {
+	protected virtual ActiveSound makeSound(PlaylistEntry playlistItem, bool play, Action<ActiveSound> callback = null) {
 		if (playlistItem.Sample != null) {
 			var sound = new ActiveSound();
 			sound.gameObject = this.makeGameObject();

@@ -545,7 +545,7 @@ public class MinionUiCtrl : MonoBehaviour
     /// only ever shown in the player window. The window switch itself runs as a coroutine, so it
     /// happens after this call returns, even with a zero wait.
     /// </summary>
-    public virtual void SetUiState(UiState state, float waitTime)
+    public virtual void SetUiState(UiState state, float waitTime = 0)
     {
         if(state != UiState.audioPlayer)
         {

@@ -51,7 +51,7 @@ public class MoodPanel : MonoBehaviour {
         
         // Any existing mood, custom or built-in, triggers the overwrite prompt.
         if(chapter.GetMoodByName(moodName) != null) {
-            PrivoDor.ShowConfirmationDialog("Overwrite existing mood?", "", "Overwrite", delegate {
+            PrivoDor.ShowConfirmationDialog("Overwrite existing mood?", "", "Overwrite", delegate() {
                 SaveCustomMood(chapter, moodName);
                 DialogManager.HideActiveDialog();
             },
@@ -181,7 +181,7 @@ public class MoodPanel : MonoBehaviour {
                             setOnClick(delegate (int index) {
                                 // The delete is confirmed first, using the row index captured when
                                 // the layout was built.
-                                PrivoDor.ShowConfirmationDialog("Are you sure you want to delete this custom mood?", "", "Delete", delegate {
+                                PrivoDor.ShowConfirmationDialog("Are you sure you want to delete this custom mood?", "", "Delete", delegate() {
                                     chapter.DeleteMoodAtIndex(index);
                                     DialogManager.HideActiveDialog();
                                 },

@@ -83,7 +83,7 @@ public class PrivoDorLayout : PrivoDorControl
         return this;
     }
 
-    public virtual PrivoDorLayout addChildren(PrivoDorControl[] l) {
+    public virtual PrivoDorLayout addChildren(params PrivoDorControl[] l) {
         children.AddRange(l);
         return this;
     }
@@ -433,7 +433,7 @@ public class PrivoDorLayout : PrivoDorControl
 public class PrivoDorSpacer : PrivoDorControl
 {
     public PrivoDorSpacer() {}
-    public PrivoDorSpacer(float width, float height) {
+    public PrivoDorSpacer(float width, float height = 0) {
         setWidth(width);
         setHeight(height);
     }

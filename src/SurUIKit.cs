@@ -22,7 +22,7 @@ public enum UiState
 /// </summary>
 public enum PlaylistOrder
 {
-    none = 0,
+    noPref = 0,
     inorder = 1,
     random = 2,
     shuffle = 3,
