@@ -202,6 +202,10 @@ public class PrivoDor : MonoBehaviour {
     if (Fentetec.DEBUG) {
       showDebugPanel = true;
     }
+
+    if (PrivacyPolicyWindow.HasAccepted() == 0) {
+      PrivacyPolicyWindow.Draw();
+    }
   }
 
   public static void resetScaling() {

@@ -13,11 +13,10 @@ public class PlayerListTests
         using (Service service = new Service())
         using (Program player = new Program("player", service.Port, Harness.TempFolder()))
         {
-            string screen = player.ScreenWith("Not now...");
+            string screen = player.ScreenWith("User Agreement");
             Assert.Contains("button \"Sample SoundSet\"", screen);
-            Assert.Contains("Sign in to Fentetec", screen);
-            player.Send("click Not now...");
-            Assert.Contains("Install this SoundSet", player.ScreenWith("Sign in to Fentetec", false));
+            player.Send("click Accept");
+            Assert.Contains("Install this SoundSet", player.ScreenWith("User Agreement", false));
         }
     }
 }
