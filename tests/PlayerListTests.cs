@@ -13,8 +13,8 @@ public class PlayerListTests
         using (Service service = new Service())
         using (Program player = new Program("player", service.Port, Harness.TempFolder()))
         {
-            string screen = player.ScreenWith("User Agreement");
-            Assert.Contains("button \"Sample SoundSet\"", screen);
+            string screen = player.ScreenWith("button \"Sample SoundSet\"");
+            Assert.Contains("User Agreement", screen);
             player.Send("click Accept");
             Assert.Contains("Install this SoundSet", player.ScreenWith("User Agreement", false));
         }
