@@ -153,6 +153,14 @@ public sealed class Program : IDisposable
         return process.WaitForExit((int)(seconds * 1000));
     }
 
+    /// <summary>
+    /// Whether the program ends by itself within the given seconds.
+    /// </summary>
+    public bool Exits(double seconds = 20)
+    {
+        return process.WaitForExit((int)(seconds * 1000));
+    }
+
     public void Dispose()
     {
         if (!process.HasExited && !Quit())
