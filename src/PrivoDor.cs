@@ -408,8 +408,8 @@ public class PrivoDor : MonoBehaviour {
         soundsetSearchResults = null;
       } else {
         soundsetSearchResults = Fentetec.soundsetSearchEngine.Find(currentSoundsetSearchTerm);
-        lastSoundsetSearchTerm = currentSoundsetSearchTerm;
       }
+      lastSoundsetSearchTerm = currentSoundsetSearchTerm;
     }
 
   }

@@ -1,9 +1,14 @@
+using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using Xunit;
 
 /// <summary>
-/// Job 1: the player starts, fetches and caches the soundset list, and falls back when the
-/// service is down.
+/// Jobs 1-3 of the player, each from the start: the soundset list (with its fallbacks and
+/// dialogs), choosing and searching soundsets, and installing a free soundset.
 /// </summary>
 public class PlayerListTests
 {
@@ -11,12 +16,384 @@ public class PlayerListTests
     public void StartsAndListsTheServicesSoundsets()
     {
         using (Service service = new Service())
+        {
+            // A paid soundset marked purchased, on a blessed device, with a token that no key signed.
+            AddSoundset(service, Soundset("Paid SoundSet", "paid-soundset", false, true, "Storm", "Thunder"));
+            Edit(Index(service), "<DeviceIsBlessed>false</DeviceIsBlessed>",
+                "<DeviceIsBlessed>true</DeviceIsBlessed>\n  <Token>" + UnsignedToken() + "</Token>");
+            string data = Harness.TempFolder();
+
+            using (Program player = new Program("player", service.Port, data))
+            {
+                string screen = player.ScreenWith("button \"Paid SoundSet\"");
+                Assert.Contains("button \"Sample SoundSet\"", screen);
+                Assert.Contains("User Agreement", screen);
+                player.Send("click Accept");
+                Assert.Contains("Install this SoundSet", player.ScreenWith("User Agreement", false));
+                Assert.True(player.Quit());
+            }
+
+            // A restart: the agreement is kept; a newer LatestVersion, then the sign-in dialog.
+            Edit(Index(service), "<LatestVersion>1.4.0</LatestVersion>", "<LatestVersion>1.5.0</LatestVersion>");
+            using (Program player = new Program("player", service.Port, data))
+            {
+                string screen = player.ScreenWith("A new version of Fentetec is available!");
+                Assert.DoesNotContain("User Agreement", screen);
+                player.Click("Not now...");
+                player.ScreenWith("Sign in to Fentetec");
+                player.Click("Not now...");
+                player.ScreenWith("Sign in to Fentetec", false);
+
+                // Without a valid token IsPurchased is cleared: the store, not the install.
+                player.Click("Paid SoundSet");
+                screen = player.ScreenWith("Visit the store");
+                Assert.DoesNotContain("Thanks for purchasing", screen);
+            }
+        }
+    }
+
+    [Theory]
+    [InlineData("service down, nothing cached")]
+    [InlineData("service down, list cached")]
+    [InlineData("service down, list resource")]
+    [InlineData("below the minimum version")]
+    public void ListFallsBackOrIsRefused(string kind)
+    {
+        Service service = new Service();
+        int port = service.Port;
+        string data = Harness.TempFolder();
+        string resources = null;
+        string shows = "button \"Sample SoundSet\"";
+        try
+        {
+            switch (kind)
+            {
+                case "service down, nothing cached":
+                    shows = "was not able to load its SoundSet data";
+                    break;
+                case "service down, list cached":
+                    using (Program player = new Program("player", service.Port, data))
+                    {
+                        player.ScreenWith(shows);
+                        Assert.True(player.Quit());
+                    }
+                    break;
+                case "service down, list resource":
+                    resources = Harness.TempFolder();
+                    Directory.CreateDirectory(Path.Combine(resources, "Chapters"));
+                    File.WriteAllText(Path.Combine(resources, "Chapters/chapterlist.xml"),
+                        File.ReadAllText(Index(service)).Replace("<Title>Sample SoundSet</Title>", "<Title>Resource SoundSet</Title>"));
+                    shows = "button \"Resource SoundSet\"";
+                    break;
+                default:
+                    Edit(Index(service), "<MinimumVersion>1.0.0</MinimumVersion>", "<MinimumVersion>1.5.0</MinimumVersion>");
+                    shows = "(1.4.13-p0) is no longer supported";
+                    break;
+            }
+            // Down: nothing listens on the service's port.
+            if (kind.StartsWith("service down"))
+            {
+                service.Dispose();
+                service = null;
+            }
+
+            using (Program player = Start(port, data, resources))
+            {
+                string screen = player.ScreenWith(shows);
+                Assert.Contains(shows, screen);
+                if (shows.StartsWith("button"))
+                {
+                    Assert.DoesNotContain("was not able to load", screen);
+                }
+                else
+                {
+                    // Still the splash: no chapter panel.
+                    Assert.DoesNotContain("textfield", screen);
+                }
+            }
+        }
+        finally
+        {
+            if (service != null)
+            {
+                service.Dispose();
+            }
+        }
+    }
+
+    [Fact]
+    public void ChoosesAndSearchesSoundsets()
+    {
+        using (Service service = new Service())
+        {
+            AddSoundset(service, Soundset("Forest Night", "forest-night", true, false, "Crickets", "Owl"));
+            using (Program player = new Program("player", service.Port, Harness.TempFolder()))
+            {
+                Accept(player);
+                // Samples are searched once a chapter is there: the sample soundset is installed.
+                player.Click("Install this SoundSet (124.8KB)");
+                player.ScreenWith("button \"Calm\"");
+
+                player.Click("Forest Night");
+                player.ScreenWith("Download Forest Night for free!");
+                player.Click("Sample SoundSet");
+                player.ScreenWith("button \"Calm\"");
+
+                TextField search = new TextField(player.Screen(), "textfield");
+                player.Send("click " + search.X + " " + search.Y);
+                foreach (string[] typed in new[] {
+                    new[] { "forest", "Forest Night", "Sample SoundSet" },  // a title
+                    new[] { "CRICK", "Forest Night", "Sample SoundSet" },   // a mood
+                    new[] { "owl", "Forest Night", "Sample SoundSet" },     // an element
+                    new[] { "drip", "Sample SoundSet", "Forest Night" },    // a sample
+                })
+                {
+                    player.Send("type " + typed[0]);
+                    string screen = player.ScreenWith("button \"" + typed[2] + "\"", false);
+                    Assert.DoesNotContain("button \"" + typed[2] + "\"", screen);
+                    Assert.Contains("button \"" + typed[1] + "\"", screen);
+                }
+                player.Send("type");
+                string all = player.ScreenWith("button \"Forest Night\"");
+                Assert.Contains("button \"Sample SoundSet\"", all);
+                // The same word again narrows the list again.
+                player.Send("type drip");
+                Assert.DoesNotContain("button \"Forest Night\"", player.ScreenWith("button \"Forest Night\"", false, 3));
+            }
+        }
+    }
+
+    [Fact]
+    public void InstallsAFreeSoundset()
+    {
+        using (Service service = new Service())
+        using (Gate gate = new Gate(File.ReadAllBytes(service.Soundset("a/oneshot1.wav"))))
+        {
+            // The service holds back the last file until the gate opens.
+            Edit(service.Soundset("manifest.xml"), "<Url>$ROOTchapter/sample-soundset/fantasy/a/oneshot1.wav</Url>",
+                "<Url>" + gate.Url + "</Url>");
+            string data = Harness.TempFolder();
+
+            using (Program player = new Program("player", service.Port, data))
+            {
+                Accept(player);
+                player.Click("Install this SoundSet (124.8KB)");
+                // 100734 of 124778 bytes: every file but the held one.
+                player.ScreenWith("81% complete");
+                player.Click("Cancel download");
+                Assert.DoesNotContain("% complete", player.ScreenWith("button \"Install this SoundSet (124.8KB)\""));
+
+                gate.Open();
+                player.Click("Install this SoundSet (124.8KB)");
+                string screen = player.ScreenWith("button \"Calm\"");
+                Assert.Contains("button \"Lively\"", screen);
+                Assert.Contains("label \"Music\"", screen);
+                Assert.Contains("label \"Effects\"", screen);
+                Assert.True(player.Quit());
+            }
+            Assert.Single(Directory.GetFiles(Path.Combine(data, "Chapters"), "chapter.xml", SearchOption.AllDirectories));
+
+            using (Program player = new Program("player", service.Port, data))
+            {
+                player.Click("Not now...");
+                string screen = player.ScreenWith("button \"Calm\"");
+                Assert.DoesNotContain("Install this SoundSet", screen);
+            }
+        }
+    }
+
+    [Theory]
+    [InlineData("<Url>$ROOTchapter/sample-soundset/fantasy/a/music2.wav</Url>", "<Url>$ROOTchapter/sample-soundset/fantasy/a/missing.wav</Url>", "Download failed!")]
+    [InlineData("<Hash>2ed9342b39fecbfde28a4d6ef91cd119</Hash>", "<Hash>00000000000000000000000000000000</Hash>", "Download failed!")]
+    [InlineData("<Filesize>24044</Filesize>", "<Filesize>24045</Filesize>", "Installation failed!")]
+    public void InstallFailsOnABadFile(string manifestEntry, string changedTo, string dialog)
+    {
+        using (Service service = new Service())
         using (Program player = new Program("player", service.Port, Harness.TempFolder()))
         {
-            string screen = player.ScreenWith("button \"Sample SoundSet\"");
-            Assert.Contains("User Agreement", screen);
-            player.Send("click Accept");
-            Assert.Contains("Install this SoundSet", player.ScreenWith("User Agreement", false));
+            Edit(service.Soundset("manifest.xml"), manifestEntry, changedTo);
+            Accept(player);
+            player.Click("Install this SoundSet (124.8KB)");
+            string screen = player.ScreenWith(dialog);
+            Assert.Contains(dialog, screen);
+            Assert.DoesNotContain("button \"Calm\"", screen);
+        }
+    }
+
+    //
+    // Helpers
+    //
+
+    // The user agreement, accepted once the list has loaded behind it.
+    static void Accept(Program player)
+    {
+        player.ScreenWith("button \"Sample SoundSet\"");
+        player.Send("click Accept");
+        player.ScreenWith("User Agreement", false);
+    }
+
+    static string Index(Service service)
+    {
+        return Path.Combine(service.Data, "account/chapters/fantasy/1.2.1/index.xml");
+    }
+
+    static void Edit(string file, string from, string to)
+    {
+        string text = File.ReadAllText(file);
+        Assert.Contains(from, text);
+        File.WriteAllText(file, text.Replace(from, to));
+    }
+
+    static void AddSoundset(Service service, string soundset)
+    {
+        Edit(Index(service), "  </Chapters>", soundset + "  </Chapters>");
+    }
+
+    static string Soundset(string title, string slug, bool free, bool purchased, string mood, string element)
+    {
+        return "    <ChapterOptions>\n"
+            + "      <Title>" + title + "</Title>\n"
+            + "      <Slug>" + slug + "</Slug>\n"
+            + "      <SKU>" + slug + "</SKU>\n"
+            + "      <Description>" + title + ".</Description>\n"
+            + "      <IsBundled>false</IsBundled>\n"
+            + "      <IsFree>" + (free ? "true" : "false") + "</IsFree>\n"
+            + "      <IsPurchased>" + (purchased ? "true" : "false") + "</IsPurchased>\n"
+            + "      <BackgroundImage></BackgroundImage>\n"
+            + "      <InactiveBackgroundImage></InactiveBackgroundImage>\n"
+            + "      <TeaserImage></TeaserImage>\n"
+            + "      <TeaserVideo></TeaserVideo>\n"
+            + "      <Moods><Mood>" + mood + "</Mood></Moods>\n"
+            + "      <Elements><Element>" + element + "</Element></Elements>\n"
+            + "      <ViewURL>$ROOTstore/" + slug + "/</ViewURL>\n"
+            + "      <DownloadURL>$ROOTchapter/" + slug + "/fantasy/manifest.xml</DownloadURL>\n"
+            + "      <DownloadSize>1000</DownloadSize>\n"
+            + "      <ManifestURL>$ROOTchapter/" + slug + "/fantasy/manifest.xml</ManifestURL>\n"
+            + "    </ChapterOptions>\n";
+    }
+
+    // A well-formed RS256 token whose signature no key made.
+    static string UnsignedToken()
+    {
+        Func<string, string> b64 = s => Convert.ToBase64String(Encoding.UTF8.GetBytes(s)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        return b64("{\"alg\":\"RS256\",\"typ\":\"JWT\"}") + "."
+            + b64("{\"uuid\":\"any\",\"hash\":\"any\",\"generated\":\"2020-01-01T00:00:00\",\"expires\":\"2999-01-01T00:00:00\"}") + "."
+            + b64("not a signature");
+    }
+
+    // The program with Resources.Load reading the given folder (null: the default).
+    static Program Start(int port, string data, string resources)
+    {
+        Environment.SetEnvironmentVariable("UNITY_RESOURCES_PATH", resources);
+        try
+        {
+            return new Program("player", port, data);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("UNITY_RESOURCES_PATH", null);
+        }
+    }
+
+    // The centre of the first control of a kind on a screen.
+    sealed class TextField
+    {
+        public readonly int X, Y;
+
+        public TextField(string screen, string kind)
+        {
+            foreach (string line in screen.Split('\n'))
+            {
+                if (!line.StartsWith(kind + " "))
+                {
+                    continue;
+                }
+                string[] at = line.Substring(line.LastIndexOf(" at ") + 4).Trim().Split(' ');
+                string[] xy = at[0].Split(',');
+                string[] wh = at[1].Split('x');
+                X = int.Parse(xy[0]) + int.Parse(wh[0]) / 2;
+                Y = int.Parse(xy[1]) + int.Parse(wh[1]) / 2;
+                return;
+            }
+            throw new InvalidOperationException("no " + kind + " on the screen:\n" + screen);
+        }
+    }
+
+    /// <summary>
+    /// A file served over HTTP on 127.0.0.1 that holds each request until Open is called.
+    /// </summary>
+    sealed class Gate : IDisposable
+    {
+        readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        readonly ManualResetEvent open = new ManualResetEvent(false);
+        readonly byte[] body;
+
+        public Gate(byte[] body)
+        {
+            this.body = body;
+            listener.Start();
+            new Thread(Accept) { IsBackground = true }.Start();
+        }
+
+        public string Url
+        {
+            get { return "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/held.wav"; }
+        }
+
+        public void Open()
+        {
+            open.Set();
+        }
+
+        void Accept()
+        {
+            try
+            {
+                while (true)
+                {
+                    TcpClient client = listener.AcceptTcpClient();
+                    new Thread(() => Serve(client)) { IsBackground = true }.Start();
+                }
+            }
+            catch (Exception)
+            {
+                // stopped
+            }
+        }
+
+        void Serve(TcpClient client)
+        {
+            using (client)
+            {
+                try
+                {
+                    NetworkStream stream = client.GetStream();
+                    StringBuilder request = new StringBuilder();
+                    while (!request.ToString().Contains("\r\n\r\n"))
+                    {
+                        int b = stream.ReadByte();
+                        if (b < 0)
+                        {
+                            return;
+                        }
+                        request.Append((char)b);
+                    }
+                    open.WaitOne();
+                    byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: audio/wav\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
+                    stream.Write(head, 0, head.Length);
+                    stream.Write(body, 0, body.Length);
+                }
+                catch (Exception)
+                {
+                    // the player gave up the request
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            open.Set();
+            listener.Stop();
         }
     }
 }
