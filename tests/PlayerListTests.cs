@@ -139,7 +139,7 @@ public class PlayerListTests
                 player.Click("Sample SoundSet");
                 player.ScreenWith("button \"Calm\"");
 
-                TextField search = new TextField(player.Screen(), "textfield");
+                ControlCentre search = new ControlCentre(player.Screen(), "textfield");
                 player.Send("click " + search.X + " " + search.Y);
                 foreach (string[] typed in new[] {
                     new[] { "forest", "Forest Night", "Sample SoundSet" },  // a title
@@ -169,7 +169,7 @@ public class PlayerListTests
         using (Service service = new Service())
         using (Gate gate = new Gate(File.ReadAllBytes(service.Soundset("a/oneshot1.wav"))))
         {
-            // The service holds back the last file until the gate opens.
+            // The last file comes from a gate that holds it back until it is opened.
             Edit(service.Soundset("manifest.xml"), "<Url>$ROOTchapter/sample-soundset/fantasy/a/oneshot1.wav</Url>",
                 "<Url>" + gate.Url + "</Url>");
             string data = Harness.TempFolder();
@@ -296,11 +296,11 @@ public class PlayerListTests
     }
 
     // The centre of the first control of a kind on a screen.
-    sealed class TextField
+    sealed class ControlCentre
     {
         public readonly int X, Y;
 
-        public TextField(string screen, string kind)
+        public ControlCentre(string screen, string kind)
         {
             foreach (string line in screen.Split('\n'))
             {
