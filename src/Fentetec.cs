@@ -461,13 +461,14 @@ NOsF/5oirpt9P/FlUQqmMGqz9IgcgA38corog14="};
 
       if (settings["server_host"] != null) 
       {
-         EDITOR_SERVER_HOST = settings["server_host"].Value;
+         EDITOR_SERVER_HOST = DOMAIN = settings["server_host"].Value;
          Debug.Log("setting EDITOR_SERVER_HOST=" + EDITOR_SERVER_HOST);
       }
 
       if (settings["server_port"] != null) 
       {
          EDITOR_SERVER_PORT = settings["server_port"].AsInt;
+         PORT_WS = ":" + EDITOR_SERVER_PORT;
          Debug.Log("setting EDITOR_SERVER_PORT=" + EDITOR_SERVER_PORT);
       }
 
@@ -477,7 +478,7 @@ NOsF/5oirpt9P/FlUQqmMGqz9IgcgA38corog14="};
          // This forces a trailing slash so paths can be appended directly. An empty url_root makes
          // Substring throw, because Length - 1 is -1.
          if (urlRoot.Substring(urlRoot.Length - 1, 1) != @"/") urlRoot += @"/";
-         EDITOR_URL_ROOT = urlRoot;
+         EDITOR_URL_ROOT = URL_ROOT = urlRoot;
          Debug.Log("setting EDITOR_URL_ROOT=" + EDITOR_URL_ROOT);
       }
       // InitEditor is re-run so the new host, port and root take effect. It rebuilds the editor

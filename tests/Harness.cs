@@ -56,7 +56,7 @@ public sealed class Program : IDisposable
     readonly StringBuilder output = new StringBuilder();
     int mark;
 
-    public Program(string scene, int port, string dataPath)
+    public Program(string scene, int port, string dataPath, string domain = "127.0.0.1")
     {
         ProcessStartInfo info = new ProcessStartInfo("mono", "Player.exe " + scene)
         {
@@ -67,7 +67,7 @@ public sealed class Program : IDisposable
             RedirectStandardError = true,
         };
         info.EnvironmentVariables["FENTETEC_SCHEME"] = "http";
-        info.EnvironmentVariables["FENTETEC_DOMAIN"] = "127.0.0.1";
+        info.EnvironmentVariables["FENTETEC_DOMAIN"] = domain;
         info.EnvironmentVariables["FENTETEC_PORT"] = ":" + port;
         info.EnvironmentVariables["FENTETEC_PORT_WS"] = ":" + port;
         info.EnvironmentVariables["UNITY_PERSISTENT_DATA_PATH"] = dataPath;

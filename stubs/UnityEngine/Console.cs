@@ -24,6 +24,7 @@ namespace UnityEngine
             { "key", Key },
             { "slide", Slide },
             { "wait", Wait },
+            { "sendmessage", SendMessage },
             { "quit", rest => Application.Quit() }
         };
 
@@ -163,6 +164,21 @@ namespace UnityEngine
             {
                 RunFor(seconds);
             }
+        }
+
+        // "sendmessage OBJECT METHOD ARG": what the web player's page calls, SendMessage(OBJECT,
+        // METHOD, ARG) on the active GameObject of that name, with the rest of the line as the
+        // string argument.
+        private static void SendMessage(string rest)
+        {
+            string[] parts = rest.Split(new[] { ' ' }, 3);
+            GameObject target = ObjectsInHierarchy().FirstOrDefault(go => go.name == parts[0] && go.activeInHierarchy);
+            if (parts.Length < 3 || target == null)
+            {
+                Print("usage: sendmessage OBJECT METHOD ARG (an active GameObject)");
+                return;
+            }
+            target.SendMessage(parts[1], parts[2]);
         }
 
         // The component T of the active GameObject with that name.

@@ -151,7 +151,7 @@ namespace UnityEngine
         }
 
         // Awake and OnEnable run at once when the object is active. Adding a RectTransform
-        // replaces the Transform; uGUI components bring one.
+        // replaces the Transform; uGUI components and the Canvas bring one.
         public Component AddComponent(Type componentType)
         {
             if (typeof(Transform).IsAssignableFrom(componentType))
@@ -162,7 +162,7 @@ namespace UnityEngine
                 }
                 return m_Transform;
             }
-            if (componentType.Namespace == "UnityEngine.UI")
+            if (componentType.Namespace == "UnityEngine.UI" || componentType == typeof(Canvas))
             {
                 AddComponent(typeof(RectTransform));
             }
