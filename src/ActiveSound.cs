@@ -126,8 +126,8 @@ public class ActiveSound {
 	public virtual void Halt() {
 		if (audioSource) {
 			audioSource.Stop();
-			soundSample.Emit("stopped");
 			if (soundSample != null) {
+				soundSample.Emit("stopped");
 				soundSample.releaseClip(this);
 			}
 		}

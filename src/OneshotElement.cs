@@ -21,14 +21,14 @@ public class OneshotElement : AutoTriggerElement {
 	protected Texture2D textureActive;
 
 	public override void Init(Chapter chapter) {
-		base.Init(chapter);
-
-		loadTextures();
-
 		// Unset order means shuffle for oneshots.
 		if (RandomisePlaylist == PlaylistOrder.noPref) {
 			this.RandomisePlaylist = PlaylistOrder.shuffle;
 		}
+
+		base.Init(chapter);
+
+		loadTextures();
 	}
 
 	public virtual GUIStyle getGUIStyle() {
