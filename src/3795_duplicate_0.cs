@@ -301,6 +301,9 @@ public static class ChapterManager {
 						// Note that Chapter will continue to call our ChapterLoaded method (globally)
 						co.On("chapter_loaded", delegate(object caller, object args) {
 							Chapter chapter = ((Hashtable)args)["chapter"] as Chapter;
+							if ( Fentetec.sampleMemoryManager != null ) {
+								Fentetec.sampleMemoryManager.RegisterChapter(chapter);
+							}
 							
 							CheckRestoreCustomSettings();
 							// Check to see if we need to pre-load the samples (the chapter may been downloaded after we activated it already, or not)

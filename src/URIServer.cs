@@ -61,6 +61,7 @@ public class URIServer : MonoBehaviour {
 		// The pattern must match the whole raw URL, so "/moods/x/play" and "/moods/x/play/" both
 		// match but a query string does not.
 		handlers.Add(new URIMapping("^/(elements|moods)/(.*?)/(play|stop)(/?)$", handleURIAction));
+		handlers.Add(new URIMapping("^/stop-all/$", handleURIAction));
 		
 	  try {
 	    Listener = new HttpListener();
