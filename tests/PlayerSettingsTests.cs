@@ -175,6 +175,7 @@ public class PlayerSettingsTests
             using (Program player = new Program("player", service.Port, data))
             {
                 player.Click("Not now...");
+                Preloaded(() => player.Output);
                 See(player, "button \"Calm\"");
                 Assert.DoesNotContain("Address already in use", player.Output);
                 player.Send("key Equals");
@@ -182,7 +183,8 @@ public class PlayerSettingsTests
                 List<float[]> links = Rects(See(player, "[getURIButton]"), "button \"\" [getURIButton]");
                 Assert.Equal(4, links.Count);
                 ClickAt(links[0], player);
-                string mood = Regex.Match(player.WaitFor("/play/"), @"Copied to clipboard: (\S+)").Groups[1].Value;
+                player.WaitFor("Copied to clipboard: ");
+                string mood = player.WaitFor("\n").Trim();
                 Assert.Matches("^http://localhost:8888/moods/[^/]+/play/$", mood);
                 ClickAt(links[3], player);
                 player.WaitFor("Copied to clipboard: http://localhost:8888/stop-all/");
@@ -239,7 +241,8 @@ public class PlayerSettingsTests
             using (InProcessPlayer player = InProcessPlayer.Start(service.Port, data))
             {
                 player.Click("Not now...");
-                // The moods take clicks once the samples are preloaded.
+                // In this process frames run only while the player is driven.
+                Preloaded(() => { player.Send("wait 0.1"); return player.Output; });
                 See(player, "button \"Calm\"");
                 player.Send("click Calm");
                 player.WaitFor("SampleMemoryManager::sample_started: Low Tune");
@@ -272,6 +275,21 @@ public class PlayerSettingsTests
         string screen = player.ScreenWith(text);
         Assert.Contains(text, screen);
         return screen;
+    }
+
+    // Waits until the samples are preloaded: the moods take clicks from then on.
+    static void Preloaded(Func<string> output)
+    {
+        DateTime end = DateTime.Now.AddSeconds(30);
+        while (true)
+        {
+            int loading = Regex.Matches(output(), "preload: loading from URL").Count;
+            if ((loading > 0 && Regex.Matches(output(), "preload: took").Count == loading) || DateTime.Now > end)
+            {
+                return;
+            }
+            Thread.Sleep(50);
+        }
     }
 
     static string ListFile(Service service)
