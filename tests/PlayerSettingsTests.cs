@@ -187,23 +187,27 @@ public class PlayerSettingsTests
                 string mood = player.WaitFor("\n").Trim();
                 Assert.Matches("^http://localhost:8888/moods/[^/]+/play/$", mood);
                 ClickAt(links[3], player);
-                player.WaitFor("Copied to clipboard: http://localhost:8888/stop-all/");
+                string stopAll = "http://localhost:8888/stop-all/";
+                player.WaitFor("Copied to clipboard: " + stopAll);
 
                 Assert.Equal("Ok", Get(mood));
                 player.WaitFor("audio: play music1.wav");
                 Assert.Equal("Ok", Get(mood));
+                player.WaitFor("Stop Mood: Calm");
                 player.WaitFor("audio: stop music1.wav");
 
                 string music = "http://localhost:8888/elements/" + Base64Url("sample-soundset::music");
                 Get(music + "/play/");
                 player.WaitFor("audio: play music1.wav");
                 Get(music + "/stop/");
+                player.WaitFor("Stop Element: Music");
                 player.WaitFor("audio: stop music1.wav");
 
                 Get(mood);
                 player.WaitFor("audio: play music1.wav");
-                Assert.Equal("Ok", Get("http://localhost:8888/stop-all/"));
+                Assert.Equal("Ok", Get(stopAll));
                 player.WaitFor("audio: stop music1.wav");
+                // Only stopping everything turns the dashboard's Stop to Stopped.
                 See(player, "label \"Stopped\"");
 
                 File.WriteAllText(Path.Combine(data, "URI", "link.txt"), mood);
