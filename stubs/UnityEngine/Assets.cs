@@ -127,10 +127,8 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect, pivot = pivot };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture };
     }
 
     public class Material : Object
@@ -138,7 +136,6 @@ namespace UnityEngine
         private readonly Dictionary<string, float> m_Floats = new Dictionary<string, float>();
 
         public void SetFloat(string name, float value) => m_Floats[name] = value;
-        public float GetFloat(string name) => m_Floats.TryGetValue(name, out float value) ? value : 0f;
     }
 
     public class TextAsset : Object
@@ -152,8 +149,6 @@ namespace UnityEngine
         }
 
         public string text => new UTF8Encoding(false).GetString(m_Bytes).TrimStart('\uFEFF');
-        public byte[] bytes => m_Bytes;
-        public override string ToString() => text;
     }
 
     // A clip from WAV bytes (PCM) knows its format and samples; any other format loads with its

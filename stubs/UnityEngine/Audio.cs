@@ -152,29 +152,10 @@ namespace UnityEngine
                     re[i] += source.MonoSample(frame) * source.volume * volume;
                 }
             }
-            for (int i = 0; i < size; i++)
-            {
-                re[i] *= Window(window, (double)i / (size - 1));
-            }
             Fft(re, im);
             for (int k = 0; k < n; k++)
             {
                 samples[k] = (float)(Math.Sqrt(re[k] * re[k] + im[k] * im[k]) / n);
-            }
-        }
-
-        // x runs 0..1 over the window.
-        private static double Window(FFTWindow window, double x)
-        {
-            double c = Math.Cos(2 * Math.PI * x), c2 = Math.Cos(4 * Math.PI * x), c3 = Math.Cos(6 * Math.PI * x);
-            switch (window)
-            {
-                case FFTWindow.Triangle: return 1 - Math.Abs(2 * x - 1);
-                case FFTWindow.Hamming: return 0.54 - 0.46 * c;
-                case FFTWindow.Hanning: return 0.5 - 0.5 * c;
-                case FFTWindow.Blackman: return 0.42 - 0.5 * c + 0.08 * c2;
-                case FFTWindow.BlackmanHarris: return 0.35875 - 0.48829 * c + 0.14128 * c2 - 0.01168 * c3;
-                default: return 1;
             }
         }
 

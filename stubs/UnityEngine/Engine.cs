@@ -277,10 +277,10 @@ namespace UnityEngine
 
     public struct Touch
     {
-        public Vector2 position { get; set; }
-        public Vector2 deltaPosition { get; set; }
-        public float deltaTime { get; set; }
-        public TouchPhase phase { get; set; }
+        public Vector2 position { get; }
+        public Vector2 deltaPosition { get; }
+        public float deltaTime { get; }
+        public TouchPhase phase { get; }
     }
 
     public static class Input
@@ -291,10 +291,9 @@ namespace UnityEngine
         // The engine's names where they are not the lowercase KeyCode name.
         private static readonly Dictionary<KeyCode, string> s_Names = new Dictionary<KeyCode, string>
         {
-            { KeyCode.Plus, "+" }, { KeyCode.Comma, "," }, { KeyCode.Minus, "-" }, { KeyCode.Period, "." },
-            { KeyCode.Slash, "/" }, { KeyCode.Equals, "=" }, { KeyCode.BackQuote, "`" }, { KeyCode.KeypadMinus, "[-]" },
-            { KeyCode.KeypadPlus, "[+]" }, { KeyCode.KeypadEnter, "enter" }, { KeyCode.UpArrow, "up" },
-            { KeyCode.DownArrow, "down" }, { KeyCode.RightArrow, "right" }, { KeyCode.LeftArrow, "left" }
+            { KeyCode.Plus, "+" }, { KeyCode.Minus, "-" }, { KeyCode.Equals, "=" }, { KeyCode.BackQuote, "`" },
+            { KeyCode.KeypadPlus, "[+]" }, { KeyCode.UpArrow, "up" }, { KeyCode.DownArrow, "down" },
+            { KeyCode.RightArrow, "right" }, { KeyCode.LeftArrow, "left" }
         };
 
         // A desktop: no touches.
@@ -338,10 +337,6 @@ namespace UnityEngine
             if (key >= KeyCode.Alpha0 && key <= KeyCode.Alpha9)
             {
                 return (key - KeyCode.Alpha0).ToString();
-            }
-            if (key >= KeyCode.Keypad0 && key <= KeyCode.Keypad9)
-            {
-                return "[" + (key - KeyCode.Keypad0) + "]";
             }
             string name;
             return s_Names.TryGetValue(key, out name) ? name : key.ToString().ToLowerInvariant();
@@ -404,11 +399,8 @@ namespace UnityEngine
         public static bool isDebugBuild => false;
 
         public static void Log(object message) => Write(LogType.Log, "", message);
-        public static void Log(object message, Object context) => Log(message);
         public static void LogWarning(object message) => Write(LogType.Warning, "Warning: ", message);
-        public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => Write(LogType.Error, "Error: ", message);
-        public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception exception) => LogException(exception, null);
 
         // The line names the exception and where it was thrown.
@@ -468,7 +460,6 @@ namespace UnityEngine
         public static void SetString(string key, string value) => Set(key, value ?? "");
         public static bool HasKey(string key) => Get(key) != null;
         public static void DeleteKey(string key) => Locked(() => Values().Remove(key));
-        public static void DeleteAll() => Locked(() => { Values().Clear(); return true; });
 
         public static void Save()
         {
@@ -524,9 +515,6 @@ namespace UnityEngine
     {
         public int width { get; set; }
         public int height { get; set; }
-        public int refreshRate { get; set; }
-
-        public override string ToString() => width + " x " + height + " @ " + refreshRate + "Hz";
     }
 
     public static class Screen
@@ -534,10 +522,10 @@ namespace UnityEngine
         public static int width { get; private set; } = 1280;
         public static int height { get; private set; } = 720;
         // The monitor's resolution.
-        public static Resolution currentResolution => new Resolution { width = 1920, height = 1080, refreshRate = 60 };
+        public static Resolution currentResolution => new Resolution { width = 1920, height = 1080 };
         public static float dpi => 96f;
         public static bool fullScreen { get; set; }
-        public static ScreenOrientation orientation { get; set; } = ScreenOrientation.Landscape;
+        public static ScreenOrientation orientation { get; } = ScreenOrientation.LandscapeLeft;
         public static int sleepTimeout { get; set; } = SleepTimeout.SystemSetting;
 
         public static void SetResolution(int width, int height, bool fullscreen)
@@ -611,12 +599,6 @@ namespace UnityEngine
 
         public void Call(string methodName, params object[] args) =>
             EngineLoop.Print("AndroidJavaObject " + m_ClassName + "." + methodName + "(" + string.Join(", ", args) + ")");
-
-        public T Call<T>(string methodName, params object[] args)
-        {
-            Call(methodName, args);
-            return default(T);
-        }
 
         public T GetStatic<T>(string fieldName)
         {

@@ -2,7 +2,6 @@
 // the immediate-mode GUI: controls, events, contents, focus and the clipboard. Controls take
 // input as the engine's do; what a Repaint draws is recorded by GUIDriver, nothing is rendered.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -10,11 +9,8 @@ namespace UnityEngine
     {
         MouseDown = 0,
         MouseUp = 1,
-        MouseMove = 2,
         MouseDrag = 3,
         KeyDown = 4,
-        KeyUp = 5,
-        ScrollWheel = 6,
         Repaint = 7,
         Layout = 8,
         Ignore = 11,
@@ -30,8 +26,7 @@ namespace UnityEngine
     public enum ScaleMode
     {
         StretchToFill = 0,
-        ScaleAndCrop = 1,
-        ScaleToFit = 2
+        ScaleAndCrop = 1
     }
 
     public class GUIContent
@@ -88,23 +83,17 @@ namespace UnityEngine
             get { return GUIDriver.ScreenToLocal(screenMouse); }
         }
 
-        public int button { get; internal set; }
-        public int clickCount { get; internal set; }
         public KeyCode keyCode { get; internal set; }
         public char character { get; internal set; }
 
         public bool isKey
         {
-            get { return eventType == EventType.KeyDown || eventType == EventType.KeyUp; }
+            get { return eventType == EventType.KeyDown; }
         }
 
         public bool isMouse
         {
-            get
-            {
-                return eventType == EventType.MouseDown || eventType == EventType.MouseUp ||
-                    eventType == EventType.MouseMove || eventType == EventType.MouseDrag;
-            }
+            get { return eventType == EventType.MouseDown || eventType == EventType.MouseUp || eventType == EventType.MouseDrag; }
         }
 
         // Marks the event used, so later controls do not act on it; Layout and Repaint cannot be.
@@ -115,35 +104,14 @@ namespace UnityEngine
                 eventType = EventType.Used;
             }
         }
-
-        // As the engine: a disabled GUI ignores input.
-        public EventType GetTypeForControl(int controlID)
-        {
-            if (!GUI.enabled && (isMouse || isKey))
-            {
-                return EventType.Ignore;
-            }
-            return eventType;
-        }
-
-        public override string ToString()
-        {
-            return "Event:" + eventType;
-        }
     }
 
     public class GUIUtility
     {
         public static int hotControl { get; set; }
         public static int keyboardControl { get; set; }
-        public static string systemCopyBuffer { get; set; }
 
         public static int GetControlID(FocusType focus)
-        {
-            return GUIDriver.NextControlID();
-        }
-
-        public static int GetControlID(int hint, FocusType focus)
         {
             return GUIDriver.NextControlID();
         }
@@ -166,16 +134,10 @@ namespace UnityEngine
         public int cursorIndex;
         public int selectIndex;
 
-        public string text
-        {
-            get { return content.text; }
-            set { content.text = value; }
-        }
-
         public void SelectAll()
         {
             cursorIndex = 0;
-            selectIndex = text.Length;
+            selectIndex = content.text.Length;
         }
 
         // Copies the selection to the clipboard; there is no host clipboard, so it is printed.
@@ -186,8 +148,7 @@ namespace UnityEngine
                 return;
             }
             int start = Math.Min(cursorIndex, selectIndex);
-            string copied = text.Substring(start, Math.Abs(selectIndex - cursorIndex));
-            GUIUtility.systemCopyBuffer = copied;
+            string copied = content.text.Substring(start, Math.Abs(selectIndex - cursorIndex));
             EngineLoop.Print("Copied to clipboard: " + copied);
         }
     }
@@ -221,8 +182,6 @@ namespace UnityEngine
         }
 
         public static Color color { get; set; }
-        public static bool enabled { get; set; }
-        public static bool changed { get; set; }
         // Lower depth draws on top of and gets input before higher depth (per behaviour).
         public static int depth { get; set; }
         // The tooltip of the control under the mouse, from its GUIContent.
@@ -239,8 +198,6 @@ namespace UnityEngine
             s_Skin = null;
             s_Matrix = Matrix4x4.identity;
             color = Color.white;
-            enabled = true;
-            changed = false;
             tooltip = "";
         }
 
@@ -248,98 +205,41 @@ namespace UnityEngine
 
         public static void Label(Rect position, string text)
         {
-            Label(position, new GUIContent(text), skin.label);
+            GUIDriver.Record("label", text, position, null);
         }
 
         public static void Label(Rect position, string text, GUIStyle style)
         {
-            Label(position, new GUIContent(text), style);
-        }
-
-        public static void Label(Rect position, GUIContent content)
-        {
-            Label(position, content, skin.label);
-        }
-
-        public static void Label(Rect position, GUIContent content, GUIStyle style)
-        {
-            CheckTooltip(position, content);
-            GUIDriver.Record("label", content.text, position, null);
+            Label(position, text);
         }
 
         public static void Box(Rect position, string text)
         {
-            Box(position, new GUIContent(text), skin.box);
+            GUIDriver.Record("box", text, position, null);
         }
 
         public static void Box(Rect position, string text, GUIStyle style)
         {
-            Box(position, new GUIContent(text), style);
-        }
-
-        public static void Box(Rect position, GUIContent content, GUIStyle style)
-        {
-            CheckTooltip(position, content);
-            GUIDriver.Record("box", content.text, position, null);
+            Box(position, text);
         }
 
         // ---- Buttons ----
-
-        public static bool Button(Rect position, string text)
-        {
-            return Button(position, new GUIContent(text), skin.button);
-        }
 
         public static bool Button(Rect position, string text, GUIStyle style)
         {
             return Button(position, new GUIContent(text), style);
         }
 
-        public static bool Button(Rect position, GUIContent content)
-        {
-            return Button(position, content, skin.button);
-        }
-
-        // True on the mouse-up of a click that went down on the button. The press takes
-        // hotControl and both events are used, so the first button to claim a press gets it.
+        // True on the mouse-up of a click that went down on the button.
         public static bool Button(Rect position, GUIContent content, GUIStyle style)
         {
             int id = GUIUtility.GetControlID(FocusType.Passive);
             CheckTooltip(position, content);
-            Event evt = Event.current;
-            switch (evt.GetTypeForControl(id))
+            if (Event.current.type == EventType.Repaint)
             {
-                case EventType.MouseDown:
-                    if (position.Contains(evt.mousePosition))
-                    {
-                        GUIUtility.hotControl = id;
-                        evt.Use();
-                    }
-                    break;
-                case EventType.MouseDrag:
-                    if (GUIUtility.hotControl == id)
-                    {
-                        evt.Use();
-                    }
-                    break;
-                case EventType.MouseUp:
-                    if (GUIUtility.hotControl == id)
-                    {
-                        GUIUtility.hotControl = 0;
-                        evt.Use();
-                        return position.Contains(evt.mousePosition);
-                    }
-                    break;
-                case EventType.Repaint:
-                    GUIDriver.Record("button", content.text, position, content.text == "" ? "[" + style.name + "]" : null);
-                    break;
+                GUIDriver.Record("button", content.text, position, content.text == "" ? "[" + style.name + "]" : null);
             }
-            return false;
-        }
-
-        public static bool RepeatButton(Rect position, string text)
-        {
-            return RepeatButton(position, text, skin.button);
+            return Clicked(id, position);
         }
 
         // True while held: on the Repaint of a frame in which it is pressed, and on the release
@@ -348,43 +248,33 @@ namespace UnityEngine
         {
             int id = GUIUtility.GetControlID(FocusType.Passive);
             Event evt = Event.current;
-            switch (evt.GetTypeForControl(id))
+            if (evt.type == EventType.Repaint)
             {
-                case EventType.MouseDown:
-                    if (position.Contains(evt.mousePosition))
-                    {
-                        GUIUtility.hotControl = id;
-                        evt.Use();
-                    }
-                    return false;
-                case EventType.MouseUp:
-                    if (GUIUtility.hotControl == id)
-                    {
-                        GUIUtility.hotControl = 0;
-                        evt.Use();
-                        return position.Contains(evt.mousePosition);
-                    }
-                    return false;
-                case EventType.Repaint:
-                    GUIDriver.Record("button", text, position, text == "" ? "[" + style.name + "]" : null);
-                    return id == GUIUtility.hotControl && position.Contains(evt.mousePosition);
+                GUIDriver.Record("button", text, position, text == "" ? "[" + style.name + "]" : null);
+                return id == GUIUtility.hotControl && position.Contains(evt.mousePosition);
             }
-            return false;
+            return Clicked(id, position);
         }
 
         // ---- Toggle ----
-
-        public static bool Toggle(Rect position, bool value, string text)
-        {
-            return Toggle(position, value, text, skin.toggle);
-        }
 
         // Flips on the release of a click that went down on it.
         public static bool Toggle(Rect position, bool value, string text, GUIStyle style)
         {
             int id = GUIUtility.GetControlID(FocusType.Passive);
+            if (Event.current.type == EventType.Repaint)
+            {
+                GUIDriver.Record(value ? "toggle on" : "toggle off", text, position, null);
+            }
+            return Clicked(id, position) ? !value : value;
+        }
+
+        // The press of a button or toggle: a press on it takes hotControl and both its events are
+        // used, so the first control to claim a press gets it. True on the release inside it.
+        static bool Clicked(int id, Rect position)
+        {
             Event evt = Event.current;
-            switch (evt.GetTypeForControl(id))
+            switch (evt.type)
             {
                 case EventType.MouseDown:
                     if (position.Contains(evt.mousePosition))
@@ -404,85 +294,48 @@ namespace UnityEngine
                     {
                         GUIUtility.hotControl = 0;
                         evt.Use();
-                        if (position.Contains(evt.mousePosition))
-                        {
-                            changed = true;
-                            value = !value;
-                        }
+                        return position.Contains(evt.mousePosition);
                     }
                     break;
-                case EventType.Repaint:
-                    GUIDriver.Record(value ? "toggle on" : "toggle off", text, position, null);
-                    break;
             }
-            return value;
+            return false;
         }
 
         // ---- Text fields ----
 
-        public static string TextField(Rect position, string text)
-        {
-            return DoTextField(position, text, -1, skin.textField, false, '\0', "textfield");
-        }
-
-        public static string TextField(Rect position, string text, int maxLength)
-        {
-            return DoTextField(position, text, maxLength, skin.textField, false, '\0', "textfield");
-        }
-
         public static string TextField(Rect position, string text, GUIStyle style)
         {
-            return DoTextField(position, text, -1, style, false, '\0', "textfield");
+            return TextField(position, text, -1, style);
         }
 
         public static string TextField(Rect position, string text, int maxLength, GUIStyle style)
         {
-            return DoTextField(position, text, maxLength, style, false, '\0', "textfield");
-        }
-
-        public static string PasswordField(Rect position, string password, char maskChar)
-        {
-            return DoTextField(position, password, -1, skin.textField, false, maskChar, "password");
-        }
-
-        public static string PasswordField(Rect position, string password, char maskChar, int maxLength)
-        {
-            return DoTextField(position, password, maxLength, skin.textField, false, maskChar, "password");
+            return DoTextField(position, text, maxLength, false, '\0', "textfield");
         }
 
         public static string PasswordField(Rect position, string password, char maskChar, GUIStyle style)
         {
-            return DoTextField(position, password, -1, style, false, maskChar, "password");
+            return PasswordField(position, password, maskChar, -1, style);
         }
 
         public static string PasswordField(Rect position, string password, char maskChar, int maxLength, GUIStyle style)
         {
-            return DoTextField(position, password, maxLength, style, false, maskChar, "password");
-        }
-
-        public static string TextArea(Rect position, string text)
-        {
-            return DoTextField(position, text, -1, skin.textArea, true, '\0', "textarea");
-        }
-
-        public static string TextArea(Rect position, string text, int maxLength)
-        {
-            return DoTextField(position, text, maxLength, skin.textArea, true, '\0', "textarea");
+            return DoTextField(position, password, maxLength, false, maskChar, "password");
         }
 
         public static string TextArea(Rect position, string text, GUIStyle style)
         {
-            return DoTextField(position, text, -1, style, true, '\0', "textarea");
+            return TextArea(position, text, -1, style);
         }
 
         public static string TextArea(Rect position, string text, int maxLength, GUIStyle style)
         {
-            return DoTextField(position, text, maxLength, style, true, '\0', "textarea");
+            return DoTextField(position, text, maxLength, true, '\0', "textarea");
         }
 
         // A click gives the field keyboard focus; while focused, typed text replaces its value and
         // keys edit it at the end. A maxLength of 0 or more cuts the text to that length.
-        static string DoTextField(Rect position, string text, int maxLength, GUIStyle style, bool multiline, char maskChar, string kind)
+        static string DoTextField(Rect position, string text, int maxLength, bool multiline, char maskChar, string kind)
         {
             int id = GUIUtility.GetControlID(FocusType.Keyboard);
             if (maxLength >= 0 && text.Length > maxLength)
@@ -490,7 +343,7 @@ namespace UnityEngine
                 text = text.Substring(0, maxLength);
             }
             Event evt = Event.current;
-            switch (evt.GetTypeForControl(id))
+            switch (evt.type)
             {
                 case EventType.MouseDown:
                     if (position.Contains(evt.mousePosition))
@@ -535,10 +388,6 @@ namespace UnityEngine
                         {
                             edited = edited.Substring(0, maxLength);
                         }
-                        if (edited != text)
-                        {
-                            changed = true;
-                        }
                         text = edited;
                         evt.Use();
                     }
@@ -555,17 +404,12 @@ namespace UnityEngine
 
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue)
         {
-            return HorizontalSlider(position, value, leftValue, rightValue, skin.horizontalSlider, skin.horizontalSliderThumb);
+            return HorizontalSlider(position, value, leftValue, rightValue, skin.GetStyle("horizontalslider"), skin.GetStyle("horizontalsliderthumb"));
         }
 
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue, GUIStyle slider, GUIStyle thumb)
         {
             return DoSlider(position, value, 0, leftValue, rightValue, thumb, true, "slider");
-        }
-
-        public static float VerticalSlider(Rect position, float value, float topValue, float bottomValue)
-        {
-            return VerticalSlider(position, value, topValue, bottomValue, skin.verticalSlider, skin.verticalSliderThumb);
         }
 
         public static float VerticalSlider(Rect position, float value, float topValue, float bottomValue, GUIStyle slider, GUIStyle thumb)
@@ -575,17 +419,7 @@ namespace UnityEngine
 
         public static float VerticalScrollbar(Rect position, float value, float size, float topValue, float bottomValue)
         {
-            return VerticalScrollbar(position, value, size, topValue, bottomValue, skin.verticalScrollbar);
-        }
-
-        public static float VerticalScrollbar(Rect position, float value, float size, float topValue, float bottomValue, GUIStyle style)
-        {
             return Scroller(position, value, size, topValue, bottomValue, false);
-        }
-
-        internal static float HorizontalScrollbar(Rect position, float value, float size, float leftValue, float rightValue)
-        {
-            return Scroller(position, value, size, leftValue, rightValue, true);
         }
 
         // A scrollbar's value stays within start .. end - size.
@@ -609,14 +443,13 @@ namespace UnityEngine
         {
             int id = GUIUtility.GetControlID(FocusType.Passive);
             Event evt = Event.current;
-            switch (evt.GetTypeForControl(id))
+            switch (evt.type)
             {
                 case EventType.MouseDown:
                     if (position.Contains(evt.mousePosition))
                     {
                         GUIUtility.hotControl = id;
                         value = SliderValueAt(position, evt.mousePosition, size, start, end, thumb, horizontal);
-                        changed = true;
                         evt.Use();
                     }
                     break;
@@ -624,7 +457,6 @@ namespace UnityEngine
                     if (GUIUtility.hotControl == id)
                     {
                         value = SliderValueAt(position, evt.mousePosition, size, start, end, thumb, horizontal);
-                        changed = true;
                         evt.Use();
                     }
                     break;
@@ -683,8 +515,8 @@ namespace UnityEngine
         // view is larger than the visible area and a click on them scrolls to that point.
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect)
         {
-            GUIStyle hBar = skin.horizontalScrollbar;
-            GUIStyle vBar = skin.verticalScrollbar;
+            GUIStyle hBar = skin.GetStyle("horizontalscrollbar");
+            GUIStyle vBar = skin.GetStyle("verticalscrollbar");
             Rect clipRect = position;
             bool needH = viewRect.width > clipRect.width;
             bool needV = viewRect.height > clipRect.height;
@@ -709,9 +541,9 @@ namespace UnityEngine
 
             if (needH)
             {
-                scrollPosition.x = HorizontalScrollbar(
+                scrollPosition.x = Scroller(
                     new Rect(position.x, position.yMax - hBar.fixedHeight, clipRect.width, hBar.fixedHeight),
-                    scrollPosition.x, Mathf.Min(clipRect.width, viewRect.width), 0, viewRect.width);
+                    scrollPosition.x, Mathf.Min(clipRect.width, viewRect.width), 0, viewRect.width, true);
             }
             else
             {
@@ -719,9 +551,9 @@ namespace UnityEngine
             }
             if (needV)
             {
-                scrollPosition.y = VerticalScrollbar(
+                scrollPosition.y = Scroller(
                     new Rect(clipRect.xMax + vBar.margin.left, clipRect.y, vBar.fixedWidth, clipRect.height),
-                    scrollPosition.y, Mathf.Min(clipRect.height, viewRect.height), 0, viewRect.height);
+                    scrollPosition.y, Mathf.Min(clipRect.height, viewRect.height), 0, viewRect.height, false);
             }
             else
             {
@@ -772,7 +604,7 @@ namespace UnityEngine
 
         // ---- Focus ----
 
-        // Names the next control, so FocusControl and GetNameOfFocusedControl can find it.
+        // Names the next control, so FocusControl can find it.
         public static void SetNextControlName(string name)
         {
             GUIDriver.nextControlName = name;
@@ -795,18 +627,6 @@ namespace UnityEngine
             {
                 GUIDriver.pendingFocusName = name;
             }
-        }
-
-        public static string GetNameOfFocusedControl()
-        {
-            foreach (KeyValuePair<string, int> pair in GUIDriver.namedControls)
-            {
-                if (pair.Value == GUIUtility.keyboardControl && pair.Value != 0)
-                {
-                    return pair.Key;
-                }
-            }
-            return "";
         }
 
         static void CheckTooltip(Rect position, GUIContent content)

@@ -40,7 +40,6 @@ namespace UnityEngine
             public Matrix4x4 matrix;
             public GUISkin skin;
             public Color color;
-            public bool enabled;
         }
 
         static readonly Vector2 farAway = new Vector2(-10000, -10000);
@@ -90,12 +89,8 @@ namespace UnityEngine
         // A click: the mouse goes down and up at the point.
         internal static void QueueClick(Vector2 screenPoint)
         {
-            Event down = new Event(EventType.MouseDown, screenPoint);
-            down.clickCount = 1;
-            queue.Add(down);
-            Event up = new Event(EventType.MouseUp, screenPoint);
-            up.clickCount = 1;
-            queue.Add(up);
+            queue.Add(new Event(EventType.MouseDown, screenPoint));
+            queue.Add(new Event(EventType.MouseUp, screenPoint));
         }
 
         internal static void QueueKey(KeyCode key)
@@ -114,20 +109,14 @@ namespace UnityEngine
             queue.Add(evt);
         }
 
-        // The last control drawn last frame with this text (as drawn or as described).
+        // A control drawn last frame with this text (as drawn or as described): the last one that
+        // takes a click (not a label, box or window title), else the last one of any kind.
         internal static bool TryFindControl(string text, out Vector2 centre)
         {
-            for (int i = lastFrame.Count - 1; i >= 0; i--)
-            {
-                Drawn d = lastFrame[i];
-                if (d.text != null && (d.text == text || Escape(d.text) == text))
-                {
-                    centre = d.rect.center;
-                    return true;
-                }
-            }
-            centre = Vector2.zero;
-            return false;
+            List<Drawn> named = lastFrame.Where(d => d.text != null && (d.text == text || Escape(d.text) == text)).ToList();
+            Drawn found = named.LastOrDefault(d => d.kind != "label" && d.kind != "box" && d.kind != "window") ?? named.LastOrDefault();
+            centre = found != null ? found.rect.center : Vector2.zero;
+            return found != null;
         }
 
         // One line per control drawn last frame, in drawing order.
@@ -247,7 +236,6 @@ namespace UnityEngine
             GUI.matrix = w.matrix;
             GUI.skin = w.skin;
             GUI.color = w.color;
-            GUI.enabled = w.enabled;
             clips.Clear();
             idBase = 200000000 + Math.Abs(w.id % 1000) * 100000;
             idCount = 0;
@@ -286,7 +274,6 @@ namespace UnityEngine
             w.matrix = GUI.matrix;
             w.skin = GUI.skin;
             w.color = GUI.color;
-            w.enabled = GUI.enabled;
         }
 
         // ---- Control ids and focus ----
@@ -380,10 +367,6 @@ namespace UnityEngine
                 }
                 top = Intersect(top, visible);
             }
-            if (!GUI.enabled)
-            {
-                note = note == null ? "(disabled)" : note + " (disabled)";
-            }
             Drawn d = new Drawn();
             d.kind = kind;
             d.text = text;
@@ -422,8 +405,8 @@ namespace UnityEngine
             return text.Replace("\r\n", "\\n").Replace("\n", "\\n");
         }
 
-        // The character a key types: printable keys their ASCII character, keypad digits and
-        // signs theirs, others none.
+        // The character a key types: printable keys their ASCII character, keypad plus '+',
+        // others none.
         static char CharacterOf(KeyCode key)
         {
             int code = (int)key;
@@ -431,17 +414,9 @@ namespace UnityEngine
             {
                 return (char)code;
             }
-            if (key >= KeyCode.Keypad0 && key <= KeyCode.Keypad9)
-            {
-                return (char)('0' + (key - KeyCode.Keypad0));
-            }
             if (key == KeyCode.KeypadPlus)
             {
                 return '+';
-            }
-            if (key == KeyCode.KeypadMinus)
-            {
-                return '-';
             }
             return '\0';
         }

@@ -6,25 +6,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum TextAnchor
-    {
-        UpperLeft = 0,
-        UpperCenter = 1,
-        UpperRight = 2,
-        MiddleLeft = 3,
-        MiddleCenter = 4,
-        MiddleRight = 5,
-        LowerLeft = 6,
-        LowerCenter = 7,
-        LowerRight = 8
-    }
-
-    public enum TextClipping
-    {
-        Overflow = 0,
-        Clip = 1
-    }
-
     public class RectOffset
     {
         public int left { get; set; }
@@ -46,39 +27,19 @@ namespace UnityEngine
 
         public int horizontal { get { return left + right; } }
         public int vertical { get { return top + bottom; } }
-
-        // Grows a rect by the offsets.
-        public Rect Add(Rect rect)
-        {
-            return new Rect(rect.x - left, rect.y - top, rect.width + horizontal, rect.height + vertical);
-        }
-
-        // Shrinks a rect by the offsets.
-        public Rect Remove(Rect rect)
-        {
-            return new Rect(rect.x + left, rect.y + top, rect.width - horizontal, rect.height - vertical);
-        }
-
-        public override string ToString()
-        {
-            return string.Format("RectOffset (l:{0} r:{1} t:{2} b:{3})", left, right, top, bottom);
-        }
     }
 
     public class GUIStyleState
     {
         public Texture2D background { get; set; }
-        public Color textColor { get; set; }
 
         public GUIStyleState()
         {
-            textColor = Color.black;
         }
 
         internal GUIStyleState(GUIStyleState other)
         {
             background = other.background;
-            textColor = other.textColor;
         }
     }
 
@@ -92,23 +53,13 @@ namespace UnityEngine
         public GUIStyleState normal { get; set; }
         public GUIStyleState hover { get; set; }
         public GUIStyleState active { get; set; }
-        public GUIStyleState focused { get; set; }
-        public GUIStyleState onNormal { get; set; }
-        public GUIStyleState onHover { get; set; }
-        public GUIStyleState onActive { get; set; }
-        public GUIStyleState onFocused { get; set; }
         public RectOffset margin { get; set; }
         public RectOffset padding { get; set; }
         public RectOffset overflow { get; set; }
-        public RectOffset border { get; set; }
         public float fixedWidth { get; set; }
         public float fixedHeight { get; set; }
         public bool wordWrap { get; set; }
         public bool stretchWidth { get; set; }
-        public bool stretchHeight { get; set; }
-        public TextAnchor alignment { get; set; }
-        public TextClipping clipping { get; set; }
-        public int fontSize { get; set; }
 
         public GUIStyle()
         {
@@ -116,15 +67,9 @@ namespace UnityEngine
             normal = new GUIStyleState();
             hover = new GUIStyleState();
             active = new GUIStyleState();
-            focused = new GUIStyleState();
-            onNormal = new GUIStyleState();
-            onHover = new GUIStyleState();
-            onActive = new GUIStyleState();
-            onFocused = new GUIStyleState();
             margin = new RectOffset();
             padding = new RectOffset();
             overflow = new RectOffset();
-            border = new RectOffset();
             stretchWidth = true;
         }
 
@@ -135,23 +80,13 @@ namespace UnityEngine
             normal = new GUIStyleState(other.normal);
             hover = new GUIStyleState(other.hover);
             active = new GUIStyleState(other.active);
-            focused = new GUIStyleState(other.focused);
-            onNormal = new GUIStyleState(other.onNormal);
-            onHover = new GUIStyleState(other.onHover);
-            onActive = new GUIStyleState(other.onActive);
-            onFocused = new GUIStyleState(other.onFocused);
             margin = new RectOffset(other.margin.left, other.margin.right, other.margin.top, other.margin.bottom);
             padding = new RectOffset(other.padding.left, other.padding.right, other.padding.top, other.padding.bottom);
             overflow = new RectOffset(other.overflow.left, other.overflow.right, other.overflow.top, other.overflow.bottom);
-            border = new RectOffset(other.border.left, other.border.right, other.border.top, other.border.bottom);
             fixedWidth = other.fixedWidth;
             fixedHeight = other.fixedHeight;
             wordWrap = other.wordWrap;
             stretchWidth = other.stretchWidth;
-            stretchHeight = other.stretchHeight;
-            alignment = other.alignment;
-            clipping = other.clipping;
-            fontSize = other.fontSize;
         }
 
         // A style name used where a style is expected is looked up in the current skin.
@@ -227,11 +162,6 @@ namespace UnityEngine
             }
             return lines;
         }
-
-        public override string ToString()
-        {
-            return "GUIStyle '" + name + "'";
-        }
     }
 
     public class GUISkin : Object
@@ -272,23 +202,6 @@ namespace UnityEngine
             return style;
         }
 
-        public GUIStyle box { get { return GetStyle("box"); } set { styles["box"] = value; } }
-        public GUIStyle button { get { return GetStyle("button"); } set { styles["button"] = value; } }
-        public GUIStyle label { get { return GetStyle("label"); } set { styles["label"] = value; } }
-        public GUIStyle textField { get { return GetStyle("textfield"); } set { styles["textfield"] = value; } }
-        public GUIStyle textArea { get { return GetStyle("textarea"); } set { styles["textarea"] = value; } }
-        public GUIStyle toggle { get { return GetStyle("toggle"); } set { styles["toggle"] = value; } }
-        public GUIStyle window { get { return GetStyle("window"); } set { styles["window"] = value; } }
-        public GUIStyle horizontalSlider { get { return GetStyle("horizontalslider"); } set { styles["horizontalslider"] = value; } }
-        public GUIStyle horizontalSliderThumb { get { return GetStyle("horizontalsliderthumb"); } set { styles["horizontalsliderthumb"] = value; } }
-        public GUIStyle verticalSlider { get { return GetStyle("verticalslider"); } set { styles["verticalslider"] = value; } }
-        public GUIStyle verticalSliderThumb { get { return GetStyle("verticalsliderthumb"); } set { styles["verticalsliderthumb"] = value; } }
-        public GUIStyle horizontalScrollbar { get { return GetStyle("horizontalscrollbar"); } set { styles["horizontalscrollbar"] = value; } }
-        public GUIStyle horizontalScrollbarThumb { get { return GetStyle("horizontalscrollbarthumb"); } set { styles["horizontalscrollbarthumb"] = value; } }
-        public GUIStyle verticalScrollbar { get { return GetStyle("verticalscrollbar"); } set { styles["verticalscrollbar"] = value; } }
-        public GUIStyle verticalScrollbarThumb { get { return GetStyle("verticalscrollbarthumb"); } set { styles["verticalscrollbarthumb"] = value; } }
-        public GUIStyle scrollView { get { return GetStyle("scrollview"); } set { styles["scrollview"] = value; } }
-
         // The default look: a small margin and padding so layouts have room; texts wrap except on
         // single-line controls; scrollbars have the engine's 15 px thickness.
         static GUIStyle MakeDefaultStyle(string styleName)
@@ -297,7 +210,6 @@ namespace UnityEngine
             style.name = styleName;
             style.margin = new RectOffset(4, 4, 4, 4);
             style.padding = new RectOffset(4, 4, 4, 4);
-            style.normal.textColor = Color.white;
             string lower = styleName.ToLowerInvariant();
             style.wordWrap = lower != "button" && lower != "textfield" && lower != "toggle";
             // Only text fields take the width they are given; other controls take their content's.

@@ -182,7 +182,6 @@ namespace UnityEngine
         private readonly List<KeyValuePair<string, string>> m_Fields = new List<KeyValuePair<string, string>>();
 
         public void AddField(string fieldName, string value) => m_Fields.Add(new KeyValuePair<string, string>(fieldName, value ?? ""));
-        public void AddField(string fieldName, int i) => AddField(fieldName, i.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
         // application/x-www-form-urlencoded
         internal byte[] Encode() =>

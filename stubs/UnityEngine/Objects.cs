@@ -134,7 +134,6 @@ namespace UnityEngine
 
         public Transform transform => m_Transform;
         public GameObject gameObject => this;
-        public bool activeSelf => m_ActiveSelf;
         public bool activeInHierarchy => m_ActiveSelf && (m_Transform.m_Parent == null || m_Transform.m_Parent.m_GameObject.activeInHierarchy);
 
         [Obsolete("GameObject.active is obsolete. Use GameObject.SetActive(), GameObject.activeSelf or GameObject.activeInHierarchy.")]
@@ -389,11 +388,7 @@ namespace UnityEngine
         }
     }
 
-    public class YieldInstruction
-    {
-    }
-
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
         internal readonly float m_Seconds;
 
@@ -413,7 +408,7 @@ namespace UnityEngine
         }
     }
 
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         internal readonly MonoBehaviour m_Owner;
         private readonly IEnumerator m_Routine;
@@ -476,12 +471,7 @@ namespace UnityEngine
         private Vector3 m_LocalPosition;
         private Quaternion m_LocalRotation = Quaternion.identity;
 
-        public Transform parent
-        {
-            get { return m_Parent; }
-            set { SetParent(value, true); }
-        }
-
+        public Transform parent => m_Parent;
         public int childCount => m_Children.Count;
         public Vector3 forward => rotation * Vector3.forward;
 

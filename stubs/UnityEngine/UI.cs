@@ -19,8 +19,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction> m_Listeners = new List<UnityAction>();
 
         public void AddListener(UnityAction call) => m_Listeners.Add(call);
-        public void RemoveListener(UnityAction call) => m_Listeners.Remove(call);
-        public void RemoveAllListeners() => m_Listeners.Clear();
 
         public void Invoke()
         {
@@ -36,8 +34,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction<T0>> m_Listeners = new List<UnityAction<T0>>();
 
         public void AddListener(UnityAction<T0> call) => m_Listeners.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => m_Listeners.Remove(call);
-        public void RemoveAllListeners() => m_Listeners.Clear();
 
         public void Invoke(T0 arg0)
         {
@@ -129,46 +125,22 @@ namespace UnityEngine.UI
         {
         }
 
-        private float m_MinValue;
-        private float m_MaxValue = 1f;
         private float m_Value;
 
         public SliderEvent onValueChanged { get; set; } = new SliderEvent();
 
-        public float minValue
-        {
-            get { return m_MinValue; }
-            set
-            {
-                m_MinValue = value;
-                Set(m_Value);
-            }
-        }
-
-        public float maxValue
-        {
-            get { return m_MaxValue; }
-            set
-            {
-                m_MaxValue = value;
-                Set(m_Value);
-            }
-        }
-
-        // Clamped to the range; onValueChanged runs when the value changes.
+        // Clamped to the range 0..1; onValueChanged runs when the value changes.
         public float value
         {
             get { return m_Value; }
-            set { Set(value); }
-        }
-
-        private void Set(float input)
-        {
-            float newValue = Mathf.Clamp(input, m_MinValue, m_MaxValue);
-            if (m_Value != newValue)
+            set
             {
-                m_Value = newValue;
-                onValueChanged.Invoke(newValue);
+                float newValue = Mathf.Clamp01(value);
+                if (m_Value != newValue)
+                {
+                    m_Value = newValue;
+                    onValueChanged.Invoke(newValue);
+                }
             }
         }
     }
