@@ -23,8 +23,8 @@ public class OnlinePlayerTests
             // counts down.
             player.WaitFor("EditorClient waiting 0.5 seconds to reconnect");
             player.WaitFor("EditorClient waiting 0.75 seconds to reconnect");
-            Assert.Contains("text txtVersion: \"Unable to connect (1006)\nRetrying in 4 seconds\"", Shows(player, "Retrying in 4 seconds"));
-            Shows(player, "Retrying in 3 seconds");
+            Assert.Contains("text txtVersion: \"Unable to connect (1006)\nRetrying in 4 seconds\"", player.Shows("Retrying in 4 seconds"));
+            player.Shows("Retrying in 3 seconds");
 
             StandInService stand = new StandInService(Path.Combine(Harness.Bin, "data"), port);
             stand.Start();
@@ -38,7 +38,7 @@ public class OnlinePlayerTests
 
                 // The status screen of EditorUI ("d" toggles it).
                 player.Send("key D");
-                Assert.Contains("label \"Requesting linkup (" + uuid + ")\"", Shows(player, "Requesting linkup"));
+                Assert.Contains("label \"Requesting linkup (" + uuid + ")\"", player.Shows("Requesting linkup"));
             }
             finally
             {
@@ -58,32 +58,32 @@ public class OnlinePlayerTests
             string root = "http://127.1:" + service.Port + "/";
 
             service.Stand.Send(J("{'message':'show_linkup_pin','params':{'pin_code':'4711','pin_url':'/pin/4711/','pin_url_human':'/pin/'}}"));
-            Assert.Contains("text txtDeviceLinkHumanPinUrl: \"Or visit " + root + "pin/\"", Shows(player, "Device Pin: 4711"));
-            player.Send("click btnLinkDevice");
+            Assert.Contains("text txtDeviceLinkHumanPinUrl: \"Or visit " + root + "pin/\"", player.Shows("Device Pin: 4711"));
+            player.Click("btnLinkDevice");
             player.WaitFor("OpenURL: " + root + "pin/4711/");
 
             service.Stand.Send(J("{'message':'show_activate_prompt','params':{'active_device_name':'Tablet','active_device_uuid':'uuid-2'}}"));
-            Assert.Contains("text txtActiveDeviceUuid: \"uuid-2\"", Shows(player, "text txtActiveDeviceName: \"Tablet\""));
-            player.Send("click btnActivateDevice");
+            Assert.Contains("text txtActiveDeviceUuid: \"uuid-2\"", player.Shows("text txtActiveDeviceName: \"Tablet\""));
+            player.Click("btnActivateDevice");
             Until(() => Sent(service, "request_activate_device").Length == 1, "request_activate_device");
 
             service.Stand.Send(J("{'message':'show_linkup_not_following','params':{'follow_url':'/online/follow/'}}"));
-            Assert.Contains("button btnFollowGm", Shows(player, "text txtFollowUrl: \"Or visit " + root + "online/follow/\""));
-            player.Send("click btnFollowGm");
+            Assert.Contains("button btnFollowGm", player.Shows("text txtFollowUrl: \"Or visit " + root + "online/follow/\""));
+            player.Click("btnFollowGm");
             player.WaitFor("OpenURL: " + root + "online/follow/");
 
             service.Stand.Send(J("{'message':'show_unsupported_player_error','params':{'error_message':'This player is too old','player_upgrade_url':'/upgrade/','player_upgrade_url_human':'/upgrade'}}"));
-            Assert.Contains("text txtUpgradePlayerUrl: \"" + root + "upgrade\"", Shows(player, "text txtUnsupportedPlayerErrorMessage: \"This player is too old\""));
-            player.Send("click btnUpgradePlayerUrl");
+            Assert.Contains("text txtUpgradePlayerUrl: \"" + root + "upgrade\"", player.Shows("text txtUnsupportedPlayerErrorMessage: \"This player is too old\""));
+            player.Click("btnUpgradePlayerUrl");
             player.WaitFor("OpenURL: " + root + "upgrade/");
 
             service.Stand.Send(Linkup(service, "pat@example.com", 0.8));
-            Assert.Contains("text txtCurrentUser: \"Pat Player\"", Shows(player, "text txtGM: \"Game Master\""));
+            Assert.Contains("text txtCurrentUser: \"Pat Player\"", player.Shows("text txtGM: \"Game Master\""));
 
             // As game master, with the service's reverb presets and its state period of 0.1 s
             // (0.8 s by default).
             service.Stand.Send(Linkup(service, "gm@example.com", 0.1));
-            Shows(player, "text txtGM: \"Me\"");
+            player.Shows("text txtGM: \"Me\"");
             service.Stand.Send(PlayElement(service, "element-1", "music", "'reverb_preset':'hall',", Item(service, "playlist-11", "sample-1", "music1")));
             player.WaitFor("Applying reverb preset hall to music1");
             Until(() => Sent(service, "state").Length > 0, "a state report");
@@ -92,13 +92,13 @@ public class OnlinePlayerTests
             Assert.True(Sent(service, "state").Length - reports >= 8, "state reports every 0.1 s");
 
             service.Stand.Send(Activity());
-            Assert.Contains("text txtActivity: \"Forest started\"", Shows(player, "Forest started"));
+            Assert.Contains("text txtActivity: \"Forest started\"", player.Shows("Forest started"));
 
             foreach (string halt in new[] { "no-session", "no-user", "reset_and_retry_linkup" })
             {
-                Shows(player, "playing music1.wav");
+                player.Shows("playing music1.wav");
                 service.Stand.Send(J("{'message':'" + halt + "'}"));
-                Hides(player, "playing ");
+                player.Hides("playing ");
                 Thread.Sleep(500);
                 Assert.DoesNotContain("playing ", player.Screen());
                 service.Stand.Send(PlayElement(service, "element-1", "music", "", Item(service, "playlist-11", "sample-1", "music1")));
@@ -156,12 +156,12 @@ public class OnlinePlayerTests
                 int written = service.Stand.Received.Length;
                 player.Send("key D");
                 service.Stand.Send(J("{'message':'login','params':{'username':'pat@example.com','password':'secret'}}"));
-                Shows(player, "label \"Logging in\"");
+                player.Shows("label \"Logging in\"");
                 Thread.Sleep(500);
                 Assert.Equal(written, service.Stand.Received.Length);
 
                 service.Stand.Send(Linkup(service, "gm@example.com", 0.4));
-                Shows(player, "text txtGM: \"Me\"");
+                player.Shows("text txtGM: \"Me\"");
                 service.Stand.Send(J("{'message':'play_sample','params':{" + Item(service, "sample-9", "sample-9", "effect2") + "}}"));
                 player.WaitFor("audio: play effect2.wav volume 0.25");
                 Until(() => Reported(service, "started", "sample-9"), "sample-9 started");
@@ -184,9 +184,9 @@ public class OnlinePlayerTests
                 service.Stand.Send(J("{'message':'update','params':{'id':'playlist-11','min_gain':0.8,'max_gain':0.8}}"));
                 player.WaitFor("audio: play music1.wav volume 0.64");
                 service.Stand.Send(J("{'message':'set_element_volume','params':{'id':'element-1','volume':0.5}}"));
-                Shows(player, "playing music1.wav volume 0.16");
+                player.Shows("playing music1.wav volume 0.16");
                 service.Stand.Send(J("{'message':'set_volume','params':{'volume':0.5}}"));
-                Shows(player, "playing music1.wav volume 0.04");
+                player.Shows("playing music1.wav volume 0.04");
 
                 service.Stand.Send(J("{'message':'play_mood','params':{'moodelements':[{'volume':1,'element':" + Element(service, "element-3", "sfx", "", Item(service, "playlist-31", "sample-5", "effect1")) + "},{'volume':1,'element':" + Element(service, "element-4", "sfx", "", Item(service, "playlist-41", "sample-9", "effect2")) + "}]}}"));
                 player.WaitFor("audio: play effect1.wav");
@@ -194,7 +194,7 @@ public class OnlinePlayerTests
                 service.Stand.Send(J("{'message':'stop_playlist','params':{'id':['element-3']}}"));
                 service.Stand.Send(J("{'message':'stop_mood','params':{'moodelements':[{'element_id':'element-4'}]}}"));
                 Until(() => Reported(service, "stopped", "element-1") && Reported(service, "stopped", "element-3") && Reported(service, "stopped", "element-4"), "the elements stopped");
-                Hides(player, "playing ");
+                player.Hides("playing ");
             }
         }
     }
@@ -208,40 +208,40 @@ public class OnlinePlayerTests
             using (Program player = Online(service, folder))
             {
                 service.Stand.Send(Linkup(service, "pat@example.com", 0.8));
-                Shows(player, "button btnMute");
+                player.Shows("button btnMute");
                 service.Stand.Send(PlayElement(service, "element-1", "music", "", Item(service, "playlist-11", "sample-1", "music1")));
                 player.WaitFor("audio: play music1.wav");
 
-                player.Send("click btnMute");
-                Shows(player, "listener volume 0.00");
-                player.Send("click btnMute");
-                Shows(player, "listener volume 1.00");
+                player.Click("btnMute");
+                player.Shows("listener volume 0.00");
+                player.Click("btnMute");
+                player.Shows("listener volume 1.00");
                 player.Send("slide VolumeSlider 0.4");
-                Shows(player, "listener volume 0.40");
+                player.Shows("listener volume 0.40");
 
-                player.Send("click btnCurrentUser");
+                player.Click("btnCurrentUser");
                 player.WaitFor("OpenURL: " + service.Stand.BaseUrl + "online/cp/");
 
                 service.Stand.Send(Activity());
-                Assert.Equal(1, Regex.Matches(Shows(player, "Forest started"), "text txtActivity: \"[^\"]+\"").Count);
-                player.Send("click btnOpenActivity");
-                string expanded = Shows(player, "text txtActivity: \"Rain stopped\"");
+                Assert.Equal(1, Regex.Matches(player.Shows("Forest started"), "text txtActivity: \"[^\"]+\"").Count);
+                player.Click("btnOpenActivity");
+                string expanded = player.Shows("text txtActivity: \"Rain stopped\"");
                 Assert.Equal(5, Regex.Matches(expanded, "text txtActivity: \"[^\"]+\"").Count);
-                player.Send("click btnOpenActivity");
-                Assert.Equal(1, Regex.Matches(Hides(player, "Rain stopped"), "text txtActivity: \"[^\"]+\"").Count);
+                player.Click("btnOpenActivity");
+                Assert.Equal(1, Regex.Matches(player.Hides("Rain stopped"), "text txtActivity: \"[^\"]+\"").Count);
                 // The log and the player window are resized without error.
                 Assert.DoesNotContain("Exception", player.Output);
 
-                player.Send("click btnUnlinkDevice");
+                player.Click("btnUnlinkDevice");
                 Until(() => Sent(service, "unlink_device").Length == 1, "unlink_device");
-                Hides(player, "playing ");
+                player.Hides("playing ");
             }
 
             // The volume is kept.
             using (Program player = Online(service, folder))
             {
                 service.Stand.Send(Linkup(service, "pat@example.com", 0.8));
-                string screen = Shows(player, "slider VolumeSlider");
+                string screen = player.Shows("slider VolumeSlider");
                 Assert.Contains("slider VolumeSlider 0.4\n", screen);
                 Assert.Contains("listener volume 0.40", screen);
             }
@@ -262,7 +262,7 @@ public class OnlinePlayerTests
             Assert.Single(Sent(other, "register"));
 
             other.Stand.Send(J("{'message':'show_linkup_pin','params':{'pin_code':'4711','pin_url':'/pin/4711/','pin_url_human':'/pin/'}}"));
-            Assert.Contains("text txtDeviceLinkHumanPinUrl: \"Or visit http://localhost:" + other.Port + "/pin/\"", Shows(player, "Device Pin: 4711"));
+            Assert.Contains("text txtDeviceLinkHumanPinUrl: \"Or visit http://localhost:" + other.Port + "/pin/\"", player.Shows("Device Pin: 4711"));
         }
     }
 
@@ -273,22 +273,6 @@ public class OnlinePlayerTests
         Program player = new Program("online", service.Port, folder, domain);
         Until(() => Sent(service, "request_linkup").Length > linkups, "request_linkup");
         return player;
-    }
-
-    // What the screen shows once it shows text.
-    static string Shows(Program player, string text)
-    {
-        string screen = player.ScreenWith(text);
-        Assert.Contains(text, screen);
-        return screen;
-    }
-
-    // What the screen shows once it no longer shows text.
-    static string Hides(Program player, string text)
-    {
-        string screen = player.ScreenWith(text, false);
-        Assert.DoesNotContain(text, screen);
-        return screen;
     }
 
     static void Until(Func<bool> condition, string what, double seconds = 20)

@@ -18,8 +18,8 @@ public class PlayerListTests
         using (Service service = new Service())
         {
             // A paid soundset marked purchased, on a blessed device, with a token that no key signed.
-            AddSoundset(service, Soundset("Paid SoundSet", "paid-soundset", false, true, "Storm", "Thunder"));
-            Edit(Index(service), "<DeviceIsBlessed>false</DeviceIsBlessed>",
+            service.AddSoundset(Soundset("Paid SoundSet", "paid-soundset", false, true, "Storm", "Thunder"));
+            Harness.Edit(service.ListFile, "<DeviceIsBlessed>false</DeviceIsBlessed>",
                 "<DeviceIsBlessed>true</DeviceIsBlessed>\n  <Token>" + UnsignedToken() + "</Token>");
             string data = Harness.TempFolder();
 
@@ -34,7 +34,7 @@ public class PlayerListTests
             }
 
             // A restart: the agreement is kept; a newer LatestVersion, then the sign-in dialog.
-            Edit(Index(service), "<LatestVersion>1.4.0</LatestVersion>", "<LatestVersion>1.5.0</LatestVersion>");
+            Harness.Edit(service.ListFile, "<LatestVersion>1.4.0</LatestVersion>", "<LatestVersion>1.5.0</LatestVersion>");
             using (Program player = new Program("player", service.Port, data))
             {
                 string screen = player.ScreenWith("A new version of Fentetec is available!");
@@ -82,11 +82,11 @@ public class PlayerListTests
                     resources = Harness.TempFolder();
                     Directory.CreateDirectory(Path.Combine(resources, "Chapters"));
                     File.WriteAllText(Path.Combine(resources, "Chapters/chapterlist.xml"),
-                        File.ReadAllText(Index(service)).Replace("<Title>Sample SoundSet</Title>", "<Title>Resource SoundSet</Title>"));
+                        File.ReadAllText(service.ListFile).Replace("<Title>Sample SoundSet</Title>", "<Title>Resource SoundSet</Title>"));
                     shows = "button \"Resource SoundSet\"";
                     break;
                 default:
-                    Edit(Index(service), "<MinimumVersion>1.0.0</MinimumVersion>", "<MinimumVersion>1.5.0</MinimumVersion>");
+                    Harness.Edit(service.ListFile, "<MinimumVersion>1.0.0</MinimumVersion>", "<MinimumVersion>1.5.0</MinimumVersion>");
                     shows = "(1.4.13-p0) is no longer supported";
                     break;
             }
@@ -99,8 +99,7 @@ public class PlayerListTests
 
             using (Program player = Start(port, data, resources))
             {
-                string screen = player.ScreenWith(shows);
-                Assert.Contains(shows, screen);
+                string screen = player.Shows(shows);
                 if (shows.StartsWith("button"))
                 {
                     Assert.DoesNotContain("was not able to load", screen);
@@ -126,21 +125,18 @@ public class PlayerListTests
     {
         using (Service service = new Service())
         {
-            AddSoundset(service, Soundset("Forest Night", "forest-night", true, false, "Crickets", "Owl"));
+            service.AddSoundset(Soundset("Forest Night", "forest-night", true, false, "Crickets", "Owl"));
             using (Program player = new Program("player", service.Port, Harness.TempFolder()))
             {
-                Accept(player);
                 // Samples are searched once a chapter is there: the sample soundset is installed.
-                player.Click("Install this SoundSet (124.8KB)");
-                player.ScreenWith("button \"Calm\"");
+                player.Install();
 
                 player.Click("Forest Night");
                 player.ScreenWith("Download Forest Night for free!");
                 player.Click("Sample SoundSet");
                 player.ScreenWith("button \"Calm\"");
 
-                ControlCentre search = new ControlCentre(player.Screen(), "textfield");
-                player.Send("click " + search.X + " " + search.Y);
+                player.ClickAt(Harness.Rects(player.Screen(), "textfield")[0]);
                 foreach (string[] typed in new[] {
                     new[] { "forest", "Forest Night", "Sample SoundSet" },  // a title
                     new[] { "CRICK", "Forest Night", "Sample SoundSet" },   // a mood
@@ -158,7 +154,7 @@ public class PlayerListTests
                 Assert.Contains("button \"Sample SoundSet\"", all);
                 // The same word again narrows the list again.
                 player.Send("type drip");
-                Assert.DoesNotContain("button \"Forest Night\"", player.ScreenWith("button \"Forest Night\"", false, 3));
+                player.Hides("button \"Forest Night\"", 3);
             }
         }
     }
@@ -170,13 +166,13 @@ public class PlayerListTests
         using (Gate gate = new Gate(File.ReadAllBytes(service.Soundset("a/oneshot1.wav"))))
         {
             // The last file comes from a gate that holds it back until it is opened.
-            Edit(service.Soundset("manifest.xml"), "<Url>$ROOTchapter/sample-soundset/fantasy/a/oneshot1.wav</Url>",
+            Harness.Edit(service.Soundset("manifest.xml"), "<Url>$ROOTchapter/sample-soundset/fantasy/a/oneshot1.wav</Url>",
                 "<Url>" + gate.Url + "</Url>");
             string data = Harness.TempFolder();
 
             using (Program player = new Program("player", service.Port, data))
             {
-                Accept(player);
+                player.Accept();
                 player.Click("Install this SoundSet (124.8KB)");
                 // 100734 of 124778 bytes: every file but the held one.
                 player.ScreenWith("81% complete");
@@ -211,11 +207,10 @@ public class PlayerListTests
         using (Service service = new Service())
         using (Program player = new Program("player", service.Port, Harness.TempFolder()))
         {
-            Edit(service.Soundset("manifest.xml"), manifestEntry, changedTo);
-            Accept(player);
+            Harness.Edit(service.Soundset("manifest.xml"), manifestEntry, changedTo);
+            player.Accept();
             player.Click("Install this SoundSet (124.8KB)");
-            string screen = player.ScreenWith(dialog);
-            Assert.Contains(dialog, screen);
+            string screen = player.Shows(dialog);
             Assert.DoesNotContain("button \"Calm\"", screen);
         }
     }
@@ -223,31 +218,6 @@ public class PlayerListTests
     //
     // Helpers
     //
-
-    // The user agreement, accepted once the list has loaded behind it.
-    static void Accept(Program player)
-    {
-        player.ScreenWith("button \"Sample SoundSet\"");
-        player.Send("click Accept");
-        player.ScreenWith("User Agreement", false);
-    }
-
-    static string Index(Service service)
-    {
-        return Path.Combine(service.Data, "account/chapters/fantasy/1.2.1/index.xml");
-    }
-
-    static void Edit(string file, string from, string to)
-    {
-        string text = File.ReadAllText(file);
-        Assert.Contains(from, text);
-        File.WriteAllText(file, text.Replace(from, to));
-    }
-
-    static void AddSoundset(Service service, string soundset)
-    {
-        Edit(Index(service), "  </Chapters>", soundset + "  </Chapters>");
-    }
 
     static string Soundset(string title, string slug, bool free, bool purchased, string mood, string element)
     {
@@ -275,10 +245,9 @@ public class PlayerListTests
     // A well-formed RS256 token whose signature no key made.
     static string UnsignedToken()
     {
-        Func<string, string> b64 = s => Convert.ToBase64String(Encoding.UTF8.GetBytes(s)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        return b64("{\"alg\":\"RS256\",\"typ\":\"JWT\"}") + "."
-            + b64("{\"uuid\":\"any\",\"hash\":\"any\",\"generated\":\"2020-01-01T00:00:00\",\"expires\":\"2999-01-01T00:00:00\"}") + "."
-            + b64("not a signature");
+        return Harness.Base64Url("{\"alg\":\"RS256\",\"typ\":\"JWT\"}") + "."
+            + Harness.Base64Url("{\"uuid\":\"any\",\"hash\":\"any\",\"generated\":\"2020-01-01T00:00:00\",\"expires\":\"2999-01-01T00:00:00\"}") + "."
+            + Harness.Base64Url("not a signature");
     }
 
     // The program with Resources.Load reading the given folder (null: the default).
@@ -292,30 +261,6 @@ public class PlayerListTests
         finally
         {
             Environment.SetEnvironmentVariable("UNITY_RESOURCES_PATH", null);
-        }
-    }
-
-    // The centre of the first control of a kind on a screen.
-    sealed class ControlCentre
-    {
-        public readonly int X, Y;
-
-        public ControlCentre(string screen, string kind)
-        {
-            foreach (string line in screen.Split('\n'))
-            {
-                if (!line.StartsWith(kind + " "))
-                {
-                    continue;
-                }
-                string[] at = line.Substring(line.LastIndexOf(" at ") + 4).Trim().Split(' ');
-                string[] xy = at[0].Split(',');
-                string[] wh = at[1].Split('x');
-                X = int.Parse(xy[0]) + int.Parse(wh[0]) / 2;
-                Y = int.Parse(xy[1]) + int.Parse(wh[1]) / 2;
-                return;
-            }
-            throw new InvalidOperationException("no " + kind + " on the screen:\n" + screen);
         }
     }
 

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -24,7 +23,7 @@ public class PlayerPlayTests
     public void MoodsPlaySwitchStopAndFollowTheMainVolume()
     {
         using (Service service = new Service())
-        using (Program player = Installed(service, Harness.TempFolder()))
+        using (Program player = Harness.Installed(service, Harness.TempFolder()))
         {
             int from = player.Output.Length;
             player.Send("click Calm");
@@ -46,16 +45,16 @@ public class PlayerPlayTests
 
             // A second click stops the mood.
             player.Send("click Lively");
-            Assert.DoesNotContain("playing ", player.ScreenWith("playing ", false, 8));
+            player.Hides("playing ", 8);
 
             player.Send("click Calm");
             player.ScreenWith("playing music");
-            ClickAt(player, Rects(player.Screen(), "slider").Last(), 0.5);
-            Assert.Contains("volume 0.16", player.ScreenWith("volume 0.16", true, 5));
+            player.ClickAt(Harness.Rects(player.Screen(), "slider").Last(), 0.5);
+            player.Shows("volume 0.16", 5);
 
-            ClickAt(player, Rects(player.Screen(), "button \"Stop\"").Last());
-            Assert.Contains("label \"Stopped\"", player.ScreenWith("label \"Stopped\""));
-            Assert.DoesNotContain("playing ", player.ScreenWith("playing ", false, 8));
+            player.ClickAt(Harness.Rects(player.Screen(), "button \"Stop\"").Last());
+            player.Shows("label \"Stopped\"");
+            player.Hides("playing ", 8);
         }
     }
 
@@ -63,26 +62,26 @@ public class PlayerPlayTests
     public void OneElementPlaysSkipsFollowsItsSliderAndStops()
     {
         using (Service service = new Service())
-        using (Program player = Installed(service, Harness.TempFolder()))
+        using (Program player = Harness.Installed(service, Harness.TempFolder()))
         {
             int from = player.Output.Length;
-            int[] play = Rects(player.Screen(), "button \"Play\"")[0];
-            ClickAt(player, play);
+            int[] play = Harness.Rects(player.Screen(), "button \"Play\"")[0];
+            player.ClickAt(play);
             DateTime music1 = Heard(player, "audio: play music1.wav volume 0.64", ref from);
 
             // A double click skips to the next sample at once, long before music1's 2 s end.
-            ClickAt(player, play);
-            ClickAt(player, play);
+            player.ClickAt(play);
+            player.ClickAt(play);
             DateTime music2 = Heard(player, "audio: play music2.wav", ref from);
             Assert.True((music2 - music1).TotalSeconds < 1.2, "the skip took " + (music2 - music1).TotalSeconds + " s");
 
             // Its slider at 0.5: the next sample plays at 0.5 (heard squared).
-            ClickAt(player, Rects(player.Screen(), "slider")[0], 0.5);
+            player.ClickAt(Harness.Rects(player.Screen(), "slider")[0], 0.5);
             Heard(player, "audio: play music1.wav volume 0.25", ref from);
 
             // One click stops it.
-            ClickAt(player, play);
-            Assert.Equal(2, Rects(player.ScreenWith("playing ", false, 8), "button \"Play\"").Count);
+            player.ClickAt(play);
+            Assert.Equal(2, Harness.Rects(player.ScreenWith("playing ", false, 8), "button \"Play\"").Count);
         }
     }
 
@@ -90,17 +89,17 @@ public class PlayerPlayTests
     public void OneshotsPlayFromTheirButtonAndKeyAtTheOneshotVolume()
     {
         using (Service service = new Service())
-        using (Program player = Installed(service, Harness.TempFolder()))
+        using (Program player = Harness.Installed(service, Harness.TempFolder()))
         {
             int from = player.Output.Length;
             string screen = player.Screen();
-            ClickAt(player, Rects(screen, "button \"Bell\"")[0]);
+            player.ClickAt(Harness.Rects(screen, "button \"Bell\"")[0]);
             // The one-shot volume starts at 0.5 (heard squared).
             Heard(player, "audio: play oneshot1.wav volume 0.25", ref from);
 
             // The one-shot slider is the one below the one-shot panel.
-            int[] slider = Rects(screen, "slider").Single(r => r[0] > 700 && r[1] > 600);
-            ClickAt(player, slider, 0.8);
+            int[] slider = Harness.Rects(screen, "slider").Single(r => r[0] > 700 && r[1] > 600);
+            player.ClickAt(slider, 0.8);
             float value = SliderValue(player.ScreenWith("slider 0.50 at " + slider[0] + "," + slider[1], false), slider);
             Assert.InRange(value, 0.75f, 0.85f);
             player.Send("key Alpha1");
@@ -116,12 +115,12 @@ public class PlayerPlayTests
         string data = Harness.TempFolder();
         using (Service service = new Service())
         {
-            using (Program player = Installed(service, data))
+            using (Program player = Harness.Installed(service, data))
             {
                 player.Send("click Calm");
                 player.ScreenWith("playing music");
 
-                ClickAt(player, Rects(player.Screen(), "button \"\" [addMoodButton]")[0]);
+                player.ClickIcon("addMoodButton");
                 player.Click("Save");
                 Assert.Contains("You need to enter a name for your new mood", player.ScreenWith("You need to enter a name"));
                 player.Send("type Evening");
@@ -129,18 +128,18 @@ public class PlayerPlayTests
                 string screen = player.ScreenWith("button \"Evening\"");
 
                 // An existing name asks first.
-                ClickAt(player, Rects(screen, "button \"\" [addMoodButton]")[0]);
+                player.ClickIcon("addMoodButton");
                 player.ScreenWith("button \"Save\"");
                 player.Send("type Evening");
                 player.Send("click Save");
-                Assert.Contains("Overwrite existing mood?", player.ScreenWith("Overwrite existing mood?"));
+                player.Shows("Overwrite existing mood?");
                 player.Send("click Overwrite");
-                Assert.Single(Rects(player.ScreenWith("Overwrite existing mood?", false), "button \"Evening\""));
+                Assert.Single(Harness.Rects(player.ScreenWith("Overwrite existing mood?", false), "button \"Evening\""));
 
                 // Edit mode: Evening moves up above Lively.
-                ClickAt(player, Rects(player.Screen(), "button \"\" [dashboardEditBtn]")[0]);
+                player.ClickIcon("dashboardEditBtn");
                 screen = player.ScreenWith("[moodUpButton]");
-                ClickAt(player, RowButton(screen, "Evening", "moodUpButton"));
+                player.ClickAt(RowButton(screen, "Evening", "moodUpButton"));
                 Assert.Equal(new[] { "Calm", "Evening", "Lively" }, MoodsOnceThereAre(player, 3, "Evening", 1));
             }
 
@@ -148,11 +147,11 @@ public class PlayerPlayTests
             using (Program player = new Program("player", service.Port, data))
             {
                 player.Click("Not now...");
-                Ready(player);
+                player.Ready();
                 Assert.Equal(new[] { "Calm", "Evening", "Lively" }, MoodsOnceThereAre(player, 3));
 
-                ClickAt(player, Rects(player.Screen(), "button \"\" [dashboardEditBtn]")[0]);
-                ClickAt(player, RowButton(player.ScreenWith("[moodDeleteButton]"), "Evening", "moodDeleteButton"));
+                player.ClickIcon("dashboardEditBtn");
+                player.ClickAt(RowButton(player.ScreenWith("[moodDeleteButton]"), "Evening", "moodDeleteButton"));
                 Assert.Contains("Are you sure you want to delete this custom mood?", player.ScreenWith("Are you sure"));
                 player.Send("click Delete");
                 Assert.Equal(new[] { "Calm", "Lively" }, MoodsOnceThereAre(player, 2));
@@ -166,9 +165,7 @@ public class PlayerPlayTests
         using (Service service = new Service())
         {
             // A second soundset, for sale: not free, not purchased, with a store page and a demo.
-            string index = Path.Combine(service.Data, "account/chapters/fantasy/1.2.1/index.xml");
-            string xml = File.ReadAllText(index);
-            string sample = Regex.Match(xml, @"    <ChapterOptions>.*?</ChapterOptions>\n", RegexOptions.Singleline).Value;
+            string sample = Regex.Match(File.ReadAllText(service.ListFile), @"    <ChapterOptions>.*?</ChapterOptions>\n", RegexOptions.Singleline).Value;
             string paid = sample.Replace("<Title>Sample SoundSet", "<Title>Paid SoundSet")
                 .Replace("<Slug>sample-soundset", "<Slug>paid-soundset")
                 .Replace("<IsFree>true", "<IsFree>false")
@@ -177,11 +174,12 @@ public class PlayerPlayTests
             Directory.CreateDirectory(Path.Combine(service.Data, "preview"));
             Wav(Path.Combine(service.Data, "preview/demo.wav"), 10);
             // The store is offered on a blessed device; the login to an unblessed one not logged in.
-            File.WriteAllText(index, xml.Replace("  </Chapters>", paid + "  </Chapters>").Replace("<DeviceIsBlessed>false", "<DeviceIsBlessed>true"));
+            service.AddSoundset(paid);
+            Harness.Edit(service.ListFile, "<DeviceIsBlessed>false", "<DeviceIsBlessed>true");
 
-            using (Program player = Installed(service, Harness.TempFolder()))
+            using (Program player = Harness.Installed(service, Harness.TempFolder()))
             {
-                ClickAt(player, Rects(player.Screen(), "button \"\" [dashboardAboutBtn]")[0]);
+                player.ClickIcon("dashboardAboutBtn");
                 string screen = player.ScreenWith("label \"Credits\"");
                 Assert.Contains("label \"A small free soundset of plain tones: music, effects and a bell.\"", screen);
                 Assert.Contains("label \"Plain tones made for the stand-in service.\"", screen);
@@ -194,14 +192,14 @@ public class PlayerPlayTests
                 Heard(player, "audio: play demo.wav volume 1.00", ref from);
                 player.Click("Stop demo");
                 Heard(player, "audio: stop demo.wav", ref from, 5);
-                Assert.Contains("button \"Listen to demo\"", player.ScreenWith("button \"Listen to demo\""));
+                player.Shows("button \"Listen to demo\"");
 
-                File.WriteAllText(index, File.ReadAllText(index).Replace("<DeviceIsBlessed>true", "<DeviceIsBlessed>false"));
+                Harness.Edit(service.ListFile, "<DeviceIsBlessed>true", "<DeviceIsBlessed>false");
                 player.Click("Visit the store");
                 Heard(player, "OpenURL: http://127.0.0.1/store/paid-soundset/", ref from);
                 // After the store the player looks for a changed list; unblessed, it asks for a login.
                 player.Click("Login");
-                Assert.Contains("button \"Sign In\"", player.ScreenWith("button \"Sign In\""));
+                player.Shows("button \"Sign In\"");
             }
         }
     }
@@ -315,36 +313,6 @@ public class PlayerPlayTests
     }
 
     /// <summary>
-    /// A first start that accepts the user agreement and installs the sample soundset.
-    /// </summary>
-    static Program Installed(Service service, string data)
-    {
-        Program player = new Program("player", service.Port, data);
-        player.ScreenWith("button \"Sample SoundSet\"");
-        player.Send("click Accept");
-        player.Click("Install this SoundSet (124.8KB)");
-        Ready(player);
-        return player;
-    }
-
-    /// <summary>
-    /// Waits until moods and elements take clicks: the samples are loaded (the panel is masked
-    /// while they load, and shows unmasked for a frame before).
-    /// </summary>
-    static void Ready(Program player)
-    {
-        DateTime end = DateTime.Now.AddSeconds(30);
-        int ready = 0;
-        while (ready < 2)
-        {
-            string screen = player.Screen();
-            ready = screen.Contains("button \"Calm\"") && screen.Contains("button \"Play\"") ? ready + 1 : 0;
-            Assert.True(DateTime.Now < end, "the installed soundset did not show:\n" + screen);
-            Thread.Sleep(300);
-        }
-    }
-
-    /// <summary>
     /// Waits until the output after from holds text, moves from past it, and returns when it came.
     /// </summary>
     static DateTime Heard(Program player, string text, ref int from, double seconds = 15)
@@ -367,23 +335,11 @@ public class PlayerPlayTests
         }
     }
 
-    /// <summary>
-    /// The rects (x, y, w, h) of the controls whose screen line starts with start, in drawing order.
-    /// </summary>
-    static List<int[]> Rects(string screen, string start)
-    {
-        return screen.Split('\n').Where(line => line.StartsWith(start, StringComparison.Ordinal))
-            .Select(line => Regex.Match(line, @" at (\d+),(\d+) (\d+)x(\d+)"))
-            .Where(m => m.Success)
-            .Select(m => Enumerable.Range(1, 4).Select(i => int.Parse(m.Groups[i].Value)).ToArray())
-            .ToList();
-    }
-
     // The icon button of a style on the row of a mood.
     static int[] RowButton(string screen, string mood, string style)
     {
-        int y = Rects(screen, "button \"" + mood + "\"")[0][1];
-        return Rects(screen, "button \"\" [" + style + "]").Single(r => r[1] == y);
+        int y = Harness.Rects(screen, "button \"" + mood + "\"")[0][1];
+        return Harness.Rects(screen, "button \"\" [" + style + "]").Single(r => r[1] == y);
     }
 
     // The mood buttons from top to bottom, once there are count of them (and mood is at place).
@@ -393,8 +349,8 @@ public class PlayerPlayTests
         while (true)
         {
             string screen = player.Screen();
-            string[] moods = new[] { "Calm", "Evening", "Lively" }.Where(m => Rects(screen, "button \"" + m + "\"").Count > 0)
-                .OrderBy(m => Rects(screen, "button \"" + m + "\"")[0][1]).ToArray();
+            string[] moods = new[] { "Calm", "Evening", "Lively" }.Where(m => Harness.Rects(screen, "button \"" + m + "\"").Count > 0)
+                .OrderBy(m => Harness.Rects(screen, "button \"" + m + "\"")[0][1]).ToArray();
             if ((moods.Length == count && (mood == null || moods[place] == mood)) || DateTime.Now > end)
             {
                 return moods;
@@ -430,11 +386,5 @@ public class PlayerPlayTests
             w.Write(bytes);
             w.Write(new byte[bytes]);
         }
-    }
-
-    // Clicks a control at the given fraction of its width (sliders take the value there).
-    static void ClickAt(Program player, int[] rect, double across = 0.5)
-    {
-        player.Send("click " + (int)(rect[0] + rect[2] * across) + " " + (rect[1] + rect[3] / 2));
     }
 }

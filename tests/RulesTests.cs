@@ -19,15 +19,15 @@ public class RulesTests
         using (RSACryptoServiceProvider otherKey = new RSACryptoServiceProvider(2048))
         {
             CryptoUtils.JWS jws = new CryptoUtils.JWS(PublicKey(testKey));
-            string header = Base64Url("{\"alg\":\"RS256\",\"typ\":\"JWT\"}");
-            string payload = Base64Url("{\"uuid\":\"device-1\",\"hash\":\"abc\"}");
+            string header = Harness.Base64Url("{\"alg\":\"RS256\",\"typ\":\"JWT\"}");
+            string payload = Harness.Base64Url("{\"uuid\":\"device-1\",\"hash\":\"abc\"}");
 
             Assert.True(jws.DecodeAndVerify(Sign(testKey, header, payload)));
             Assert.Equal("device-1", jws.payload["uuid"]);
 
             Assert.False(jws.DecodeAndVerify(Sign(otherKey, header, payload)));
             string[] parts = Sign(testKey, header, payload).Split('.');
-            Assert.False(jws.DecodeAndVerify(parts[0] + "." + Base64Url("{\"uuid\":\"device-2\",\"hash\":\"abc\"}") + "." + parts[2]));
+            Assert.False(jws.DecodeAndVerify(parts[0] + "." + Harness.Base64Url("{\"uuid\":\"device-2\",\"hash\":\"abc\"}") + "." + parts[2]));
             Assert.False(jws.DecodeAndVerify(parts[0] + "." + parts[1]));
             Assert.False(jws.DecodeAndVerify("not a token"));
             Assert.Empty(jws.payload);
@@ -42,54 +42,80 @@ public class RulesTests
             string resources = Harness.TempFolder();
             Directory.CreateDirectory(Path.Combine(resources, "Rules"));
             File.WriteAllText(Path.Combine(resources, "Rules", "list.xml"), "<resource/>");
-            Environment.SetEnvironmentVariable("UNITY_RESOURCES_PATH", resources);
             string key = Guid.NewGuid().ToString();
             string url = service.Stand.BaseUrl + "account/chapters/fantasy/1.2.1/";
-            string web = File.ReadAllText(Path.Combine(service.Data, "account/chapters/fantasy/1.2.1/index.xml")).Replace("$ROOT", service.Stand.BaseUrl);
+            string web = File.ReadAllText(service.ListFile).Replace("$ROOT", service.Stand.BaseUrl);
 
-            Assert.Equal(web, Load(url, key, "Rules/list"));
-            File.Delete(Path.Combine(service.Data, "account/chapters/fantasy/1.2.1/index.xml"));
-            Assert.Equal(web, Load(url, key, "Rules/list"));
-            Assert.Equal("<resource/>", Load(url, key + "-new", "Rules/list"));
-            Assert.Null(Load(url, key + "-new", "Rules/missing"));
+            Environment.SetEnvironmentVariable("UNITY_RESOURCES_PATH", resources);
+            try
+            {
+                // The loader's classes in a domain of their own, with no scene.
+                using (InProcessPlayer rules = new InProcessPlayer(null, service.Port, Harness.TempFolder()))
+                {
+                    Assert.Equal(web, Load(rules, url, key, "Rules/list"));
+                    File.Delete(service.ListFile);
+                    Assert.Equal(web, Load(rules, url, key, "Rules/list"));
+                    Assert.Equal("<resource/>", Load(rules, url, key + "-new", "Rules/list"));
+                    Assert.Null(Load(rules, url, key + "-new", "Rules/missing"));
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("UNITY_RESOURCES_PATH", null);
+            }
         }
     }
 
     // What the loader hands on, with the engine loop and the request queue running.
-    static string Load(string url, string key, string resource)
+    static string Load(InProcessPlayer rules, string url, string key, string resource)
     {
-        // The data folder, and so the cache folder, is set before its first use.
-        SceneInProcess.Prepare();
-        FentetecUtils.Init();
-        bool done = false;
-        string text = null;
-        FentetecUtils.WWWElseFileElseResourceStringReader(url, null, key, resource, reader =>
+        Assert.True(rules.Run(new Request(url, key, resource).Answered));
+        return rules.Run(Request.Text);
+    }
+
+    // A request to the loader, made in the program's domain.
+    [Serializable]
+    sealed class Request
+    {
+        // The loader's last answer, in the program's domain.
+        static string text;
+        readonly string url, key, resource;
+
+        public Request(string url, string key, string resource)
         {
-            text = reader == null ? null : reader.ReadToEnd();
-            done = true;
-        });
-        Assert.True(EngineLoop.RunUntil(() =>
+            this.url = url;
+            this.key = key;
+            this.resource = resource;
+        }
+
+        // Whether the loader answers within 10 seconds.
+        public bool Answered()
         {
-            FentetecUtils.Update();
-            return done;
-        }, 10));
-        return text;
+            FentetecUtils.Init();
+            bool done = false;
+            text = null;
+            FentetecUtils.WWWElseFileElseResourceStringReader(url, null, key, resource, reader =>
+            {
+                text = reader == null ? null : reader.ReadToEnd();
+                done = true;
+            });
+            return EngineLoop.RunUntil(() =>
+            {
+                FentetecUtils.Update();
+                return done;
+            }, 10);
+        }
+
+        public static string Text()
+        {
+            return text;
+        }
     }
 
     static string Sign(RSA key, string header, string payload)
     {
         byte[] signature = key.SignData(Encoding.ASCII.GetBytes(header + "." + payload), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        return header + "." + payload + "." + Base64Url(signature);
-    }
-
-    static string Base64Url(string text)
-    {
-        return Base64Url(Encoding.UTF8.GetBytes(text));
-    }
-
-    static string Base64Url(byte[] bytes)
-    {
-        return Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        return header + "." + payload + "." + Harness.Base64Url(signature);
     }
 
     // The Base64 of the key's DER SubjectPublicKeyInfo, the form the service publishes.
