@@ -110,9 +110,8 @@ public class OnlinePlayerTests
             {
                 service.Stand.Send(J("{'message':'reconnect_to_new_backend','params':{'subdomain':'127'}}"));
                 player.WaitFor("EditorClient connecting: ws://127.127.1:" + service.Port + "/ws-online-player/websocket");
-                var accept = backend.AcceptTcpClientAsync();
-                Assert.True(accept.Wait(15000), "a connection to the new backend");
-                using (TcpClient client = accept.Result)
+                Until(backend.Pending, "a connection to the new backend", 15);
+                using (TcpClient client = backend.AcceptTcpClient())
                 {
                     Assert.Equal("GET /ws-online-player/websocket HTTP/1.1", new StreamReader(client.GetStream()).ReadLine());
                 }
@@ -223,12 +222,12 @@ public class OnlinePlayerTests
                 player.WaitFor("OpenURL: " + service.Stand.BaseUrl + "online/cp/");
 
                 service.Stand.Send(Activity());
-                Assert.Equal(1, Regex.Matches(player.Shows("Forest started"), "text txtActivity: \"[^\"]+\"").Count);
+                Assert.Single(Regex.Matches(player.Shows("Forest started"), "text txtActivity: \"[^\"]+\""));
                 player.Click("btnOpenActivity");
                 string expanded = player.Shows("text txtActivity: \"Rain stopped\"");
                 Assert.Equal(5, Regex.Matches(expanded, "text txtActivity: \"[^\"]+\"").Count);
                 player.Click("btnOpenActivity");
-                Assert.Equal(1, Regex.Matches(player.Hides("Rain stopped"), "text txtActivity: \"[^\"]+\"").Count);
+                Assert.Single(Regex.Matches(player.Hides("Rain stopped"), "text txtActivity: \"[^\"]+\""));
                 // The log and the player window are resized without error.
                 Assert.DoesNotContain("Exception", player.Output);
 
