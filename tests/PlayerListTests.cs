@@ -159,6 +159,27 @@ public class PlayerListTests
         }
     }
 
+    // The campaign button shows only to a logged-in user, and no list keeps a login without a
+    // signed token: the login is set once the list is in, in the program's own domain.
+    [Fact]
+    public void ChoosesACampaign()
+    {
+        using (Service service = new Service())
+        {
+            service.AddSoundset(Soundset("Forest Night", "forest-night", true, false, "Crickets", "Owl"));
+            using (InProcessPlayer player = new InProcessPlayer("player", service.Port, Harness.TempFolder()))
+            {
+                player.Accept();
+                player.Run(() => Auth.setAuthKey("not-a-key"));
+                player.Click("All SoundSets");
+                player.Click("Samples");
+                string screen = player.Hides("button \"Forest Night\"");
+                Assert.Contains("button \"Sample SoundSet\"", screen);
+                Assert.Contains("button \"Samples\"", screen);
+            }
+        }
+    }
+
     [Fact]
     public void InstallsAFreeSoundset()
     {
