@@ -75,6 +75,7 @@ public class EditorClient : MonoBehaviour
 
     public virtual void Connect()
     {
+        client?.Close();
         string subdomain = Fentetec.SUBDOMAIN;
         // The URL is rebuilt on every attempt, so a changed Fentetec.SUBDOMAIN takes effect on the
         // next reconnect.

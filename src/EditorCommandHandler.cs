@@ -438,8 +438,8 @@ public class EditorCommandHandler
                     // its volume target with the argument 3 before Play(-1f).
                     element = chapter.CreateOrUpdateElement(md["element"]);
                     element.setUIControlTarget(md["volume"].AsFloat, 3);
-                    element.Play(-1f);
                     objectsById[element.Slug] = element;
+                    element.Play(-1f);
                 }
                 break;
 
@@ -455,8 +455,8 @@ public class EditorCommandHandler
                 {
                     element = chapter.CreateOrUpdateElement(md["element"]);
                     element.setUIControlTarget(md["volume"].AsFloat, 3);
-                    element.Play(-1f);
                     objectsById[element.Slug] = element;
+                    element.Play(-1f);
                 }
                 break;
 

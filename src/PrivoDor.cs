@@ -202,10 +202,6 @@ public class PrivoDor : MonoBehaviour {
     if (Fentetec.DEBUG) {
       showDebugPanel = true;
     }
-
-    if (PrivacyPolicyWindow.HasAccepted() == 0) {
-      PrivacyPolicyWindow.Draw();
-    }
   }
 
   public static void resetScaling() {
@@ -213,6 +209,9 @@ public class PrivoDor : MonoBehaviour {
   }
 
   public virtual void Update() {
+    if (PrivacyPolicyWindow.HasAccepted() == 0 && DialogManager.GetActiveDialog() == "") {
+      PrivacyPolicyWindow.Draw();
+    }
     fpsFrameCount++;
     float now = Time.time;
 

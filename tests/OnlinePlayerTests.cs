@@ -189,6 +189,7 @@ public class OnlinePlayerTests
 
                 service.Stand.Send(J("{'message':'play_mood','params':{'moodelements':[{'volume':1,'element':" + Element(service, "element-3", "sfx", "", Item(service, "playlist-31", "sample-5", "effect1")) + "},{'volume':1,'element':" + Element(service, "element-4", "sfx", "", Item(service, "playlist-41", "sample-9", "effect2")) + "}]}}"));
                 player.WaitFor("audio: play effect1.wav");
+                Until(() => Reported(service, "started", "element-3") && Reported(service, "started", "element-4"), "the mood's elements started");
                 service.Stand.Send(J("{'message':'stop_element','params':{'id':'element-1'}}"));
                 service.Stand.Send(J("{'message':'stop_playlist','params':{'id':['element-3']}}"));
                 service.Stand.Send(J("{'message':'stop_mood','params':{'moodelements':[{'element_id':'element-4'}]}}"));
@@ -259,6 +260,8 @@ public class OnlinePlayerTests
             player.WaitFor("EditorClient connecting: ws://localhost:" + other.Port + "/ws-online-player/websocket");
             Until(() => Sent(other, "request_linkup").Length == 1, "request_linkup at the new host");
             Assert.Single(Sent(other, "register"));
+            // The first connection is closed: only the new host's messages reach the player.
+            Until(() => service.Stand.PlayerCount == 0, "the first connection closed");
 
             other.Stand.Send(J("{'message':'show_linkup_pin','params':{'pin_code':'4711','pin_url':'/pin/4711/','pin_url_human':'/pin/'}}"));
             Assert.Contains("text txtDeviceLinkHumanPinUrl: \"Or visit http://localhost:" + other.Port + "/pin/\"", player.Shows("Device Pin: 4711"));

@@ -49,6 +49,16 @@ public class PlayerListTests
                 screen = player.ScreenWith("Visit the store");
                 Assert.DoesNotContain("Thanks for purchasing", screen);
             }
+
+            // A first start with the newer version: the agreement comes once the other dialogs close.
+            using (Program player = new Program("player", service.Port, Harness.TempFolder()))
+            {
+                Assert.DoesNotContain("User Agreement", player.ScreenWith("A new version of Fentetec is available!"));
+                player.Click("Not now...");
+                player.ScreenWith("Sign in to Fentetec");
+                player.Click("Not now...");
+                player.Shows("User Agreement");
+            }
         }
     }
 
