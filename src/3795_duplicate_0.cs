@@ -162,9 +162,9 @@ public static class ChapterManager {
 		}
 		
 		
-		// This call fills the current-campaign cache before the list is replaced. Its return value
-		// is not used.
-		GetCurrentSoundset();
+		// The selected soundset is remembered before the list is replaced, so that
+		// initSoundsetCategories can select it again in the new list.
+		currentSoundset = GetCurrentSoundset();
 		
 		string rawXml = sr.ReadToEnd();
 		

@@ -64,8 +64,6 @@ public class AudioVisCtrl : MonoBehaviour
 					{
 						continue;
 					}
-					num++;
-					num2 += spectrumLength / numberOfLines;
 					// Bar height grows logarithmically with the band peak: a peak of 0.5 gives
 					// log10(1001) × 120 ≈ 360 pixels.
 					int num5 = System.Convert.ToInt32(Mathf.Log10(1f + band[num] * 2000f) * 120f);
@@ -79,6 +77,8 @@ public class AudioVisCtrl : MonoBehaviour
 							texture.SetPixel(j, k, Color.white);
 						}
 					}
+					num++;
+					num2 += spectrumLength / numberOfLines;
 				}
 			}
 			texture.Apply();

@@ -103,6 +103,7 @@ public static class Auth {
 	public static void setUsername(string v) {
 		PlayerPrefs.SetString("Username", v);
 		PlayerPrefs.Save();
+		_username = v;
 	}
 	
 	// check whether logged in or not

@@ -91,6 +91,10 @@ public class AutoTriggerElement : Element {
 	}
 
 	public override float WaitPercent() {
+		// A next entry due in the same tick as the last play has no wait to show.
+		if (this.nextPlayTime == this.lastPlayTime) {
+			return 1;
+		}
 		return 1 - (this.TimeToWait() / (this.nextPlayTime - this.lastPlayTime));
 	}
 
@@ -225,8 +229,8 @@ public class AutoTriggerElement : Element {
 
 		// Keeps the first entry of the new order from repeating the last entry of the previous
 		// order.
-		if (this.Playlist.Length > 1 && oldShuffledOrder != null) {
-			if (shuffledOrder[0] == oldShuffledOrder[this.Playlist.Length - 1]) {
+		if (this.Playlist.Length > 1 && oldShuffledOrder != null && oldShuffledOrder.Length > 0) {
+			if (shuffledOrder[0] == oldShuffledOrder[oldShuffledOrder.Length - 1]) {
 				swap = this.shuffledOrder[0];
 				this.shuffledOrder[0] = this.shuffledOrder[this.Playlist.Length - 1];
 				this.shuffledOrder[this.Playlist.Length - 1] = swap;

@@ -629,17 +629,16 @@ public class Chapter : EventBase
 		if (jsonParams["reverb_preset"] != null) {
 			preset = jsonParams["reverb_preset"].Value;
 		}
-		// positionSamples is a boxed bool, so it is never null; the position fields are always
-		// read and BypassPosition is always false.
-		object positionSamples = jsonParams.ContainsKey("position_samples") ? jsonParams["position_samples"].AsBool : true;
-		if (positionSamples != null) {
+		// With position_samples false the position fields are not read and BypassPosition is set.
+		bool positionSamples = jsonParams.ContainsKey("position_samples") ? jsonParams["position_samples"].AsBool : true;
+		if (positionSamples) {
 			e.Speed = jsonParams["speed"].AsFloat;
 			e.MinAngle = jsonParams["min_angle"].AsFloat;
 			e.MaxAngle = jsonParams["max_angle"].AsFloat;
 			e.MinDistance = jsonParams["min_distance"].AsFloat;
 			e.MaxDistance = jsonParams["max_distance"].AsFloat;
 		}
-		e.BypassPosition = positionSamples == null ? true : false;
+		e.BypassPosition = !positionSamples;
 		e.AllowPlaylistOverlap = jsonParams.ContainsKey("allow_samples_to_overlap") ? jsonParams["allow_samples_to_overlap"].AsBool : false;
 		e.MinTriggerWait = jsonParams["min_wait"].AsFloat;
 		e.MaxTriggerWait = jsonParams["max_wait"].AsFloat;
@@ -675,12 +674,13 @@ public class Chapter : EventBase
 
 			// save separately so accessible via samples
 			// use sample-specific over element-level if exists
+			string samplePreset = preset;
 			if (item["reverb_preset"] != null) {	
-				preset = item["reverb_preset"].Value;
+				samplePreset = item["reverb_preset"].Value;
 			}
 
-			if (!string.IsNullOrEmpty(preset)) {
-				s.ReverbPresetOverride = preset;
+			if (!string.IsNullOrEmpty(samplePreset)) {
+				s.ReverbPresetOverride = samplePreset;
 			}
 
 			PlaylistEntry pe = null;

@@ -146,8 +146,14 @@ public class SoundsetFile
                 // Filename may contain subfolders, so the parent directory is created first.
                 Directory.CreateDirectory(Path.GetDirectoryName(dest));
                 FileStream fs = new FileStream(dest, FileMode.Create);
-                fs.Write (www.bytes, 0, www.bytes.Length);
-                fs.Close();
+                try {
+                    fs.Write (www.bytes, 0, www.bytes.Length);
+                } catch (IOException e) {
+                    // A failed write leaves a partial file, which fails the hash check below.
+                    Debug.Log("SoundsetFile::DownloadComplete: " + Filename + ": write failed: " + e.Message);
+                } finally {
+                    fs.Close();
+                }
 
                 // make sure
                 string fileHash = FentetecUtils.Md5SumFile(dest);
@@ -294,7 +300,10 @@ public class SoundsetManifest
                 // after 10 seconds gives 500.
                 float bytes_per_sec = ((float)lastProgress / elapsed);
                 // Seconds left at the average rate. For example, (10000 - 5000) / 500 gives 10.
-                lastETA = Mathf.RoundToInt(((float)(totalSize - lastProgress) / bytes_per_sec));
+                // Before any byte has arrived there is no rate, and the ETA is left as it was.
+                if (bytes_per_sec > 0) {
+                    lastETA = Mathf.RoundToInt(((float)(totalSize - lastProgress) / bytes_per_sec));
+                }
             }
             
             return lastProgress;
@@ -848,6 +857,7 @@ public class ChapterOptions : EventBase
         {
             Debug.Log("ManifestDownloadComplete: error deserializing SoundsetManifest: " + e);
             Notifications.Notify("Failed to retrieve manifest for " + Title + "...");
+            manifest = null;
             return;
         }
         

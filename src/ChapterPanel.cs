@@ -188,8 +188,8 @@ public class ChapterPanel : MonoBehaviour
         // create a box to fit the list
         int scrollBarWidth = (int)scrollBarStyle.fixedWidth;
         // Example: fixedHeight 40, margin.bottom 4, 10 buttons gives 40*10 + 4*9 = 436. With zero
-        // buttons this goes negative by one margin.
-        int contentHeight = (int)((chapterButtonStyle.fixedHeight * activeChapterButtonCount) + (chapterButtonStyle.margin.bottom * (activeChapterButtonCount - 1)));
+        // buttons it is 0, not one margin below.
+        int contentHeight = Math.Max(0, (int)((chapterButtonStyle.fixedHeight * activeChapterButtonCount) + (chapterButtonStyle.margin.bottom * (activeChapterButtonCount - 1))));
         Rect boxRect = new Rect(0, 0, rect.width, contentHeight);
         // Widened by the scrollbar width plus one so the built-in scroll view's bar falls outside
         // the panel; a custom scrollbar is drawn below instead.
@@ -231,8 +231,8 @@ public class ChapterPanel : MonoBehaviour
                 }
 
                 // for performance, early bail-out of the GUI processing the first button's just offscreen above
-                if ((j * chapterButtonStyle.fixedHeight) + chapterButtonStyle.margin.bottom > chapterScrollViewVector.y + rect.height ||
-                    (j * chapterButtonStyle.fixedHeight) + chapterButtonStyle.margin.bottom < chapterScrollViewVector.y - 60) {
+                if (j * (chapterButtonStyle.fixedHeight + chapterButtonStyle.margin.bottom) > chapterScrollViewVector.y + rect.height ||
+                    j * (chapterButtonStyle.fixedHeight + chapterButtonStyle.margin.bottom) < chapterScrollViewVector.y - 60) {
 
                     j++;
 

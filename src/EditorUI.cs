@@ -36,7 +36,7 @@ public class EditorUI : MonoBehaviour
     public int spinnerLength = 30;
     public int spinnerWidth = 4;
     public int spinnerRadius = 35;
-    private int spinnerAngle;
+    private float spinnerAngle;
 
     public bool drawUi;
 
@@ -135,9 +135,8 @@ public class EditorUI : MonoBehaviour
             drawUi = !drawUi;
         }
 
-        // Truncating to int drops any fractional degrees each frame, so at low speed or high frame
-        // rate the angle can stall.
-        spinnerAngle = (int)(spinnerAngle + 360.0f*spinnerSpeed*Time.deltaTime);
+        // The angle keeps fractional degrees, so it turns at low speed or high frame rate too.
+        spinnerAngle = spinnerAngle + 360.0f*spinnerSpeed*Time.deltaTime;
         if (spinnerAngle > 360)
             spinnerAngle -= 360;
     }

@@ -231,9 +231,9 @@ public class ElementPanel : MonoBehaviour
 
         for (int i = 0; i < chapter.NonOneshotElements().Length; i++)
         {
-            // The clip rect is the view rect moved by the scroll offset, so it matches the content
+            // The clip rect is the view's size at the scroll offset, so it matches the content
             // coordinates DrawElement tests against.
-            DrawElement(chapter.NonOneshotElements()[i], new Rect(0, i * elementControlHeight + kChapterLabelOffsetY, rect.width - kScrollbarWidth, elementControlHeight), new Rect(rect.xMin, rect.yMin + elementScrollViewVector.y, rect.width, rect.height));
+            DrawElement(chapter.NonOneshotElements()[i], new Rect(0, i * elementControlHeight + kChapterLabelOffsetY, rect.width - kScrollbarWidth, elementControlHeight), new Rect(0, elementScrollViewVector.y, rect.width, rect.height));
         }
         GUI.EndScrollView();
 

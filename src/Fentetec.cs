@@ -92,10 +92,10 @@ public class Fentetec : MonoBehaviour {
    }
    public static void OneshotVolume(float value)
    {
-      // This compares against the stored value, which defaults to 0 when unset, not against the
-      // getter's 0.5 default. Setting only when the value changes avoids redundant conductor
-      // notifications. conductor must already exist, which happens at the end of Start.
-      if (PlayerPrefs.GetFloat(ppKeyOneshotVolume) != value)
+      // This compares against the getter's value, 0.5 when unset. Setting only when the value
+      // changes avoids redundant conductor notifications. conductor must already exist, which
+      // happens at the end of Start.
+      if (OneshotVolume() != value)
       {
          PlayerPrefs.SetFloat(ppKeyOneshotVolume, value);
          conductor.OnOneshotVolumeChange();
@@ -431,10 +431,12 @@ NOsF/5oirpt9P/FlUQqmMGqz9IgcgA38corog14="};
       {
          String escapedString = logString
             .Replace(@"\", @"\\")
-            .Replace(@"""", @"\""");
+            .Replace(@"""", @"\""")
+            .Replace("\r", @"\r")
+            .Replace("\n", @"\n");
          // The string is evaluated as JavaScript inside a double-quoted literal. The backslashes
          // must be escaped before the quotes, otherwise the backslashes added in front of the
-         // quotes would be doubled.
+         // quotes would be doubled. Line breaks become escapes, as a literal can't hold them.
          Application.ExternalEval(@"console.log(""UNITY: " 
                + escapedString + @""");");
       }
@@ -726,6 +728,8 @@ NOsF/5oirpt9P/FlUQqmMGqz9IgcgA38corog14="};
       FentetecUtils.Init();
       sampleMemoryManager  = new SampleMemoryManager();
 
+      // The previous run's time, read before it is reset to "0" below.
+      string lastRunTime = PlayerPrefs.GetString("LastRunTime", "0");
       if (IS_SOUNDSET_CREATOR)
       {
          // The web player does not call InitEditor here. SetRunTimeSettings calls InitEditor after
@@ -738,8 +742,8 @@ NOsF/5oirpt9P/FlUQqmMGqz9IgcgA38corog14="};
          Debug.Log("deviceType=" + SystemInfo.deviceType);
          Debug.Log("deviceModel=" + SystemInfo.deviceModel);
          
-         // LastRunTime is set to "0" and saved before the Application Start event reads it, so the
-         // event always reports "0".
+         // LastRunTime is set to "0" and saved; the Application Start event reports the value read
+         // above.
          PlayerPrefs.SetString("LastRunTime", "0");
          PlayerPrefs.Save();
 
@@ -781,12 +785,11 @@ NOsF/5oirpt9P/FlUQqmMGqz9IgcgA38corog14="};
       Mixpanel.SuperProperties.Add("deviceType", SystemInfo.deviceType.ToString());
       Mixpanel.SuperProperties.Add("deviceModel", SystemInfo.deviceModel);
       Mixpanel.SuperProperties.Add("deviceID", Auth.UUID());
-      // This is evaluated once at startup. Update sets the "LoggedIn" key (capital L) after editor
-      // authentication, which is a different key from this one.
+      // This is evaluated once at startup. Update sets the same key after editor authentication.
       Mixpanel.SuperProperties.Add("loggedIn", IsAuthenticated());
       Mixpanel.SuperProperties.Add("debugEnabled", DEBUG);
       Mixpanel.SendEvent("Application Start", new Hashtable {
-         { "LastRunTime", PlayerPrefs.GetString("LastRunTime", "0") }
+         { "LastRunTime", lastRunTime }
          });
       
       // The conductor is created last. Code that touches conductor before Start finishes, such as
@@ -881,7 +884,7 @@ NOsF/5oirpt9P/FlUQqmMGqz9IgcgA38corog14="};
                isEditorAuthenticated = true;
 
                Mixpanel.DistinctID = newAuthKey;
-               Mixpanel.SuperProperties["LoggedIn"] = true;
+               Mixpanel.SuperProperties["loggedIn"] = true;
                Mixpanel.SuperProperties["Username"] = newUsername;
                Mixpanel.SendEvent("Authenticated");
             }
@@ -987,8 +990,9 @@ NOsF/5oirpt9P/FlUQqmMGqz9IgcgA38corog14="};
    // Pass a string v of form "1.1.1" - compare to Fentetec.PLAYER_VERSION.
    public static void setLatestVersion(string v)
    {
-      string[] my_split = Fentetec.PLAYER_VERSION.Split(new char[]{'.'});
-      string[] v_split = v.Split(new char[]{'.'});
+      // A suffix such as "-p0" is dropped, so "1.4.13-p0" compares as 1.4.13.
+      string[] my_split = Regex.Replace(Fentetec.PLAYER_VERSION, @"[^\d\.].*", "").Split(new char[]{'.'});
+      string[] v_split = Regex.Replace(v, @"[^\d\.].*", "").Split(new char[]{'.'});
 
       for (int i = 0; i < Math.Max(v_split.Length, my_split.Length); i++) 
       {
@@ -1006,8 +1010,8 @@ NOsF/5oirpt9P/FlUQqmMGqz9IgcgA38corog14="};
 
          try 
          {
-            // A part that does not parse, such as "13-p0", is only logged and left at 0, so the
-            // loop still runs through every position.
+            // A part that does not parse is only logged and left at 0, so the loop still runs
+            // through every position.
             other =  int.Parse(v_split[i]);
          } 
          catch (Exception e) 
@@ -1034,10 +1038,12 @@ NOsF/5oirpt9P/FlUQqmMGqz9IgcgA38corog14="};
    // compare with another version return true if we're compatible
    public static bool checkMinimumVersion(string v)
    {
-      string pattern = @"[^\d\.]+";
-      Regex.Replace(PLAYER_VERSION, pattern, "");
-      Regex.Replace(v, pattern, "");
-      string[] my_split = Fentetec.PLAYER_VERSION.Split(new char[]{'.'});
+      // Everything from the first character that is not a digit or a dot is dropped, so
+      // "1.4.13-p0" compares as 1.4.13.
+      string pattern = @"[^\d\.].*";
+      string my_version = Regex.Replace(PLAYER_VERSION, pattern, "");
+      v = Regex.Replace(v, pattern, "");
+      string[] my_split = my_version.Split(new char[]{'.'});
       string[] v_split = v.Split(new char[]{'.'});
 
       // This uses the same part-by-part comparison as setLatestVersion: a part that is missing or

@@ -98,10 +98,13 @@ public class FormStateManager
 	{
 		var form = getFormDict(formName);
 		
-		// A missing field is seeded with the string "0", so it parses to 0.
+		// A missing field is seeded with the string "0", so it parses to 0; a field holding null
+		// reads as 0 too.
 		if(!form.ContainsKey(fieldName))
 			form.Add(fieldName, "0");
 		var val = form[fieldName];
+		if(val == null)
+			return 0;
 		try{
 			// Values may be stored as text or as a boxed float; the cast failure picks the float
 			// path. Text that won't parse still throws.
@@ -119,7 +122,10 @@ public class FormStateManager
 		if(!form.ContainsKey(fieldName))
 			form.Add(fieldName, "0");
 		
-		// Only string values are handled here; any other stored type makes the cast throw.
+		// Only string values are handled here; any other stored type makes the cast throw. A field
+		// holding null reads as 0.
+		if(form[fieldName] == null)
+			return 0;
 		return int.Parse((string)form[fieldName]);
 	}
 	

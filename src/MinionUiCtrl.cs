@@ -610,16 +610,16 @@ public class MinionUiCtrl : MonoBehaviour
 
     public virtual void SetInvitations(JSONNode invitations)
     {
-        // Zero invitations hides the container. Any invitations are appended as new rows without
-        // clearing the old ones.
+        // Zero invitations hides the container and removes its rows. Any invitations are appended
+        // as new rows without clearing the old ones.
         if (invitations.Count == 0)
         {
             InvitationsContainer.active = false;
 
-            // Cleanup all children except txtActivityInfo and btnOpenActivity
-            for (int i = 2; i < ActivityContainer.transform.childCount; i++)
+            // Cleanup all children except the heading and the row template
+            for (int i = 2; i < InvitationsContainer.transform.childCount; i++)
             {
-                Destroy(ActivityContainer.transform.GetChild(i).gameObject);
+                Destroy(InvitationsContainer.transform.GetChild(i).gameObject);
             }
 
         }
@@ -668,17 +668,19 @@ public class MinionUiCtrl : MonoBehaviour
 
     public virtual void DeleteInvitation(System.Object id)
     {
-
+        // Destroy takes effect at the end of the frame, so the rows left are counted here.
+        int remaining = InvitationsContainer.transform.childCount;
         for (int i = 0; i < InvitationsContainer.transform.childCount; i++)
         {
             GameObject child = InvitationsContainer.transform.GetChild(i).gameObject;
-            if ((object)((RectTransform)child.GetComponent(typeof(RectTransform))).name != id)
+            if (((RectTransform)child.GetComponent(typeof(RectTransform))).name.Equals(id))
             {
                 Destroy(child.gameObject);
+                remaining--;
             }
         }
 
-        if (InvitationsContainer.transform.childCount == 2)
+        if (remaining == 2)
         {
             InvitationsContainer.active = false;
         }
@@ -804,7 +806,7 @@ public class MinionUiCtrl : MonoBehaviour
                 Destroy(ActivityContainerLayout.transform.GetChild(i).gameObject);
             }
 
-            for (int i = 1; i < 5; i++)
+            for (int i = 1; i < activityLog.Count; i++)
             {
                 level = activityLog[i]["level"].Value;
                 description = activityLog[i]["description"].Value;
@@ -956,7 +958,8 @@ public class MinionUiCtrl : MonoBehaviour
             {
                 StartCoroutine(SetAvatarImage(imgBluredBKG, url));
                 // The image download is still running at this point, so this ratio is read from
-                // whatever texture the background already has.
+                // whatever texture the background already has; SetAvatarImage sets it again from
+                // the downloaded texture.
                 imgBluredBKG.GetComponent<AspectRatioFitter>().aspectRatio = (float)imgBluredBKG.GetComponent<RawImage>().texture.width / (float)imgBluredBKG.GetComponent<RawImage>().texture.height;
             }
             if (imgSoundSet != null)
@@ -969,7 +972,8 @@ public class MinionUiCtrl : MonoBehaviour
     }
 
     /// <summary>
-    /// Assigns whatever texture the request produced once it completes.
+    /// Assigns whatever texture the request produced once it completes, and fits an image with an
+    /// aspect ratio fitter to that texture.
     /// </summary>
     public virtual IEnumerator SetAvatarImage(RawImage img, string url)
     {
@@ -977,6 +981,12 @@ public class MinionUiCtrl : MonoBehaviour
         yield return www;
 
         img.texture = www.texture;
+        AspectRatioFitter fitter = img.GetComponent<AspectRatioFitter>();
+        if (fitter != null)
+        {
+            fitter.aspectRatio = (float)img.texture.width / (float)img.texture.height;
+        }
+        www.Dispose();
     }
 
     public virtual IEnumerator SetAvatarImageSprite(Image img, string url)
@@ -989,6 +999,7 @@ public class MinionUiCtrl : MonoBehaviour
         img.sprite = Sprite.Create(www.texture, new Rect(0, 0, www.texture.width, www.texture.height), new Vector2(0, 0));
         img.preserveAspect = true;
         imgSoundsetRatio = (float)www.texture.width / (float)www.texture.height;
+        www.Dispose();
 
         updateSoundsetImage = true;
         StartCoroutine(updateimage());

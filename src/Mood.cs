@@ -39,7 +39,7 @@ public class ElementParameter {
 	}
 
 	private Element getElement(string slug) {
-		return this.chapter.getElement(slug);
+		return this.chapter == null ? null : this.chapter.getElement(slug);
 	} 
 }
 
@@ -53,8 +53,8 @@ public class Mood {
 	private Chapter chapter;
 	
 	/// <summary>
-	/// Parameters that point to another chapter are bound to it. If that chapter is not found, the
-	/// parameter stays without a chapter and Apply or UnApply will fail on it.
+	/// Parameters that point to another chapter are bound to it. If that chapter is not loaded, the
+	/// parameter stays without a chapter and Apply and UnApply skip it.
 	/// </summary>
 	public virtual void Init(Chapter chapter) {
 		this.chapter = chapter;

@@ -43,7 +43,8 @@ public class Notifications : MonoBehaviour {
 				GUI.Label(new Rect(padding/2, offset, computedWidth, contentHeight), message.message);
 				offset += contentHeight;
 
-				if (Time.fixedTime < message.die_time) {
+				// Only the repaint pass drops an expired message, so each is painted once.
+				if (Time.fixedTime < message.die_time || Event.current.type != EventType.Repaint) {
 					temp.Add(message);
 				}
 			}

@@ -22,7 +22,7 @@ public class OneshotSlider : MonoBehaviour
 	/// </summary>
 	public static void DrawBottom (Rect rect) 
 	{
-		rect.y = rect.yMax - sliderHeight;
+		rect.yMin = rect.yMax - sliderHeight;
 		render(rect);
 	}
 	

@@ -17,11 +17,13 @@ public class PrivoDorRepeatButton : PrivoDorButton {
     }
 
     protected override void renderWidget(Rect rect) {
-        // As the default action, Return fires onClick even when the button isn't pressed.
+        // As the default action, Return fires onClick even when the button isn't pressed, once
+        // per press: on its key-down, which is then used.
         if(isDefaultAction) {
             Event e = Event.current;
-            if(e.isKey && e.keyCode == KeyCode.Return && onClick != null) {
+            if(e.type == EventType.KeyDown && e.keyCode == KeyCode.Return && onClick != null) {
                 onClick(clickData, null);
+                e.Use();
             }
         }
         var tracker  = LayoutManager.getScrollTracker();

@@ -110,7 +110,8 @@ public class PrivoDorToggle : PrivoDorWidget {
 
     public override void restoreFormState()
     {
-        if (!string.IsNullOrEmpty(this.name))
+        // The keyExists check keeps the constructed value until a value has been saved.
+        if (!string.IsNullOrEmpty(this.name) && FormStateManager.keyExists(this.name))
         {
             // Any stored value other than exactly "true" restores as false.
             this._value = FormStateManager.getFormValue(this.name) == "true" ? true : false;

@@ -154,8 +154,8 @@ public class PrivoDorButton : PrivoDorWidget
             if (isDefaultAction) {
                 Event evt = Event.current;
                 // The Return key runs the default action without checking whether a scroll is in
-                // progress.
-                if (evt.isKey && evt.keyCode == KeyCode.Return) {
+                // progress, once per press: on its key-down.
+                if (evt.type == EventType.KeyDown && evt.keyCode == KeyCode.Return) {
                     if (onClick != null) {
                         onClick(clickData, null);
                     }

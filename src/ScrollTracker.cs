@@ -75,6 +75,8 @@ public class ScrollTracker
 				// Smooths the speed 70/30 so inertia carries on from a steady value after release.
 				lastYDelta = lastYDelta*0.7f + yDelta*0.3f;
 			} else {
+				// With no touch held, the hold time starts again at the next touch.
+				touchStartTime = 0f;
 				yDelta = lastYDelta;
 				// Inertia stops below 0.1 so it does not creep forever.
 				if( Mathf.Abs(lastYDelta) > 0.1f ) {

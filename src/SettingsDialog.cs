@@ -80,6 +80,8 @@ public class SettingsDialog:MonoBehaviour
 						// Saved right after the change so the chosen mode is kept in custom
 						// settings.
 						ChapterManager.SaveCustomSettings();
+						// The Settings layout shows the mode's name, so it is built afresh.
+						LayoutManager.purgeCachedLayout("SettingsDialog");
 						return true;
 					},
 					new Hashtable{
@@ -151,7 +153,8 @@ public class SettingsDialog:MonoBehaviour
 	}
 	/// <summary>
 	/// Lists every playable soundset that has an update, with Install or Cancel for each. The
-	/// layout is cached, so progress and button text only change when the cache entry is rebuilt.
+	/// layout is cached, so progress and button text only change when the cache entry is rebuilt,
+	/// as it is after Install or Cancel.
 	/// </summary>
 	public static void ShowInstallSoundsetUpdateDialog(){
 		Func<PrivoDorLayout> sc = delegate{
@@ -229,6 +232,8 @@ public class SettingsDialog:MonoBehaviour
 										data.CommenceDownload();
 									}
 								}
+								LayoutManager.purgeCachedLayout("InstallSoundsetUpdateDialog");
+								ShowInstallSoundsetUpdateDialog();
 							}, co),
 							new PrivoDorLabel(FentetecUtils.TruncateString(updateMessage, 25))
 						});
@@ -312,10 +317,9 @@ public class SettingsDialog:MonoBehaviour
 										                               	if(c != null){
 										                               		c.ClearData();
 										                               	}
-										                               	// Reopened after clearing so the list is shown
-										                               	// again, but the cached layout is not purged here.
-										                               	// Whether the cleared row disappears depends on the
-										                               	// cache.
+										                               	// Reopened after clearing from a fresh layout, so
+										                               	// the cleared row is gone.
+										                               	LayoutManager.purgeCachedLayout("ClearSoundsetDataDialog");
 										                               	ShowClearSoundsetDataDialog();
 										                               },
 										                               "No wait...",
@@ -353,8 +357,9 @@ public class SettingsDialog:MonoBehaviour
 						                               "Yes!",
 						                               delegate(){
 						// The dialog is hidden after this instead of being reopened, since the
-						// list would no longer match.
+						// list would no longer match; its cached layout goes too.
 						ChapterManager.ClearAllData();
+						LayoutManager.purgeCachedLayout("ClearSoundsetDataDialog");
 						DialogManager.HideActiveDialog();
 						},
 						"No wait...",

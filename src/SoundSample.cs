@@ -208,7 +208,11 @@ public class SoundSample : EventBase {
 	
 	public virtual void postMakeClip(Action callback) {
     AudioType format = AudioType.UNKNOWN;
+		// A failed load leaves no clip; the callback still runs, so the sound goes on without one.
 		if (this.www == null) {
+			if (callback != null) {
+				callback();
+			}
 			return;
 		}
 		switch(this.Extension) {

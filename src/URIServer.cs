@@ -114,11 +114,13 @@ public class URIServer : MonoBehaviour {
 	
 	/// <summary>
 	/// Runs on its own thread, blocking in GetContext until a request arrives; it only ends when
-	/// the thread is aborted.
+	/// the thread is aborted. A request whose handling fails, such as one whose client is gone
+	/// before the response is written, is logged and the next request is served.
 	/// </summary>
 	public virtual void Listen() {
 	  while (true) {
 	    HttpListenerContext Context = Listener.GetContext();
+	    try {
 	    HttpListenerRequest Request = Context.Request;
 	    Debug.Log("Got a request: url="+Request.RawUrl+", method="+Request.HttpMethod);
 	    
@@ -128,6 +130,7 @@ public class URIServer : MonoBehaviour {
 	    // If the lock is not taken within one second, no handler runs and the request gets the
 	    // default 404 instead of waiting.
 	    if (handlerMutex.WaitOne(1000)) {
+		    try {
 		    foreach (URIMapping mapping in handlers) {
 		    	Debug.Log("Checking url against regex '"+ mapping.url_match+"'");
 		    	if (Regex.Match(Request.RawUrl, mapping.url_match).Success) {
@@ -141,13 +144,18 @@ public class URIServer : MonoBehaviour {
 		    		break;
 		    	}
 		    }
+		    } finally {
 		    //release the lock
 		    handlerMutex.ReleaseMutex();
+		    }
 		  }
 		  
 		  //if none of our regexes matched, send a default 404 response.
 		  if (!foundHandler) {
 	    	this.DefaultHandler(Request, Response);
+	    }
+	    } catch (Exception e) {
+	      Debug.Log("URIServer: request failed: " + e.Message);
 	    }
 	  }
 	}

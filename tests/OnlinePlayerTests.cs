@@ -195,6 +195,24 @@ public class OnlinePlayerTests
                 service.Stand.Send(J("{'message':'stop_mood','params':{'moodelements':[{'element_id':'element-4'}]}}"));
                 Until(() => Reported(service, "stopped", "element-1") && Reported(service, "stopped", "element-3") && Reported(service, "stopped", "element-4"), "the elements stopped");
                 player.Hides("playing ");
+
+                // Unpositioned samples get no position and no reverb.
+                service.Stand.Send(PlayElement(service, "element-5", "music", "'position_samples':false,'reverb_preset':'hall',", Item(service, "playlist-51", "sample-1", "music1")));
+                Assert.DoesNotContain("makeGameObject", player.WaitFor("audio: play music1.wav"));
+                service.Stand.Send(J("{'message':'stop_element','params':{'id':'element-5'}}"));
+
+                // An entry's own reverb preset holds for that entry only; the next takes the element's.
+                service.Stand.Send(PlayElement(service, "element-6", "music", "'reverb_preset':'hall','playlist_order':'sequential',", Item(service, "playlist-61", "sample-6", "music1") + ",'reverb_preset':'none'", Item(service, "playlist-62", "sample-7", "music2")));
+                player.WaitFor("Reverb preset none not found");
+                player.WaitFor("Applying reverb preset hall to music2");
+                service.Stand.Send(J("{'message':'stop_element','params':{'id':'element-6'}}"));
+                player.Hides("playing ");
+
+                // A shuffled element whose playlist grows while it plays.
+                service.Stand.Send(PlayElement(service, "element-7", "music", "'playlist_order':'shuffle',", Item(service, "playlist-71", "sample-1", "music1")));
+                player.WaitFor("audio: play music1.wav");
+                service.Stand.Send(J("{'message':'update','params':" + Element(service, "element-7", "music", "'playlist_order':'shuffle',", Item(service, "playlist-71", "sample-1", "music1"), Item(service, "playlist-72", "sample-2", "music2")) + "}"));
+                Assert.DoesNotContain("Exception", player.WaitFor("audio: play music2.wav"));
             }
         }
     }
@@ -229,6 +247,16 @@ public class OnlinePlayerTests
                 Assert.Equal(5, Regex.Matches(expanded, "text txtActivity: \"[^\"]+\"").Count);
                 player.Click("btnOpenActivity");
                 Assert.Single(Regex.Matches(player.Hides("Rain stopped"), "text txtActivity: \"[^\"]+\""));
+                // A shorter and a longer log: one row an entry.
+                foreach (int entries in new[] { 3, 7 })
+                {
+                    service.Stand.Send(Activity(Enumerable.Range(0, entries).Select(i => "Entry " + i).ToArray()));
+                    player.Click("btnOpenActivity");
+                    string log = player.Shows("text txtActivity: \"Entry " + (entries - 1) + "\"");
+                    Assert.Equal(entries, Regex.Matches(log, "text txtActivity: ").Count);
+                    player.Click("btnOpenActivity");
+                    player.Hides("Entry " + (entries - 1));
+                }
                 // The log and the player window are resized without error.
                 Assert.DoesNotContain("Exception", player.Output);
 
@@ -335,9 +363,13 @@ public class OnlinePlayerTests
             + "'reverb_presets':[{'name':'hall','room':-1000,'decay_time':0.1}]}}");
     }
 
-    static string Activity()
+    // An activity log of the given entries (five by default).
+    static string Activity(params string[] entries)
     {
-        string[] entries = { "Forest started", "Rain started", "Thunder played", "Wind started", "Rain stopped" };
+        if (entries.Length == 0)
+        {
+            entries = new[] { "Forest started", "Rain started", "Thunder played", "Wind started", "Rain stopped" };
+        }
         return J("{'message':'activity','params':{'log':[" + string.Join(",", entries.Select(e => "{'level':'info','description':'" + e + "','timestamp':'2026-01-01T10:00:00'}")) + "]}}");
     }
 }

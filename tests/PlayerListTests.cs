@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -21,6 +22,9 @@ public class PlayerListTests
             service.AddSoundset(Soundset("Paid SoundSet", "paid-soundset", false, true, "Storm", "Thunder"));
             Harness.Edit(service.ListFile, "<DeviceIsBlessed>false</DeviceIsBlessed>",
                 "<DeviceIsBlessed>true</DeviceIsBlessed>\n  <Token>" + UnsignedToken() + "</Token>");
+            // This player's version (1.4.13-p0) as the latest, and a lower one as the minimum.
+            Harness.Edit(service.ListFile, "<LatestVersion>1.4.0</LatestVersion>", "<LatestVersion>1.4.13</LatestVersion>");
+            Harness.Edit(service.ListFile, "<MinimumVersion>1.0.0</MinimumVersion>", "<MinimumVersion>1.4.2</MinimumVersion>");
             string data = Harness.TempFolder();
 
             using (Program player = new Program("player", service.Port, data))
@@ -28,13 +32,14 @@ public class PlayerListTests
                 string screen = player.ScreenWith("button \"Paid SoundSet\"");
                 Assert.Contains("button \"Sample SoundSet\"", screen);
                 Assert.Contains("User Agreement", screen);
+                Assert.DoesNotContain("A new version", screen);
                 player.Send("click Accept");
                 Assert.Contains("Install this SoundSet", player.ScreenWith("User Agreement", false));
                 Assert.True(player.Quit());
             }
 
             // A restart: the agreement is kept; a newer LatestVersion, then the sign-in dialog.
-            Harness.Edit(service.ListFile, "<LatestVersion>1.4.0</LatestVersion>", "<LatestVersion>1.5.0</LatestVersion>");
+            Harness.Edit(service.ListFile, "<LatestVersion>1.4.13</LatestVersion>", "<LatestVersion>1.5.0</LatestVersion>");
             using (Program player = new Program("player", service.Port, data))
             {
                 string screen = player.ScreenWith("A new version of Fentetec is available!");
@@ -136,6 +141,10 @@ public class PlayerListTests
         using (Service service = new Service())
         {
             service.AddSoundset(Soundset("Forest Night", "forest-night", true, false, "Crickets", "Owl"));
+            for (int i = 0; i < 80; i++)
+            {
+                service.AddSoundset(Soundset("Extra " + i.ToString("00"), "extra-" + i, true, false, "Still", "Rain"));
+            }
             using (Program player = new Program("player", service.Port, Harness.TempFolder()))
             {
                 // Samples are searched once a chapter is there: the sample soundset is installed.
@@ -165,6 +174,13 @@ public class PlayerListTests
                 // The same word again narrows the list again.
                 player.Send("type drip");
                 player.Hides("button \"Forest Night\"", 3);
+
+                // The long list, scrolled to its end, fills the view from its top.
+                player.Send("type");
+                int[] bar = Harness.Rects(player.Shows("button \"Extra 00\""), "scrollbar").First(r => r[0] < 200);
+                player.Send("click " + (bar[0] + bar[2] / 2) + " " + (bar[1] + bar[3] - 2));
+                string end = player.Shows("button \"Extra 79\"");
+                Assert.InRange(Harness.Rects(end, "button \"Extra").Min(r => r[1]), bar[1], bar[1] + 34);
             }
         }
     }

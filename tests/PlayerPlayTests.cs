@@ -143,12 +143,19 @@ public class PlayerPlayTests
                 Assert.Equal(new[] { "Calm", "Evening", "Lively" }, MoodsOnceThereAre(player, 3, "Evening", 1));
             }
 
+            // The mood also names, first, an element of a soundset that is not loaded.
+            Harness.Edit(Path.Combine(data, "PlayerPrefs.txt"), "<ElementParameters>", "<ElementParameters><ElementParameter><ElementSlug>rain</ElementSlug>"
+                + "<Volume>1</Volume><Plays>true</Plays><ChapterSlug>other-soundset</ChapterSlug></ElementParameter>");
+
             // A restart on the same data folder brings the custom mood back in its place.
             using (Program player = new Program("player", service.Port, data))
             {
                 player.Click("Not now...");
                 player.Ready();
                 Assert.Equal(new[] { "Calm", "Evening", "Lively" }, MoodsOnceThereAre(player, 3));
+                // It plays its own elements.
+                player.Send("click Evening");
+                player.WaitFor("audio: play music1.wav");
 
                 player.ClickIcon("dashboardEditBtn");
                 player.ClickAt(RowButton(player.ScreenWith("[moodDeleteButton]"), "Evening", "moodDeleteButton"));

@@ -41,12 +41,15 @@ public class PlayerSettingsTests
                 player.Click("Mono");
                 player.Shows("toggle on \"Mono\"");
                 player.Click("Close");
-                player.Shows("label \"Mono\"");
+                // Settings shows the new mode at once.
+                Assert.Contains("label \"Mono\"", player.Shows("label \"Player version:\""));
 
                 // The first Show is the updates row's, the second the clear-data row's.
                 player.ClickAt(Harness.Rects(player.Screen(), "button \"Show\"")[0]);
                 Assert.Contains("label \"Sample SoundSet\\n(124.8KB)\"", player.Shows("button \"Install\""));
                 player.Send("click Install");
+                // The row now offers Cancel.
+                player.Shows("button \"Cancel\"");
                 player.WaitFor("CompleteInstallation: deleting existing folder");
                 player.Click("Close");
 
@@ -59,10 +62,23 @@ public class PlayerSettingsTests
                 player.Click("No wait...");
                 player.Click("Clear Data");
                 player.Shows("Please confirm!");
-                // The clear-data list is kept for 2 seconds: it shows afresh after that.
-                player.Send("wait 2");
                 player.Click("Yes!");
                 Assert.DoesNotContain("button \"Calm\"", player.Shows("There are no SoundSets to remove."));
+                player.Click("Close");
+                player.Click("Close");
+
+                // Installed again, then all data cleared: the clear-data list is empty when it
+                // opens again.
+                player.Click("Install this SoundSet (124.8KB)");
+                player.Ready();
+                player.ClickIcon("dashboardSettingsBtn");
+                player.ClickAt(Harness.Rects(player.Shows("label \"Player version:\""), "button \"Show\"").Last());
+                player.Click("Clear All");
+                player.Click("Yes!");
+                player.Hides("Please confirm!");
+                player.ClickIcon("dashboardSettingsBtn");
+                player.ClickAt(Harness.Rects(player.Shows("label \"Player version:\""), "button \"Show\"").Last());
+                player.Shows("There are no SoundSets to remove.");
                 player.Click("Close");
 
                 player.Click("Enable");
@@ -207,6 +223,17 @@ public class PlayerSettingsTests
                 player.WaitFor("audio: stop music1.wav");
                 // Only stopping everything turns the dashboard's Stop to Stopped.
                 player.Shows("label \"Stopped\"");
+
+                // Clients gone before their answer: the next request is still answered.
+                byte[] request = Encoding.ASCII.GetBytes("GET /stop-all/ HTTP/1.1\r\nHost: localhost:8888\r\n\r\n");
+                for (int i = 0; i < 3; i++)
+                {
+                    using (TcpClient client = new TcpClient("127.0.0.1", 8888) { LingerState = new LingerOption(true, 0) })
+                    {
+                        client.GetStream().Write(request, 0, request.Length);
+                    }
+                }
+                Assert.Equal("Ok", Get(stopAll));
 
                 File.WriteAllText(Path.Combine(data, "URI", "link.txt"), mood);
                 player.WaitFor("audio: play music1.wav");

@@ -48,7 +48,8 @@ public class SceneControlTests
             Assert.Equal(0, online.Run(() => Lit(Vis().texture)));
             service.Stand.Send("{\"message\":\"play_sample\",\"params\":{\"id\":\"vis\",\"name\":\"Music\",\"len\":2,\"file\":\"a/music1.wav\",\"url\":\""
                 + service.Stand.BaseUrl + "chapter/sample-soundset/fantasy/a/music1.wav\"}}");
-            Assert.True(online.RunUntil(() => online.Run(() => Lit(Vis().texture)) > 0, 10));
+            // music1 is a low tone: the lowest band's bar (the first 4 columns) shows it.
+            Assert.True(online.RunUntil(() => online.Run(() => Lit(Vis().texture, 4)) > 0, 10));
         }
     }
 
@@ -81,10 +82,11 @@ public class SceneControlTests
         return MinionUiCtrl.Instance.transform.Find("AudioVis").GetComponent<AudioVisCtrl>();
     }
 
-    static int Lit(Texture2D texture)
+    // The pixels drawn in the texture's first columns (all of them by default).
+    static int Lit(Texture2D texture, int columns = 0)
     {
         int lit = 0;
-        for (int x = 0; x < texture.width; x++)
+        for (int x = 0; x < (columns > 0 ? columns : texture.width); x++)
         {
             for (int y = 0; y < texture.height; y++)
             {
