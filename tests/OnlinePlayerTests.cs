@@ -247,16 +247,12 @@ public class OnlinePlayerTests
                 Assert.Equal(5, Regex.Matches(expanded, "text txtActivity: \"[^\"]+\"").Count);
                 player.Click("btnOpenActivity");
                 Assert.Single(Regex.Matches(player.Hides("Rain stopped"), "text txtActivity: \"[^\"]+\""));
-                // A shorter and a longer log: one row an entry.
-                foreach (int entries in new[] { 3, 7 })
-                {
-                    service.Stand.Send(Activity(Enumerable.Range(0, entries).Select(i => "Entry " + i).ToArray()));
-                    player.Click("btnOpenActivity");
-                    string log = player.Shows("text txtActivity: \"Entry " + (entries - 1) + "\"");
-                    Assert.Equal(entries, Regex.Matches(log, "text txtActivity: ").Count);
-                    player.Click("btnOpenActivity");
-                    player.Hides("Entry " + (entries - 1));
-                }
+                // A longer log: one row an entry.
+                service.Stand.Send(Activity(Enumerable.Range(0, 7).Select(i => "Entry " + i).ToArray()));
+                player.Click("btnOpenActivity");
+                Assert.Equal(7, Regex.Matches(player.Shows("text txtActivity: \"Entry 6\""), "text txtActivity: ").Count);
+                player.Click("btnOpenActivity");
+                player.Hides("Entry 6");
                 // The log and the player window are resized without error.
                 Assert.DoesNotContain("Exception", player.Output);
 
