@@ -1,1159 +1,866 @@
+using UnityEngine;
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.IO;
+using System.Linq;
 using System.Xml;
 using System.Xml.Serialization;
-using UnityEngine;
+using System.IO;
+using System.Collections;
+using System.Text;
+using System.Text.RegularExpressions;
+using UnityEngine.Networking;
+using CryptoUtils;
 
-/// <summary>
-/// Serialised from the manifest XML. The downloading and downloaded flags are kept only in memory.
-/// </summary>
 [System.Serializable]
-public class SoundsetFile
+public class CustomMoodChapter
 {
-    public string Url;
-    public string Hash;
-    public int Filesize;
-    public string Filename;
-
-    bool downloading = false;
-    bool downloaded = false;
-    float downloadStartTime = 0.0f;
-
-    System.Action<SoundsetFile> onStarted;
-    System.Action<WWW, SoundsetFile> onDownloaded;
-
-    ChapterOptions co;
-
-    PendingWWWRequest pwwwcb = null;
-    WWWCallback wwwcb = null;
-    
-    public virtual void Init( ChapterOptions co ) { this.co = co; }
-
-    private static bool IsInsideFolder(string baseDir, string path)
-    {
-        // A trailing separator is added so that a sibling folder sharing the same prefix does not
-        // count as inside. For example, "dl/pack2" would otherwise match the root "dl/pack".
-        string root = Path.GetFullPath(baseDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-        // Both paths are made absolute first, so a Filename containing ".." is resolved before the
-        // comparison.
-        return Path.GetFullPath(path).StartsWith(root, StringComparison.Ordinal);
-    }
-
-    public virtual void Dump()
-    {
-        Debug.Log("Filename: " + Filename + ", Url: " + Url + ", Hash: " + Hash + ", Filesize: " + Filesize
-                                   + ", Downloaded: " + downloaded + ", Downloading: " + downloading + ", wwwcb=" + wwwcb);
-    }
-
-    public virtual bool IsDownloaded() { return downloaded; }
-    
-    public virtual bool IsDownloading() { return downloading; }
-
-    public virtual void SetIsDownloaded( bool d ) { downloaded = d; }
-
-    public virtual int GetDownloadProgress()
-    {
-        int sofar = 0;
-        if (downloaded) {
-            sofar = Filesize;
-        } else if (downloading) {
-            if (wwwcb != null) {
-                sofar = Convert.ToInt32(wwwcb.www.progress * Filesize);
-            }
-        }
-        
-        return sofar;
-    }
-    
-    // return bitrate in KB/s for the current file being downloaded, or zero if not downloading
-    public virtual float getCurrentBitrate()
-    {
-        // downloadStartTime stays at the queue time until DownloadStarted resets it. The rate
-        // therefore counts from the moment the transfer actually began.
-        if (downloading && downloadStartTime > 0.0f && wwwcb != null && wwwcb.www != null)
-        {
-            int sofar = Convert.ToInt32(wwwcb.www.progress * Filesize);
-            float elapsed = (Time.fixedTime - downloadStartTime);
-            if (elapsed == 0.0f) return 0.0f; // slight divide-by-zero avoidance
-            // For example, 512000 bytes after 10 seconds gives 500 KB/s.
-            return ( ( (float)sofar / 1024.0f ) / elapsed ); // in KB/s
-        }
-        
-        return 0.0f;
-    }
-
-    public virtual void StartDownload(System.Action<SoundsetFile> onStarted, System.Action<WWW, SoundsetFile> onComplete)
-    {
-        downloadStartTime = Time.fixedTime;
-        downloading = true;
-        downloaded = false;
-        this.onStarted = onStarted;
-        onDownloaded = onComplete;
-        
-        // note that SoundsetFile URLs have their listing params appended, so they
-        // may contain one or more "?" chars, or they may have none
-        string url = Url;
-        // Adds the auth key and uuid with "&" when the URL already has a query string, and with
-        // "?" when it has none.
-        if (url.Contains("?"))
-        {
-            url = url + "&key=" + WWW.EscapeURL(Auth.getAuthKey()) + "&uuid=" + WWW.EscapeURL(Auth.UUID());
-        }
-        else
-        {
-            url = url + "?key=" + WWW.EscapeURL(Auth.getAuthKey()) + "&uuid=" + WWW.EscapeURL(Auth.UUID());
-        }
-        
-        // Clears any earlier live request, so progress reads zero until the queue hands over a new
-        // one.
-        wwwcb = null;
-        pwwwcb = FentetecUtils.QueueWWWCallback(url, null, DownloadStarted, DownloadComplete, false);
-        
-        Debug.Log("SoundsetFile::StartDownload: queuing for download: file=" + Filename + ", url=" + url + ", pwwwcb=" + pwwwcb);
-    }
-    
-    public virtual void DownloadStarted(WWWCallback wwwcb)
-    {
-        Debug.Log("SoundsetFile::DownloadStarted: " + Filename);
-        
-        // Once the request is live, the queued handle is no longer valid. CancelDownload then has
-        // to cancel the WWWCallback instead.
-        pwwwcb = null;
-        this.wwwcb = wwwcb;
-        
-        downloadStartTime = Time.fixedTime;
-        
-        if (onStarted != null) onStarted(this);
-    }
-
-    public virtual void DownloadComplete(WWW www)
-    {
-        Debug.Log("SoundsetFile::DownloadComplete: " + Filename + ", www=" + www);
-
-
-        bool hashOK = false;
-
-        if (www != null) {
-            string baseDir = ChapterManager.DOWNLOAD_DIR + co.Slug;
-            string dest = baseDir + "/" + Filename;
-            // Rejects a manifest Filename that would resolve outside the pack's download
-            // directory. That case falls through to the failure branch below.
-            if (!IsInsideFolder(baseDir, dest)) {
-                Debug.Log("SoundsetFile::DownloadComplete: " + Filename + ": path is outside the download directory");
-            } else if (string.IsNullOrEmpty(www.error)) {
-                // Filename may contain subfolders, so the parent directory is created first.
-                Directory.CreateDirectory(Path.GetDirectoryName(dest));
-                FileStream fs = new FileStream(dest, FileMode.Create);
-                try {
-                    fs.Write (www.bytes, 0, www.bytes.Length);
-                } catch (IOException e) {
-                    // A failed write leaves a partial file, which fails the hash check below.
-                    Debug.Log("SoundsetFile::DownloadComplete: " + Filename + ": write failed: " + e.Message);
-                } finally {
-                    fs.Close();
-                }
-
-                // make sure
-                string fileHash = FentetecUtils.Md5SumFile(dest);
-                // The hash is taken from the file as written to disk, so a failed or partial write
-                // also fails the check.
-                if (fileHash == Hash) {
-                    Debug.Log("SoundsetFile::DownloadComplete: " + Filename + ": hash is ok!");
-                    hashOK = true;
-                    downloading = false;
-                    downloaded = true;
-                    if (onDownloaded != null) {
-                        onDownloaded(www, this);
-                    }
-                    wwwcb = null;
-                } else {
-                    Debug.Log("SoundsetFile::DownloadComplete: " + Filename + ": hash failed: " + fileHash + " vs " + Hash);
-                }
-            }
-        }
-        
-        if (www == null || !string.IsNullOrEmpty(www.error) || !hashOK) {
-            downloading = false;
-            Debug.Log("SoundsetFile::DownloadComplete: error downloading: " + Filename + " from url " + Url);
-            if (onDownloaded != null) onDownloaded(null, this);
-            downloaded = true; // note even in the error/abort case we set this flag since we no longer need to try to redownload
-            wwwcb = null;
-        }
-    }
-
-    public virtual void CancelDownload()
-    {
-        Debug.Log("SoundsetFile::CancelDownload: " + Filename);
-        
-        // A file is either still queued or live, never both. Each state needs its own kind of
-        // cancel.
-        if (pwwwcb != null)
-        {
-            FentetecUtils.CancelQueuedWWWCallback(pwwwcb);
-            pwwwcb = null;
-        }
-        else if (wwwcb != null)
-        {
-            wwwcb.Cancel();
-            wwwcb = null;
-        }
-        
-        downloading = false;
-    }
+    public string chapterSlug;
+    public List<Mood> moods;
+    public List<string> moodOrdering;
 }
 
-/// <summary>
-/// The download state of a whole pack. Files comes from the manifest XML, and Init removes repeated
-/// entries.
-/// </summary>
 [System.Serializable]
-[XmlRoot( "SoundsetManifest" )]
-public class SoundsetManifest
+public class CustomSettings
 {
-    public SoundsetFile[] Files;
-
-    bool finished = false;
-    float downloadStartTime = 0.0f;
-    int lastProgress = 0;
-    float lastBitrate = 0.0f;
-    int lastETA = 0;
-    float lastProgressUpdated = 0.0f;
-
-    int totalSize = 0;
-    
-    ChapterOptions co;
-    
-    // create a new array and add only unique file entries.
-    // there seems to be some duplication within the manifest files which we get rid of here
-    public virtual void Init( ChapterOptions co )
-    {
-        this.co = co;
-        
-        totalSize = 0;
-        lastProgress = 0;
-        lastProgressUpdated = 0.0f;
-        
-        List<SoundsetFile> newFiles = new List<SoundsetFile>();
-        Dictionary<string, System.Object> foundNames = new Dictionary<string, System.Object>();
-        
-        // Keeps the first entry for each Filename and drops later ones. totalSize counts each kept
-        // file only once.
-        foreach (SoundsetFile file in this.Files)
-        {
-            if ( ! foundNames.ContainsKey(file.Filename))
-            {
-                foundNames.Add(file.Filename, null);
-                
-                newFiles.Add(file);
-                
-                file.Init(co);
-                
-                // For example, files of 100 and 300 bytes, plus a repeat of the first, give a
-                // totalSize of 400.
-                totalSize += file.Filesize;
-            }
-        }
-        
-        Files = newFiles.ToArray();
-    }
-
-    public virtual int GetTotalSize()
-    {
-        return totalSize;
-    }
-
-    public virtual int GetDownloadProgress()
-    {
-        // Returns -1 until the first file has actually started. ChapterOptions maps that to "not
-        // downloading".
-        if (downloadStartTime == 0.0f)
-        {
-            return -1;
-        }
-        else
-        {
-            // update internal cached count of total downloaded size
-            if (lastProgress == 0 || (Time.fixedTime - lastProgressUpdated) > 0.5f) // two times a second
-            {
-                // slight risk here of returning a total progress that is higer than the totalSize, causing % hangs at the end -
-                // we really want to store the downloaded size of each file and add them up when ready
-                lastProgressUpdated = Time.fixedTime;
-                // Progress is summed again from every file. Finished files count at their full
-                // Filesize.
-                lastProgress = 0;
-                int thisBitrate = 0;
-                foreach (SoundsetFile file in Files)
-                {
-                    lastProgress += file.GetDownloadProgress();
-                    // Each file's KB/s is truncated to an int before summing.
-                    thisBitrate += Convert.ToInt32(file.getCurrentBitrate());
-                }
-                
-                // update bitrate
-                lastBitrate = 0.5f * thisBitrate + 0.5f * lastBitrate;
-                
-                // calculate ETA
-                float elapsed = (Time.fixedTime - downloadStartTime);
-                // Average bytes per second since the first file started. For example, 5000 bytes
-                // after 10 seconds gives 500.
-                float bytes_per_sec = ((float)lastProgress / elapsed);
-                // Seconds left at the average rate. For example, (10000 - 5000) / 500 gives 10.
-                // Before any byte has arrived there is no rate, and the ETA is left as it was.
-                if (bytes_per_sec > 0) {
-                    lastETA = Mathf.RoundToInt(((float)(totalSize - lastProgress) / bytes_per_sec));
-                }
-            }
-            
-            return lastProgress;
-        }
-    }
-    
-    public virtual float GetAvgBitrate()
-    {
-        return lastBitrate;
-    }
-    
-    public virtual int GetETA()
-    {
-        return lastETA;
-    }
-
-    /// <summary>
-    /// The manifest argument is not used here; only the given file is marked.
-    /// </summary>
-    public virtual void SetDownloaded( SoundsetFile f )
-    {
-        f.SetIsDownloaded(true);
-    }
-    
-    public virtual bool IsFinished()
-    {
-        return finished;
-    }
-
-    public virtual void Dump()
-    {
-        Debug.Log("SoundsetManifest::Dump");
-        foreach (SoundsetFile file in Files)
-        {
-            file.Dump();
-        }
-    }
-
-    // iterate through the downloaded files and return true if all checksums match
-    public virtual bool Verify(bool markDownloaded)
-    {
-        string downloadDir = ChapterManager.DOWNLOAD_DIR + co.Slug;
-        Debug.Log("SoundsetManifest::Verify: markDownloaded=" + markDownloaded + ", downloadDir=" + downloadDir);
-        
-        bool allDownloaded = true;
-        foreach (SoundsetFile sf in Files)
-        {
-            string dest = downloadDir + "/" + sf.Filename;
-            
-            Debug.Log("SoundsetManifest::Verify: checking " + dest);
-            
-            bool ok = false;
-            if (File.Exists(dest))
-            {
-                FileInfo info = new FileInfo(dest);
-                string fileHash = FentetecUtils.Md5SumFile(dest);
-                
-                // The size is checked along with the hash, so a file of the wrong length is
-                // rejected even before the hash is compared.
-                if (info.Length == sf.Filesize && fileHash == sf.Hash)
-                {
-                    ok = true;
-                }
-            }
-            
-            if (ok) // hash is OK, mark as downloaded
-            {
-                Debug.Log("SoundsetManifest::Verify: " + dest + " is valid");
-                if (markDownloaded)
-                    sf.SetIsDownloaded(true);
-            }
-            else
-            {
-                Debug.Log("SoundsetManifest::Verify: " + dest + " is NOT valid!");
-                if (markDownloaded)
-                    sf.SetIsDownloaded(false);
-                allDownloaded = false;
-            }
-        }
-        
-        return allDownloaded;
-    }
-    
-    // return true if download should continue as normal, false if data exists and has been verified
-    public virtual bool CheckExisting(System.Object manifestXML)
-    {
-        string downloadDir = ChapterManager.DOWNLOAD_DIR + co.Slug;
-        string tempFile = downloadDir + "/manifest.xml";
-        bool startFresh = true;
-        
-        if (Directory.Exists(downloadDir)) // some data already exists, resume or start fresh?
-        {
-            // A missing manifest.xml throws here. That leads to the fresh-start branch.
-            try
-            {
-                // read saved manifest and generate MD5 hash
-                string savedXml = File.ReadAllText(tempFile);
-                string fileHash = FentetecUtils.Md5Sum(savedXml);
-                
-                // generate hash for fetched manifest XML too
-                string upstreamHash = FentetecUtils.Md5Sum((string)manifestXML);
-                
-                // if the saved manifest has a hash that matches the fetched manifest, we can resume the download
-                if (savedXml != "" && upstreamHash == fileHash) {
-                    Debug.Log("SoundsetManifest::CheckExisting: Existing manifest file found at " + tempFile + ".  Resuming download...");
-                    startFresh = false;
-                    
-                    // the download has been resumed, do we actually have
-                    // all of the data after all?  let's check both hash and size
-                    if (Verify(true)) {
-                        return true;
-                    }
-                }
-            }
-            catch (Exception)
-            {
-                startFresh = true;
-            }
-
-            if (startFresh) {
-                // Removes partial data that belonged to a different manifest. Mixing it in would
-                // fail the final verification.
-                Directory.Delete(downloadDir, true);
-            }
-        }
-
-        if (startFresh) {
-            Notifications.Notify("Commencing download of " + co.Title + "...");
-            Directory.CreateDirectory(downloadDir);
-
-            // write the temp file
-            File.WriteAllText(tempFile, (string)manifestXML);
-        }
-        else
-        {
-            Notifications.Notify("Resuming download of " + co.Title + "...");
-        }
-        
-        return false;
-    }
-
-    public virtual void StartDownload()
-    {
-        Debug.Log("SoundsetManifest::StartDownload");
-        
-        foreach (SoundsetFile file in Files)
-        {
-            // Skips files that are already valid or already queued, so calling this again does not
-            // queue duplicates.
-            if (!file.IsDownloaded() && !file.IsDownloading())
-            {
-                file.StartDownload(DownloadFileStarted, DownloadFileComplete);
-            }
-        }
-    }
-    
-    public virtual void CancelDownload()
-    {
-        Debug.Log("SoundsetManifest::CancelDownload");
-        
-        foreach (SoundsetFile file in Files)
-        {
-            if (file.IsDownloading())
-                file.CancelDownload();
-        }
-    }
-
-    // file.downloading becomes true when we're queued.  did the file start downloading?
-    public virtual void DownloadFileStarted(SoundsetFile file)
-    {
-        // Only the first file to start sets the time, and ETA and rate are measured from then.
-        if (downloadStartTime == 0.0f)
-        {
-            downloadStartTime = Time.fixedTime;
-        }
-    }
-
-    public virtual void DownloadFileComplete(WWW www, SoundsetFile file)
-    {
-        Debug.Log("SoundsetManifest::DownloadFileComplete: file=" + file);
-        
-        // One failed file cancels the whole pack, so the install is never run on an incomplete
-        // set.
-        if (www == null) // download cancelled or aborted, internal WWWCallback
-        {
-            Debug.Log("SoundsetManifest::DownloadFileComplete: download has failed - aborting!");
-            CancelDownload();
-            co.OnDownloadFailed();
-            return;
-        }
-        
-        // check if this is the last file to finish and trigger a callback if so
-        bool allfinished = true;
-        foreach (SoundsetFile f in Files)
-        {
-            if ( ! f.IsDownloaded())
-            {
-                allfinished = false;
-                break;
-            }
-        }
-        if (allfinished)
-        {
-            Debug.Log("SoundsetManifest::DownloadFileComplete: download has finished!");
-            finished = true;
-            // The install runs after a short delay rather than inside the download callback.
-            new CallLater(co.CompleteInstallation, 0.25f);
-        }
-    }
+    public List<CustomMoodChapter> customMoods;
+    public AudioSpeakerMode speakerMode;
 }
 
-// Represents a single chapter, which corresponds with a soundset
+
 [System.Serializable]
-public class ChapterOptions : EventBase
-{
-    public string Title;
-    public string Slug;
-    public string Status;
-    public string Licensor;
-    public string SKU;
-    public string Description;
-    
-    public bool IsBundled;
-    public bool IsFree;
-    public bool IsPurchased;
-    
-    public string BackgroundImage;
-    public string InactiveBackgroundImage;
-    public string TeaserImage;
-    public string TeaserVideo = "";
+public static class ChapterManager {
+	public static ChapterOptions[] chapterOptions = new ChapterOptions[0];
+	static string[] campaignNames = new string[0];
+	public static Hashtable chapterOptionsByCampaign = new Hashtable();
 
-    [XmlArray("Moods")]
-    [XmlArrayItem("Mood")]
-    public string[] Moods = new string[]{};
+	static string currentCampaignName;
+	static ChapterOptions[] currentCampaignSoundsets;
+	static ChapterOptionsResponse currentResponse;
+	
+	static ChapterOptions currentSoundset;
+	static int currentSoundsetIndex = 0;
+	public static bool hasLoaded = false;
+	
+	public static bool isRefreshing = false;
+	public static bool forceRefresh = false;
+	public static string xmlHash = "";
 
-    [XmlArray("Elements")]
-    [XmlArrayItem("Element")]
-    public string[] Elements = new string[]{};
-    
-    public string ViewURL = "";
-    public string DownloadURL = "";
-    public int DownloadSize;
-    public string MobileDownloadURL = "";
-    public int MobileDownloadSize;
+	static string ChapterListURL() {
+		string u = Fentetec.URL_ROOT + "account/chapters/";
+		if (Fentetec.GetBuildType() != "") {
+			u = u + Fentetec.GetBuildType() + "/";
+		}
+		u = u+ Fentetec.PLAYER_DATA_VERSION + "/?uuid=" 
+				+ WWW.EscapeURL(Auth.UUID())
+				+ "&key=" + WWW.EscapeURL(Auth.getAuthKey());
+		u = u + "&platform=" + Fentetec.osType;
+		if (forceRefresh) {
+			u += "&force=1";
+		}
+		return u;
+	}
+	
+	public static void CommenceRefresh(bool force) {
+		isRefreshing = true;
+		forceRefresh = force;
+		Debug.Log("ChapterManager::CommenceRefresh: loading chapter data from " + Fentetec.URL_ROOT + "account/chapters/");
+		// A random version parameter is appended to the web URL so no cached copy is served. The
+		// second URL, which carries the player version, is used as the file fallback, and the
+		// bundled "Chapters/chapterlist" resource is used as the last resort.
+		FentetecUtils.WWWElseFileElseResourceStringReader(
+			ChapterListURL() + "&version=" + UnityEngine.Random.Range(0f, 1f).ToString(),
+			null,
+			ChapterListURL() + Fentetec.PLAYER_VERSION,
+			"Chapters/chapterlist",
+			CompleteRefresh,
+			true
+		);
+	}
+	
+	
+	
+	public static ChapterOptions GetCurrentSoundset() {
+		var soundsets = GetCurrentCampaignSoundsets();
+		if (currentSoundsetIndex < soundsets.Length) {
+			return soundsets[currentSoundsetIndex];
+		} else {
+			return null;
+		}
+	}
+	public static int GetCurrentSoundsetIndex() {
+		return currentSoundsetIndex;
+	}
+	public static void SetCurrentSoundsetIndex( int index ) {
+		// The index wraps around the current campaign's list, so with 3 soundsets an index of 4
+		// selects entry 1.
+		currentSoundsetIndex = index % GetCurrentCampaignSoundsets().Length;
+		ChapterOptions soundset = GetCurrentSoundset();
+		if ( soundset != null ) {
+			Debug.Log("Activate chapter: " + soundset.Title + " (slug: " + soundset.Slug + ")");
+			soundset.Activate();
+		}
+	}
+	
+	public static string[] GetCampaignNames() {
+		return campaignNames;
+	}
+	public static string GetCurrentCampaign() {
+		return currentCampaignName;
+	}
+	/// <summary>
+	/// Switching to a different campaign resets the index to 0 and drops the cached array, which
+	/// GetCurrentCampaignSoundsets rebuilds lazily. Setting the same name keeps the current
+	/// position.
+	/// </summary>
+	public static void SetCurrentCampaign( string name ) {
+		
+		if (name != currentCampaignName) {
+			currentCampaignName = name;
+			currentSoundsetIndex = 0;
+			currentCampaignSoundsets = null;
+		}
+	}
+	
+	/// <summary>
+	/// This returns an empty array, never null, when no campaign is set or the campaign has no
+	/// list.
+	/// </summary>
+	public static ChapterOptions[] GetCurrentCampaignSoundsets() {
+		if (currentCampaignSoundsets == null) {
+			currentCampaignSoundsets = new ChapterOptions[0];
+			if ( !string.IsNullOrEmpty(currentCampaignName) ) {
+				List<ChapterOptions> soundsets = null;
+				try {
+					soundsets = chapterOptionsByCampaign[currentCampaignName] as List<ChapterOptions>;
+					if ( soundsets != null ) {
+						currentCampaignSoundsets = soundsets.ToArray();
+					}
+				} catch(KeyNotFoundException) {}
+			}
+		}
+		return currentCampaignSoundsets;
+	}
+	
+	public static void CompleteRefresh( StringReader sr ) {
+		
+		// A null reader means the web, file and resource fallbacks all failed. When logged in, the
+		// auth key is cleared and a refresh forced, because entitlements cannot be verified. When
+		// logged out, an error is shown and a later chapter-list update is expected instead.
+		if ( sr == null ) {
+			if ( Auth.isLoggedIn() ) {
+				// Can't load to verify what we've downloaded, so bail
+				Debug.Log("Unable to load soundset data. Logging out to avoid getting stuck in a loop.");
+				Auth.setAuthKey("");
+				Fentetec.Refresh(true);
+				return;
+			} else {
+				PrivoDor.ShowErrorDialog("Attention!", "Fentetec was not able to load its SoundSet data. Please check your internet connection.");
+				isRefreshing = false;
+				Fentetec.expectingChapterListUpdate = true;
+				return;
+			}
+		}
+		
+		
+		// The selected soundset is remembered before the list is replaced, so that
+		// initSoundsetCategories can select it again in the new list.
+		currentSoundset = GetCurrentSoundset();
+		
+		string rawXml = sr.ReadToEnd();
+		
+		// Tokens are going to screw up our hash, because they're random each time
+		// so just exclude them
+		string cleanedXml = System.Text.RegularExpressions.Regex.Replace(rawXml, @"(?s)\n\s+<Token>.*?</Token>", "");
+		string hash = FentetecUtils.Md5Sum(cleanedXml);
+		
+		// This is to avoid wasting time re-parsing the soundset list if it has not changed
+		if ( hash != xmlHash || forceRefresh ) {
+			ChapterOptionsResponse response = null;
+			try {
+				var readerSettings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null };
+				response = serialiser.Deserialize(XmlReader.Create(new StringReader(rawXml), readerSettings)) as ChapterOptionsResponse;
+			} catch( Exception e ) {
+				Debug.Log("CompleteRefresh: Error reading XML response: " + e);
+				response = null;
+			}
+			if ( response != null ) {
+				
+				// Verify the token
+				var tokenVerified = false;
+				var xmlReliable = false;
+				if (!string.IsNullOrEmpty(response.Token)) {
+					Debug.Log("Got a token");
+					if (jws.DecodeAndVerify(response.Token)) {
+						var uuid = jws.payload["uuid"] as string;
+						var payloadHash = jws.payload["hash"] as string;
+						var generatedTime = System.DateTime.Parse(jws.payload["generated"] as string);
+						var expiresTime = System.DateTime.Parse(jws.payload["expires"] as string);
+						var generatedTimeDifference = (System.DateTime.Now - generatedTime).TotalSeconds;
+						var diff = (expiresTime - System.DateTime.Now).TotalSeconds;
+						
+						Debug.Log("CompleteRefresh: Token generated " + generatedTimeDifference + " seconds ago, and expires in " + diff + " seconds");
+						// The token is accepted only if three things hold: the payload hash
+						// matches the cleaned XML, the uuid matches this device's Auth.UUID(), and
+						// the expiry is still in the future. The generated time is only logged. If
+						// any check fails, xmlReliable stays false and every IsPurchased flag
+						// below is cleared.
+						if (hash == payloadHash && Auth.UUID() == uuid && diff > 0) {
+							tokenVerified = true;
+							xmlReliable = true;
+						}
+					}
+				}
+				
+				// If not logged in, this will happen - don't want to keep showing an error message
+				if (!tokenVerified && Auth.isLoggedIn()) {
+					Debug.Log("CompleteRefresh: Token missing or validation failed - logging out");
+					Auth.Logout();
+					PrivoDor.ShowErrorDialog("Attention!", "We failed to validate your activated SoundSets. Please ensure you are connected to the internet, and login again.", delegate { if(!Auth.isLoggedIn()) Auth.DrawLogin(true); } );
+				}
+				
+				// Check to see if there is a new version out
+				Fentetec.setLatestVersion(response.LatestVersion);
+				
+				// Display new update available dialog, only when first loading and not a mobile device
+				if ( hasLoaded == false ) {
+					if (Fentetec.IsMobileDevice() == false && Fentetec.updateAvailable) {
+						PrivoDor.ShowNewVersionDialog(response.LatestVersion, delegate { if(!Auth.isLoggedIn()) Auth.DrawLogin(true); });
+					}
+					
+					// If we're not logged in at this point then show the login dialog AFTER any new version update, because we're going to display a login mode anyway
+					if ( Auth.isLoggedIn() == false
+						&& DialogManager.GetActiveDialog() == "" ) {
+						Auth.DrawLogin(true);
+					}
+				}
+				
+				
+				// We only want to reload all the chapters if the response has changed
+				xmlHash = hash;
+				
+				// Check whether we can proceed (resource manager has been initialised)
+				if ( Fentetec.checkMinimumVersion(response.MinimumVersion) == false ) {
+					Debug.Log("CompleteRefresh: Failed minimum version check. Min version is " + response.MinimumVersion);
+					Auth.Logout();
+					PrivoDor.ShowErrorDialog("Attention!", "The version of Fentetec you are using (" + Fentetec.PLAYER_VERSION + ") is no longer supported. Please upgrade to the latest version at fentetec.com.", false);
+					return;
+				}
+				
+				// Store blessetd-ness
+				Auth.setBlessed(response.DeviceIsBlessed);
+				
+				// Cleared so the restore below must run again for the new option objects before
+				// moods are applied.
+				customSettingsRestored = false;
+				
+				// We must maintain the metadata for each loaded chapter, and reinitialise any that have changed
+				var originalOptions = chapterOptions;
+				chapterOptions = response.Chapters;
+				updateChaptersDirs();
 
-    public string ManifestURL = "";
-    public string MobileManifestURL = "";
-    
-    public DateTime DownloadUpdated;
-    
-    public string PreviewMP3 = "";
-    public string PreviewOGG = "";
-    
-    [System.NonSerialized]
-    public Chapter chapter;
-    [System.NonSerialized]
-    private Chapter overwrittenChapter;
+				foreach(ChapterOptions co in chapterOptions) {
+					// If we don't have a valid token then revoke purchased status
+					if (co.IsPurchased && !xmlReliable) {
+						co.IsPurchased = false;
+					}
+					
+					// Search for this soundset in original set
+					foreach(ChapterOptions oldOption in originalOptions) {
+						if ( co.Slug == oldOption.Slug ) {
+							// Transfer all the useful data
+							co.chapter = oldOption.chapter;
+							co.isDownloaded = oldOption.isDownloaded;
+							co.teaserImageTexture = oldOption.teaserImageTexture;
+							
+							// Make sure we don't abandon and leak the manifest download or texture
+							// Need to do this for downloaded texture because when an option XML
+							// changes we can't be sure it will be restarrted when needed
+							if (oldOption.IsDownloading()) {
+								oldOption.CancelDownload();
+								co.CommenceDownload();
+							}
+							// We don't have chapter in options yet, matey!
+							if (co.chapter == null) {
+								break;
+							}
+							co.chapter.chapterOptions = co;
+							
+							// Lastly, we need to ensure that the state (activated/pending) of the ChapterOptions is up to date on the new chapter object
+							co.Init(true);
+							
+							break;	// Break out of the inner (search) loop early
+						}
+					}
+					
+					// If we didn't find the chapter options in the old set, it's definitely for a new chapter (although they always have them in the same order...)
+					if ( co.chapter == null ) {
+						co.Init();
+						if ( Fentetec.sampleMemoryManager != null ) {
+							Fentetec.sampleMemoryManager.RegisterChapter(co);
+						}
+						// Note that Chapter will continue to call our ChapterLoaded method (globally)
+						co.On("chapter_loaded", delegate(object caller, object args) {
+							Chapter chapter = ((Hashtable)args)["chapter"] as Chapter;
+							if ( Fentetec.sampleMemoryManager != null ) {
+								Fentetec.sampleMemoryManager.RegisterChapter(chapter);
+							}
+							
+							CheckRestoreCustomSettings();
+							// Check to see if we need to pre-load the samples (the chapter may been downloaded after we activated it already, or not)
+							ChapterOptions activeOption = GetCurrentSoundset();
+							if ( activeOption != null && activeOption.chapter != null && activeOption.chapter == chapter ) {
+								chapter.PreloadSamples();
+							}
+						});
+					} else if ( forceRefresh ) { 	// We need to re-do the custom settings
+						co.chapter.RestoreCustomMoods(co.customMoods);
+						// Force chapter to offer updating
+						co.chapter.SetUpdateAvailable();
+					}
+				}
+				
+				RestoreCustomSettings();
+				UpdateNumChapterUpdates();
+				
+				currentResponse = response;
+				initSoundsetCategories();
+				
+				if ( hasLoaded == false ) {
+					hasLoaded = true;
+					Fentetec.Instance.initURIWatcher();
+				}
+			}
+		}
+		
+		sr.Close();
+		isRefreshing = false;
+	}
+	/// <summary>
+	/// The four fixed categories are rebuilt from chapterOptions on each call, then server
+	/// campaigns are appended. A campaign with the same name as a fixed category replaces that
+	/// list, but its name is added to campaignNames a second time.
+	/// </summary>
+	public static void initSoundsetCategories() {
+		// This helps track what sounds are available to play
+		var skus = new List<string>();
+		
+		// Initialise categories
+		currentCampaignSoundsets = null;
+		campaignNames = new string[] { "All SoundSets", "Purchased", "Unpurchased", "Installed" } ;
+		
+		var chapterOptionsByCampaign = new Hashtable();
+		chapterOptionsByCampaign.Add("All SoundSets", new List<ChapterOptions>());
+		chapterOptionsByCampaign.Add("Purchased", new List<ChapterOptions>());
+		chapterOptionsByCampaign.Add("Unpurchased", new List<ChapterOptions>());
+		chapterOptionsByCampaign.Add("Installed", new List<ChapterOptions>());
+		ChapterManager.chapterOptionsByCampaign = chapterOptionsByCampaign;
+		
+		var allSoundsets = chapterOptionsByCampaign["All SoundSets"] as List<ChapterOptions>;
+		var purchasedSoundsets = chapterOptionsByCampaign["Purchased"] as List<ChapterOptions>;
+		var unpurchasedSoundsets = chapterOptionsByCampaign["Unpurchased"] as List<ChapterOptions>;
+		var installedSoundsets = chapterOptionsByCampaign["Installed"] as List<ChapterOptions>;
+		
+		
+		
+		// Initialise search engine
+		Fentetec.soundsetSearchEngine.Clear();
+		
+		// Loop all soundsets to catagorise them
+		foreach ( ChapterOptions co in chapterOptions ) {
+			
+			Fentetec.soundsetSearchEngine.AddSoundset(co);
+			
+			allSoundsets.Add(co);
+			
+			// Purchasable soundsets are listed only as Unpurchased and their SKUs are collected.
+			// Anything else appears in Purchased, and in Installed when playable, but only while
+			// logged in.
+			if (co.canPurchase()) {
+				unpurchasedSoundsets.Add(co);
+				skus.Add(co.SKU);
+			} else if (Auth.isLoggedIn()) {
+				// Otherwise if we're logged in we want to show anything purchased or installed in these lists, in case there are extra download versions
+				purchasedSoundsets.Add(co);
+				if (co.canPlay()) {
+					installedSoundsets.Add(co);
+				}
+			}
+		}
+		
+		// List all sku for purchases
+		Fentetec.purchasableSkus = skus;
+		
+		// Manage campaigns
+		var campaignNamesList = new List<string>(campaignNames);
+		if (currentResponse != null && currentResponse.Campaigns != null) {
+			foreach(Campaign campaign in currentResponse.Campaigns ) {
+				List<ChapterOptions> campaignSoundsets = new List<ChapterOptions>();
+				//  For each campaign, go through the soundsets
+				if ( campaign.Soundset != null ) {
+					foreach( String slug in campaign.Soundset ) {
+						ChapterOptions co = GetChapterBySlug(slug);
+						// Campaign slugs with no matching soundset are dropped silently.
+						if ( co != null ) {
+							campaignSoundsets.Add(co);
+						}
+					}
+				}
+				chapterOptionsByCampaign[campaign.Name] = campaignSoundsets;
+				campaignNamesList.Add(campaign.Name);
+			}
+		}
+		// If the previous campaign no longer exists, selection falls back to the first name, which
+		// is always "All SoundSets".
+		if ( String.IsNullOrEmpty(GetCurrentCampaign()) || !campaignNamesList.Contains(currentCampaignName) ) {
+			SetCurrentCampaign(campaignNamesList[0]);
+		}
+		campaignNames = campaignNamesList.ToArray();
+		
+		// This reselects the remembered soundset by slug inside the rebuilt campaign list. When it
+		// is absent, the index stays at whatever SetCurrentCampaign left.
+		if ( currentSoundset != null ) {
+			var set = GetCurrentCampaignSoundsets();
+			int setIndex = 0;
+			for ( ; setIndex < set.Length ; setIndex ++ ) {
+				if ( set[setIndex].Slug == currentSoundset.Slug ) {
+					break;
+				}
+			}
+			if ( setIndex < set.Length ) {
+				SetCurrentSoundsetIndex(setIndex);
+			}
+		}
 
-    [System.NonSerialized]
-    public bool isDownloaded;
+		
+	}
+	
+	public static bool canPlayDebug(ChapterOptions co) {
+		Debug.Log("testing canPlay on " + co.Slug);
+		Debug.Log(co.IsBundled.ToString() + " || (" + Auth.getBlessed().ToString()
+					+ " && " + co.isDownloaded.ToString() + " && " + co.IsPurchased.ToString() + ")");
+		return co.IsBundled || (Auth.getBlessed() && co.isDownloaded && (co.IsPurchased || co.IsFree));
+	}
+	/// <summary>
+	/// Free chapters are unlocked without blessing. Purchased ones also need the device to be
+	/// blessed.
+	/// </summary>
+	private static bool chapterUnlocked(ChapterOptions co) {
+		return ( co.IsFree || (Auth.getBlessed() && co.IsPurchased) );
+	}
+	/// <summary>
+	/// Bundled chapters are always playable. Others must be downloaded and unlocked.
+	/// </summary>
+	public static bool canPlay(ChapterOptions co) {
+		return co.IsBundled || ( co.isDownloaded && chapterUnlocked(co) );
+	}
+	public static bool canDownload(ChapterOptions co) {
+		return ( chapterUnlocked(co) && !co.isDownloaded && !co.IsBundled && co.DownloadURL != "" );
+	}
+	public static bool canPurchase(ChapterOptions co) {
+		return (Auth.getBlessed() && !co.IsPurchased && !co.IsFree && !co.IsBundled && co.ViewURL != "");
+	}
+	public static bool canView(ChapterOptions co) {
+		if ( canPlay(co) || canDownload(co) || canPurchase(co) ) {
+			return true;
+		} else {
+			return co.ViewURL != "";
+		}
+	}
+	public static ChapterOptions GetChapterBySku( string sku ) {
+		foreach ( ChapterOptions co in chapterOptions ) {
+			if ( co.SKU == sku ) {
+				return co;
+			}
+		}
+		return null;
+	}
+	public static ChapterOptions GetChapterBySlug( string slug ) {
+		foreach ( ChapterOptions co in chapterOptions ) {
+			if ( co.Slug == slug ) {
+				return co;
+			}
+		}
+		return null;
+	}
+	
+	public static bool customSettingsRestored = false;
+	/// <summary>
+	/// Custom moods are applied only after every playable chapter has its chapter object loaded.
+	/// Until then this returns early and is called again from each chapter_loaded event.
+	/// </summary>
+	public static void CheckRestoreCustomSettings() {
+		
+		// Check loaded chapters and restore custom settings
+		foreach( ChapterOptions co in chapterOptions ) {
+			if ( co.canPlay() && co.chapter == null ) {
+				// Cannot apply custom settings, chapters not yet loaded
+				return;
+			}
+		}
+		
+		// This flag is set only by RestoreCustomSettings after reading prefs. A check run before
+		// that changes nothing.
+		if ( customSettingsRestored ) {
+			foreach( ChapterOptions co in chapterOptions ) {
+				if ( co.canPlay() ) {
+					co.chapter.RestoreCustomMoods(co.customMoods);
+					if ( co.customMoodOrdering != null ) {
+						co.chapter.SetMoodOrdering(co.customMoodOrdering);
+					}
+				}
+			}
+			UpdateNumChapterUpdates();
+		}
+	}
+	public static int numChapterUpdates = 0;
+	public static void UpdateNumChapterUpdates() {
+		numChapterUpdates = 0;
+		foreach( ChapterOptions co in chapterOptions ) {
+			if ( co.canPlay() && co.chapter != null && co.chapter.UpdateAvailable ) {
+				numChapterUpdates ++;
+			}
+		}
+	}
+	/// <summary>
+	/// Only chapters with a loaded chapter object are saved. An unloaded chapter's stored entry is
+	/// therefore dropped on the next save.
+	/// </summary>
+	public static void SaveCustomSettings() {
+		
+		CustomSettings customSettings = new CustomSettings();
+		customSettings.speakerMode = AudioSettings.speakerMode; 
+		customSettings.customMoods = new List<CustomMoodChapter>();
+		// Build a custom settings object from all the changes we've made
+		foreach( ChapterOptions c in chapterOptions ) {
+			var chapter = c.chapter;
+			if ( chapter != null ) {
+				CustomMoodChapter customChapter = new CustomMoodChapter();
+				var moods = chapter.CustomMoods();
+				customChapter.chapterSlug = chapter.Slug;
+				customChapter.moods = moods;
+				customChapter.moodOrdering = chapter.GetMoodOrdering();
+				customSettings.customMoods.Add(customChapter);
+			}
+		}
+		// Serialise it to prefs
+		XmlSerializer serialiser = new XmlSerializer(customSettings.GetType());
+		var customMoodsWriter = new StringWriter();
+		serialiser.Serialize(customMoodsWriter, customSettings);
+		
+		// Settings are keyed per username. With no auth key they always go to the "anonymous"
+		// slot, whatever Username holds.
+		string username = PlayerPrefs.GetString("Username", "anonymous");
+		if ( Auth.getAuthKey() == "" ) {
+			username = "anonymous";
+		}
 
-    protected static XmlSerializer serialiser = new XmlSerializer(typeof(Chapter));
+		PlayerPrefs.SetString("CustomSettings_" + username, customMoodsWriter.ToString());
+		
+		PlayerPrefs.Save();
+		customMoodsWriter.Close();
+	}
+	public static void RestoreCustomSettings() {
+		string username = PlayerPrefs.GetString("Username", "anonymous");
+		if ( Auth.getAuthKey() == "" ) {
+			username = "anonymous";
+		}
+		
+		// A user with no saved settings inherits a copy of the anonymous settings. The copy is
+		// then read below like a normal entry.
+		if ( !PlayerPrefs.HasKey("CustomSettings_" + username) ) {
+			if ( username != "anonymous" && PlayerPrefs.HasKey("CustomSettings_anonymous") ) {
+				string anonymousSettings = PlayerPrefs.GetString("CustomSettings_anonymous");
+				PlayerPrefs.SetString("CustomSettings_" + username, anonymousSettings);
+				PlayerPrefs.Save();
+			} else {
+				// Nothing to restore for this user, but it is a path we need to check soundsets to record we completed the check (using null)
+				// - which lead to the attempt chapters could not be restored because their load state not reflected as no custom settings existed in the first place
+				CheckRestoreCustomSettings();
+				return;
+			}
+		}
+		var customSettingsReader = new StringReader(PlayerPrefs.GetString("CustomSettings_" + username));
+		var serialiser = new XmlSerializer(typeof(CustomSettings));
+		var customSettings = serialiser.Deserialize(customSettingsReader) as CustomSettings;
+		
+		Debug.Log("RestoreCustomSettings: Restoring speakerMode to " + customSettings.speakerMode);
+		// The speaker mode is read but only logged. Entries whose slug matches no current soundset
+		// are ignored.
+		foreach( CustomMoodChapter customChapter in customSettings.customMoods ) {
+			string slug = customChapter.chapterSlug;
+			foreach ( ChapterOptions c in chapterOptions ) {
+				if ( c.Slug == slug) {
+					Debug.Log("Restoring custom moods for " + c.Slug);
+					c.customMoods = customChapter.moods;
+					c.customMoodOrdering = customChapter.moodOrdering;
+				}
+			}
+		}
+		
+		customSettingsRestored = true;
+		CheckRestoreCustomSettings();
+	}
+	
+	// Updates the directory paths for the ChapterOptions, due to new folder naming convention
+	public static void updateChaptersDirs() {
+		Debug.Log("Update chapter dirs");
+		
+		// Migrate the old chapter dirs
+		Debug.Log("updateChapterDirs: migrating old chapter dirs...");
+		foreach(ChapterOptions co in ChapterManager.chapterOptions) {
+			
+			string oldDir = co.oldFolder();
+			string newDir = co.folder();
+			
+			if (Directory.Exists(oldDir)) {
+				Debug.Log("  moving '" + oldDir + "' to '" + newDir + "'");
+				Directory.Move(oldDir, newDir);
+			}
+		}
+		
+		// cleanup old soundset dirs - ONLY if we are logged in
+		if (Auth.isLoggedIn() && chapterOptions.Length > 0) {
+			Debug.Log("Removing invalid dirs, because we are logged in!");
+			List<string> validDirs = new List<string>();
+			
+			validDirs.Add(ChapterManager.DATA_DIR + "archive");
+			
+			foreach(ChapterOptions co in ChapterManager.chapterOptions) {
+				validDirs.Add(ChapterManager.DATA_DIR + co.hashSlug());
+			}
+			
+			foreach(object dir in Directory.GetDirectories(ChapterManager.DATA_DIR)) {
+				string dirname = dir.ToString();
+				if (!validDirs.Contains(dir.ToString())) {
+					Debug.Log("Removing invalid dir: " + dirname);
+					FentetecUtils.AsyncDelete(dirname, delegate(object err){ 
+						if (err != null) Debug.LogError(err); 
+					});
+				}
+			}
+		}
+	}
+	
+	public static string BUNDLED_DATA_DIR = "Chapters/";
+	public static string DATA_DIR = Application.persistentDataPath + "/" + BUNDLED_DATA_DIR;
+	public static string DOWNLOAD_DIR = Application.persistentDataPath + "/ManifestTemp/";
+	public static string CACHE_DIR = Application.persistentDataPath + "/Cache/";
 
-    private SoundsetManifest manifest = null;
-    private bool _downloading_manifest = false;
-    
-    public bool showSaveMoodDialog = false;
-    public List<Mood> customMoods = null;
-    public List<string> customMoodOrdering = null;
-
-    public Texture teaserImageTexture = null;
-    
-    public virtual void Init( bool soft_reload )
-    {
-        // A bundled pack is always treated as free, whatever the web service sent.
-        if (!IsFree && IsBundled) IsFree = true; // as a passed option, override webservice's option
-
-        setIsBundled();
-        setIsDownloaded();
-        prepBackgroundTexture();
-
-        if (canPlay()) {
-            if (chapter != null && ! soft_reload) {
-                // On a hard reload the current chapter is stopped and kept as overwrittenChapter.
-                // Update then keeps driving it while the new one loads.
-                overwrittenChapter = chapter;
-                overwrittenChapter.Stop();
-                chapter = null;
-            }
-            if (chapter == null) {
-                LoadChapter();
-            }
-        } else if (canPurchase()) {
-            GetTeaserImage();
-        }
-
-        // Stops audio for a chapter that lost play rights, for example after its data was cleared.
-        if (! canPlay() && chapter != null) {
-            chapter.Halt();
-            chapter = null;
-        }
-    }
-    
-    public virtual void Init()
-    {
-        Init(false);
-    }
-
-    // full UUID + folder were used in the prepublic release, then we switched to MD5 hashing the slug + player data version for the folder name, 
-    // to reduce crossplatform complications.  Problematic I imagine for sustainability but ok for the moment
-    public virtual string hashSlug()  { return FentetecUtils.Md5Sum(Slug + Fentetec.PLAYER_DATA_VERSION + (Fentetec.IsMobileDevice() ? "mob" : ""));  }
+	public static void ClearAllData() {
+		Notifications.Notify("Clearing all SoundSet data.");
+		Fentetec.conductor.HaltSounds();
+		foreach ( ChapterOptions co in chapterOptions ) {
+			if (co.IsDownloading()) {
+				co.CancelDownload();
+			}
+		}
+		// If the data folder cannot be deleted, the reset stops here and the folders are not
+		// recreated.
+		try {
+			if (Directory.Exists(ChapterManager.DATA_DIR)) {
+				Directory.Delete(ChapterManager.DATA_DIR, true);
+			}
+		} catch (System.Exception ex) {
+			Debug.Log("ClearAllData: unable to delete data dir: " + ex);
+			return;
+		}
+		
+		try {
+			if (Directory.Exists(DOWNLOAD_DIR)) {
+				Directory.Delete(DOWNLOAD_DIR, true);
+			}
+		} catch (System.Exception ex) {
+			Debug.LogError(ex);
+		}
+		
+		try {
+			if (Directory.Exists(CACHE_DIR)) {
+				Directory.Delete(CACHE_DIR, true);
+			}
+		} catch (System.Exception ex) {
+			Debug.LogError(ex);
+		}
+		
+		Directory.CreateDirectory(ChapterManager.DATA_DIR);
+		Directory.CreateDirectory(DOWNLOAD_DIR);
+		Directory.CreateDirectory(CACHE_DIR);
+		
+		foreach ( ChapterOptions co in chapterOptions ) {
+			co.Init();
+		}
+		initSoundsetCategories();
+	}
+	
+	/// <summary>
+	/// Downloaded soundsets are recorded before ClearAllData resets their state, then downloaded
+	/// again.
+	/// </summary>
+	public static void RefreshAllSoundsets() {
+		List<ChapterOptions> needsDownload = new List<ChapterOptions>();
+		foreach( ChapterOptions co in chapterOptions ) {
+			if ( co.isDownloaded ) {
+				needsDownload.Add(co);
+			}
+		}
+		// Clear all the data
+		ClearAllData();
+		// Make list of previously downloaded soundsets, and re-download
+		foreach( ChapterOptions co in needsDownload ) {
+			co.CommenceDownload();
+		}
+	}
+	
+	public static Texture2D[] _backgroundTextures = new Texture2D[3];
+	public static int _currentBgTexture = 0;
+	public static ChapterOptions _activatedChapter;
+	
+	public static int GetPreloadedSampleCount() {
+		int count = 0;
+		foreach(ChapterOptions co in chapterOptions) {
+			if ( co.chapter != null ) {
+				count += co.chapter.GetPreloadedSampleCount();
+			}
+		}
+		if ( Fentetec.editorChapter != null ) {
+			count += Fentetec.editorChapter.GetPreloadedSampleCount();
+		}
+		return count;
+	}
+	public static int GetSampleMemoryUsage() {
+		int count = 0;
+		foreach(ChapterOptions co in chapterOptions) {
+			if ( co.chapter != null ) {
+				count += co.chapter.GetSampleMemoryUsage();
+			}
+		}
+		if ( Fentetec.editorChapter != null ) {
+			count += Fentetec.editorChapter.GetSampleMemoryUsage();
+		}
+		return count;
+	}
+	
     /// <summary>
-    /// Builds the old folder name from the device UUID. folder() does not use the UUID.
+    /// Item ids are Base64 of "chapterSlug::title-or-slug", so a slug containing "/" cannot break
+    /// the URI path. A null object gives the bare action path.
     /// </summary>
-    public virtual string oldFolder() { string hash = FentetecUtils.Md5Sum(Auth.UUID() + Slug + Fentetec.PLAYER_DATA_VERSION);  return ChapterManager.DATA_DIR + (Fentetec.IsMobileDevice() ? "mob/" : "") + hash; }
-    /// <summary>
-    /// The folder name depends only on the slug, the data version and the mobile flag, so it is the
-    /// same on every device of a platform.
-    /// </summary>
-    public virtual string folder() { return ChapterManager.DATA_DIR + hashSlug(); }
-    
-    protected virtual string XMLPath()
+    public static string GetURI(object obj, string action)
     {
-        if (Fentetec.GET_FROM_WEB) {
-            string url = Fentetec.URL_ROOT + "chapter/" + Slug + "/";
-            if (Fentetec.GetBuildType() != "") {
-                url += Fentetec.GetBuildType() + "/";
-            }
-            url += "chapter.xml";
-            if (Fentetec.IsMobileDevice()) {
-                // The mobile flag asks for chapter data made for mobile.
-                url += "?mob=1";
-            }
+        string itemSlug = null;
 
-            return url;
-        } else {
-            return FentetecUtils.FILE_URL_PREFIX + folder() + "/chapter.xml";
-        }
-    }
-
-    public virtual void PostLoadChapterFromWeb(WWW www)
-    {
-        if (Fentetec.DEBUG) Debug.Log("Loaded chapter data from " + www.url);
-        if ( ! string.IsNullOrEmpty(www.error)) {
-            Debug.LogWarning("PostLoadChapterFromWeb: Error: " + www.error);
-            PrivoDor.ShowErrorDialog("Attention!", "Fentetec cannot load it's chapter data.  Please check your internet connection.");
-            return;
-        }
-        StringReader reader = new StringReader(www.text);
-        chapter = serialiser.Deserialize(reader) as Chapter;
-        reader.Close();
-
-        chapter.Init(this);
-        
-        Emit("chapter_loaded", new Hashtable{{"chapter",chapter}});
-    }
-    
-
-
-    public virtual void LoadChapter()
-    {
-        if (IsBundled && !Fentetec.GET_FROM_WEB) {
-            
-            // Bundled data takes priority unless the build is forced to read from the web.
-            TextAsset txt = Resources.Load(ChapterManager.BUNDLED_DATA_DIR + Slug + "/chapter") as TextAsset;
-            
-            if (txt != null) {
-                chapter = serialiser.Deserialize(new StringReader(txt.text)) as Chapter;
-                chapter.Init(this);
-                Emit("chapter_loaded", new Hashtable{{"chapter",chapter}});
-                return;
-            } else {
-                Notifications.Notify("Couldn't load " + Title + " xml");
-            }
-        } else {
-            Debug.Log("LoadChapter: " + Title + ": getting chapter data from a URL: " + XMLPath());
-            FentetecUtils.QueueWWWCallback(XMLPath(), new System.Action<WWW>(PostLoadChapterFromWeb));
-        }
-    }
-
-    public virtual Texture GetTeaserImage()
-    {
-        if (string.IsNullOrEmpty(TeaserImage)) return null;
-        
-        if (teaserImageTexture == null)
+		string prefix = "/";
+		if (URIServer.Instance) {
+            prefix = URIServer.Instance.Prefix;
+		} else {
+			prefix = "fentetec-" + Fentetec.Instance.BuildType + ":";
+		}
+		
+		if (obj == null) {
+			return prefix + action + "/";
+		}	
+		
+        if (obj is Mood)
         {
-            FentetecUtils.CacheElseWWW(
-                TeaserImage,
-                delegate(WWW www) { return (teaserImageTexture = www.texture); }
-                );
-        }
-
-        return teaserImageTexture;
+            var mood = (Mood)obj;
+            itemSlug = CryptoUtils.Utils.StringToBase64(mood.GetChapter().Slug + "::" + mood.Title, true);
+			return (prefix + "moods" + "/" + itemSlug + "/" + action + "/");
+        } else if (obj is Element) {
+			var element = (Element)obj;
+            itemSlug = CryptoUtils.Utils.StringToBase64(element.GetChapter().Slug + "::" + element.Slug, true);
+			return (prefix + "elements" + "/" + itemSlug + "/" + action + "/");
+		}
+		return "";
     }
-
-    // if the chapter is downloaded, the textures will be in the chapter's chapter data dir, else we need to use the right url.
-    public virtual string bgURL()
-    {
-        string bg = null;
-        if (isDownloaded) {
-            string fname = null;
-            if (this.canPlay())
-                fname = folder() + "/c/active.jpg";
-            else
-                fname = folder() + "/c/inactive.jpg";
-            // Uses the installed image if it exists, and otherwise falls back to the remote URL.
-            if (File.Exists(fname)) {
-                bg = FentetecUtils.FILE_URL_PREFIX + fname;
-            }
-        }
-        if (string.IsNullOrEmpty(bg)) {
-            if (this.canPlay())
-                bg = BackgroundImage;
-            else
-                bg = InactiveBackgroundImage;
-
-            // Puts the basic-auth credentials into the URL right after the scheme.
-            bg = bg.Replace("://", "://" + Fentetec.BASIC_AUTH);
-        }
-        
-        return bg;
-    }
-
-    public virtual void prepBackgroundTexture()
-    {
-        string key = null;
-        string bg = this.bgURL();
-        
-        // Active and inactive images are cached under separate keys, so one does not mask the
-        // other.
-        if (this.canPlay())
-            key = Slug;
-        else
-            key = Slug + "-inactive";
-        
-        if ( ! string.IsNullOrEmpty(bg)) {
-            FentetecUtils.CacheElseWWWElseResourceTexture(
-                bg,
-                "Chapters/images/" + FentetecUtils.Md5Sum(key),
-                setBackgroundTexture
-                );
-        }
-    }
-
-    public virtual void setBackgroundTexture( Texture2D t )
-    {
-        if (t) {
-            // Only the activated chapter shows its background. Other textures are freed, except
-            // the shared black texture.
-            if (ChapterManager._activatedChapter == this) {
-                PrivoDor.setBackgroundTexture(t);
-            } else {
-                // destroy the texture unless it's the black texture
-                if (t != PrivoDor.blackTexture)
-                {
-                    UnityEngine.Object.DestroyImmediate(t);
-                }
-                t = null;
-            }
-        }
-    }
-
-#region properties
-    public virtual bool canPlay() { return ChapterManager.canPlay(this); }
-    public virtual bool canDownload() { return ChapterManager.canDownload(this); }
-    public virtual bool canPurchase() { return ChapterManager.canPurchase(this); }
-    public virtual bool canView() { return ChapterManager.canView(this); }
-
-    public virtual int getDownloadSize() {
-        if (Fentetec.IsMobileDevice()) {
-            return MobileDownloadSize;
-        } else {
-            return DownloadSize;
-        }
-    }
-
-    public virtual string getFormattedDownloadSize() {
-        int order = 0;
-        float len = 1.0f * getDownloadSize();
-        string[] sizes = { "B", "KB", "MB", "GB" };
-        // Divides by 1000, not 1024. For example, 2500000 becomes "2.5MB". A zero size formats as
-        // ".0B".
-        while (order < sizes.Length - 1 && len >= 1000) {
-            order++;
-            len = len/1000;
-        }
-        return len.ToString("#.0") + sizes[order];
-    }
-#endregion
-
-    public virtual void CommenceDownload()
-    {
-        string url = Fentetec.IsMobileDevice() ? MobileManifestURL : ManifestURL;
-        if (url.Contains("?")) {
-            url = url + "&key=" + WWW.EscapeURL(Auth.getAuthKey()) + "&uuid=" + WWW.EscapeURL(Auth.UUID());
-        } else {
-            url = url + "?key=" + WWW.EscapeURL(Auth.getAuthKey()) + "&uuid=" + WWW.EscapeURL(Auth.UUID());
-        }
-        // The basic-auth credentials are added after the query string has been built.
-        url = url.Replace("://", "://" + Fentetec.BASIC_AUTH);
-
-        Notifications.Notify("Fetching manifest for " + Title + "...");
-        Debug.Log("ChapterOptions::CommenceDownload: manifest url=" + url);
-        
-        _downloading_manifest = true;
-        // The player version is included in the cache key, so a new build fetches a fresh
-        // manifest.
-        FentetecUtils.WWWElseFileElseResourceStringReader(url, null, url + Fentetec.PLAYER_VERSION, null, ManifestDownloadComplete);
-    }
-    
-    public virtual void CancelDownload()
-    {
-        _downloading_manifest = false;
-        
-        if (manifest != null) {
-            manifest.CancelDownload();
-            manifest = null;
-        }
-
-        Notifications.Notify("Download of " + Title + " cancelled");
-    }
-
-    public virtual void ManifestDownloadComplete(StringReader sr)
-    {
-        // Drops a manifest that arrives after CancelDownload.
-        if ( ! _downloading_manifest) {
-            return;
-        }
-        
-        _downloading_manifest = false; // but could still be 'downloading' whilst iterating through the manifest, depending on what state its in
-        
-        if (sr == null) {
-            Notifications.Notify("Failed to retrieve manifest for " + Title + "...");
-            return;
-        }
-        
-        string manifestXMLstring = sr.ReadToEnd();
-        
-        try
+	/// <summary>
+	/// Returns true only when the target soundset is playable but its chapter is not loaded yet.
+	/// stop-all and all handled or unknown requests return false.
+	/// </summary>
+	public static bool ProcessUriRequest(string url) {
+		Match match = null;
+		
+        string action = null;
+		
+		// Process stop-all
+		match = System.Text.RegularExpressions.Regex.Match(url, @"^/stop-all/$");
+		if (match.Success) {
+			Fentetec.Stop();
+			// Processed stop, so this is now fragment handled
+			return false;
+		}
+		
+        match = System.Text.RegularExpressions.Regex.Match(url, @"^/(?<type>elements|moods)/(?<id>.*?)/(?<action>play|stop)(/?)$");
+        if (match.Success)
         {
-            XmlSerializer xmlParser = new XmlSerializer(typeof(SoundsetManifest));
-            manifest = xmlParser.Deserialize(new StringReader(manifestXMLstring)) as SoundsetManifest;
-            manifest.Init(this);
-            // CheckExisting returns true only when a resumed download already verifies in full.
-            if (manifest.CheckExisting(manifestXMLstring)) {
-                // else we've resumed a download and the chapter has been completed already
-                CompleteInstallation();
-            }
-        }
-        catch (Exception e)
-        {
-            Debug.Log("ManifestDownloadComplete: error deserializing SoundsetManifest: " + e);
-            Notifications.Notify("Failed to retrieve manifest for " + Title + "...");
-            manifest = null;
-            return;
-        }
-        
-        // When installation already ran above, every file is marked downloaded, so this queues
-        // nothing.
-        manifest.StartDownload();
-    }
+            var typeSlug = match.Groups["type"].Value;
+            var itemSlug = match.Groups["id"].Value;
+            var decodedItemSlug = CryptoUtils.Utils.Base64ToString(itemSlug, true);
+            action = match.Groups["action"].Value;
 
-    public virtual void OnDownloadFailed()
-    {
-        PrivoDor.ShowErrorDialog("Download failed!", "Fentetec could not complete download of " + Title + ". Please check your internet connection or try again later.");
-        manifest = null;
-    }
-
-    public virtual void CompleteInstallation()
-    {
-        string downloadDir = ChapterManager.DOWNLOAD_DIR + Slug;
-        
-        // verify the downloaded files
-        Debug.Log("CompleteInstallation: checking downloaded files: downloadDir=" + downloadDir);
-        // Checks without changing the file flags. Any failure deletes the whole download folder.
-        if ( ! manifest.Verify(false))
-        {
-            Debug.LogError("CompleteInstallation: soundset does not appear to be valid, aborting...");
-            PrivoDor.ShowErrorDialog("Installation failed!", "Fentetec could not complete installation of " + Title + " as some files could not be verified. Please try again later.");
-            FentetecUtils.AsyncDelete(downloadDir, delegate(object err){
-                if (err != null) Debug.LogError(err);
-            });
-            manifest = null;
-            return;
-        }
-
-        string dest = folder();
-
-        // Moves the folder only after any existing install has been removed, so old and new files
-        // never mix.
-        System.Action doMove = delegate
-        {
-            Debug.Log("CompleteInstallation: soundset is valid, moving " + downloadDir + " to " + dest);
-
-            FentetecUtils.AsyncMove(downloadDir, dest, delegate(object err)
+            // The non-greedy group splits at the first "::", so the chapter slug cannot contain
+            // "::" but the item can.
+            Match match2 = System.Text.RegularExpressions.Regex.Match(decodedItemSlug, @"^(?<soundset_slug>.*?)::(?<item>.*?)$");
+            if (match2.Success)
             {
-                Debug.Log("CompleteInstallation Callback: err=" + err);
-                manifest = null;
-                if (err != null)
+                var soundset_slug = match2.Groups["soundset_slug"].Value;
+                var item = match2.Groups["item"].Value;
+                ChapterOptions chapterOptions = GetChapterBySlug(soundset_slug);
+                if (chapterOptions != null && chapterOptions.chapter != null)
                 {
-                    PrivoDor.ShowErrorDialog("Installation failed!", "Fentetec could not copy " + Title + " to the destination directory.");
-                    Debug.LogError("CompleteInstallation: An error occured while moving the directory: " + err);
-                    return;
-                }
-                
-                Notifications.Notify(Title + " is installed");
-                
-                // Init reloads the chapter flags and data from the new folder.
-                Init(); // set the flag
-                
-                // update cats
-                ChapterManager.initSoundsetCategories();
-            });
-        };
-        
-        // don't overwrite an existing install
-        if (Directory.Exists(dest))
-        {
-            Debug.Log("CompleteInstallation: deleting existing folder: " + dest);
-            FentetecUtils.AsyncDelete(dest, delegate(object err)
-            {
-                if (err != null) {
-                    Debug.LogError("CompleteInstallation: unable to delete existing chapter dir: " + err);
-                    PrivoDor.ShowErrorDialog("Installation failed!", "Fentetec could not remove the existing installation of " + Title);
-                    manifest = null;
+                    if (typeSlug == "elements")
+                    {
+                        var element = chapterOptions.chapter.getElement(item);
+                        if (element != null)
+                        {
+                            if (action == "play")
+                            {
+								Debug.Log("Playing " + element.Title);
+                                element.Play(0f, false);
+                            } else {
+								Debug.Log("Stopping " + element.Title);
+                                element.Stop();
+							}
+                        } else {
+							Debug.Log("Element with slug " + item + " not found!");
+						}
+                    }
+                    else if (typeSlug == "moods")
+                    {
+                        // Mood titles are URL-unescaped after decoding. Element slugs are used as
+                        // decoded.
+                        var moodTitle = WWW.UnEscapeURL(item);
+                        var mood = chapterOptions.chapter.getMood(moodTitle);
+                        if (mood != null)
+                        {
+                            // Play on the mood that is already current falls through to stop, so a
+                            // repeated play link toggles it off.
+                            if (action == "play" && mood != Fentetec.conductor.currentMood)
+                            {
+								Debug.Log("Playing " + mood.Title);
+                                Fentetec.conductor.PlayMood(mood);
+                            } else {
+								Debug.Log("Stopping " + mood.Title);
+								if (Fentetec.conductor.currentMood == mood) {
+                                	Fentetec.conductor.StopMood();
+								}
+							}
+                        } else {
+							Debug.Log("Mood with name " + moodTitle + " not found!");
+						}
+                    }
                 }
                 else
                 {
-                    doMove();
-                }
-            });
-        }
-        else
-        {
-            doMove();
-        }
-    }
-
-    public virtual bool IsDownloading()
-    {
-        // Counts as downloading from the manifest fetch until the manifest is cleared. That
-        // happens on install, failure or cancel.
-        if (_downloading_manifest || manifest != null) {
-            return true;
-        } else {
-            return false;
-        }
-    }
-
-    // -1 for not downloading
-    public virtual int DownloadProgress()
-    {
-        if (manifest != null) {
-            if (manifest.IsFinished()) {
-                // A value of 101 signals "finished, installing", which is distinct from 100%
-                // progress.
-                return 101; // hack
-            } else {
-                int soFar = manifest.GetDownloadProgress();
-                if (soFar >= 0) {
-                    // For example, 250 of 1000 bytes gives 25. Summing estimated progress can make
-                    // this go above 100.
-                    return Mathf.RoundToInt(((float)soFar / (float)manifest.GetTotalSize()) * 100);
+                    Debug.Log("Active chapter with slug " + soundset_slug + " not found!");
+					if (chapterOptions != null && chapterOptions.canPlay()) {
+						return true;
+					}
                 }
             }
         }
-        
-        return -1;
-    }
-    
-    public virtual int GetDownloadAvgBitrate()
-    {
-        if (manifest != null)
-        {
-            return Convert.ToInt32(manifest.GetAvgBitrate());
-        }
-        
-        return 0;
-    }
-    
-    public virtual int GetDownloadETA()
-    {
-        if (manifest != null)
-        {
-            return manifest.GetETA();
-        }
-        
-        return 0;
-    }
+		return false;
+	}
 
-    public virtual bool HasData()
-    {
-        if (Directory.Exists(folder())) {
-            return true;
-        }
-        // A partial download also counts as data, so ClearData can remove it.
-        if (Directory.Exists(ChapterManager.DOWNLOAD_DIR + Slug)) {
-            return true;
-        }
-        return false;
-    }
-
-    public virtual void ClearData()
-    {
-        Notifications.Notify("Deleting all data for " + Title);
-        
-        if (chapter != null) {
-            // turn off the sound ...
-            chapter.Halt();
-        }
-
-        string f = folder();
-        if (Directory.Exists(f)) {
-            Directory.Delete(f, true);
-        }
-
-        // cancel download if any
-        if (IsDownloading()) {
-            CancelDownload();
-        }
-
-        // remove any download directory
-        string dldir = ChapterManager.DOWNLOAD_DIR + Slug;
-        if (Directory.Exists(dldir)) {
-            FentetecUtils.AsyncDelete(dldir, delegate(object err){
-                if (err != null) Debug.LogError(err);
-            });
-        }
-
-        Init();
-
-        // update cats because we may have reclaimed a new soundset now
-        ChapterManager.initSoundsetCategories();
-    }
-    
-    public virtual void setIsDownloaded()
-    {
-        if (IsBundled) {
-            isDownloaded = true;
-        } else {
-            // A pack counts as installed only when its chapter.xml is present. The folder alone is
-            // not enough.
-            isDownloaded = File.Exists(folder() + "/chapter.xml");
-        }
-    }
-
-    public virtual void setIsBundled()
-    {
-        TextAsset txt = Resources.Load(ChapterManager.BUNDLED_DATA_DIR + Slug + "/chapter") as TextAsset;
-        if (txt != null) {
-            try {
-                // A pack is bundled only if its resource actually parses as a Chapter.
-                serialiser.Deserialize(new StringReader(txt.text));
-                IsBundled = true;
-            } catch (Exception e) {
-                Debug.Log("setIsBundled: " + Slug + ": error deserializing chapter: " + e);
-                Debug.Log(txt.text);
-                IsBundled = false;
-            }
-        } else {
-            IsBundled = false;
-        }
-    }
-
-    public virtual bool IsPlaying()
-    {
-        if (chapter == null) return false;
-        return chapter.isPlaying();
-    }
-
-    public virtual string GetViewURL()
-    {
-        // add the access token on the end of the url if there is one and a key query
-        // string parameter if there isn't one already
-        string token = Auth.getAuthKey();
-        if (token != "") {
-            if (ViewURL.Contains("?")) {
-                return ViewURL + "&key=" + WWW.EscapeURL(token) + "&uuid=" + WWW.EscapeURL(Auth.UUID());
-            } else {
-                return ViewURL + "?key=" + WWW.EscapeURL(token) + "&uuid=" + WWW.EscapeURL(Auth.UUID());
-            }
-        } else {
-            // not logged in (yet?) still need the uuid
-            if (ViewURL.Contains("?")) {
-                return ViewURL + "&uuid=" + WWW.EscapeURL(Auth.UUID());
-            } else {
-                return ViewURL + "?uuid=" + WWW.EscapeURL(Auth.UUID());
-            }
-        }
-    }
-
-    public virtual string GetPreviewURL()
-    {
-        if (Fentetec.IsMobileDevice()) {
-            return PreviewMP3;
-        } else {
-            return PreviewOGG;
-        }
-    }
-
-    public virtual void Update(Chapter callingChapter)
-    {
-        // Keeps the replaced chapter running, for example while it fades out, but never updates
-        // the caller twice.
-        if (overwrittenChapter != null && overwrittenChapter != callingChapter) {
-            overwrittenChapter.Update();
-        }
-    }
-
-    // called when a user selects a chapter for audio or browsing, but
-    // it won't switch to the same chapter.  We need to guard against this.
-    public virtual void Activate()
-    {
-        Activate(false);
-    }
-
-    public virtual void Activate( bool force )
-    {
-        // Selecting the chapter that is already active does nothing unless force is set, so the
-        // background is not reloaded.
-        if (ChapterManager._activatedChapter != this)
-        {
-            prepBackgroundTexture();
-            ChapterManager._activatedChapter = this;
-            if (chapter != null) {
-                chapter.PreloadSamples();
-            }
-        }
-        else if (force) {
-            prepBackgroundTexture();
-        }
-    }
-}
-
-[System.Serializable]
-public class Campaign
-{
-    public string Name = "";
-    [XmlElement]
-    public string[] Soundset;
-}
-
-[System.Serializable]
-[XmlRoot( "Response" )]
-public class ChapterOptionsResponse
-{
-    public ChapterOptions[] Chapters;
-    public Campaign[] Campaigns;
-    public bool DeviceIsBlessed;
-    public string LatestVersion = "";
-    public string MinimumVersion = "";
-    public string Token;
+	
+	public static XmlSerializer serialiser = new XmlSerializer(typeof(ChapterOptionsResponse));
+	
+	public static CryptoUtils.JWS jws = new CryptoUtils.JWS(Fentetec.publicPlayerTrustKey);
 }
