@@ -26,7 +26,6 @@ public class AudioVisCtrl : MonoBehaviour
 		texture.filterMode = FilterMode.Trilinear;
 		texture.anisoLevel = 16;
 		emptyColor = new Color32[512*512];
-		_ = spectrum.Length;
 		band = new float[numberOfLines];
 		for (int i = 0; i < band.Length; i++)
 		{
@@ -47,38 +46,38 @@ public class AudioVisCtrl : MonoBehaviour
 			if (!Fentetec.isStopped)
 			{
 				AudioListener.GetSpectrumData(spectrum, 0, FFTWindow.Rectangular);
-				int num = 0;
+				int bandIndex = 0;
 				// Each band covers 8192 / 64 = 128 spectrum bins. This value is the last bin index
 				// of the current band.
-				int num2 = spectrumLength / numberOfLines;
-				// 512 / 64 gives an 8-pixel slot per band, and num4 makes each bar half that
+				int bandLastBin = spectrumLength / numberOfLines;
+				// 512 / 64 gives an 8-pixel slot per band, and barWidth makes each bar half that
 				// width, so 4 pixels.
-				int num3 = System.Convert.ToInt32(texture.width / band.Length);
-				int num4 = System.Convert.ToInt32((float)num3 * 0.5f);
+				int bandSlotWidth = texture.width / band.Length;
+				int barWidth = System.Convert.ToInt32(bandSlotWidth * 0.5f);
 				for (int i = 0; i < spectrum.Length; i++)
 				{
-					float a = spectrum[i];
-					float b = band[num];
-					band[num] = ((a > b) ? a : b);
-					if (i <= num2)
+					float binValue = spectrum[i];
+					float bandPeak = band[bandIndex];
+					band[bandIndex] = ((binValue > bandPeak) ? binValue : bandPeak);
+					if (i <= bandLastBin)
 					{
 						continue;
 					}
 					// Bar height grows logarithmically with the band peak: a peak of 0.5 gives
 					// log10(1001) × 120 ≈ 360 pixels.
-					int num5 = System.Convert.ToInt32(Mathf.Log10(1f + band[num] * 2000f) * 120f);
-					band[num] = 0f;
-					for (int j = num * num3; j < num * num3 + num4; j++)
+					int barHeight = System.Convert.ToInt32(Mathf.Log10(1f + band[bandIndex] * 2000f) * 120f);
+					band[bandIndex] = 0f;
+					for (int j = bandIndex * bandSlotWidth; j < bandIndex * bandSlotWidth + barWidth; j++)
 					{
 						// Clamping to the texture height keeps the centred bar inside the image.
-						num5 = ((texture.height > num5) ? num5 : texture.height);
-						for (int k = texture.height / 2 - num5 / 2; k < texture.height / 2 + num5 / 2; k++)
+						barHeight = ((texture.height > barHeight) ? barHeight : texture.height);
+						for (int k = texture.height / 2 - barHeight / 2; k < texture.height / 2 + barHeight / 2; k++)
 						{
 							texture.SetPixel(j, k, Color.white);
 						}
 					}
-					num++;
-					num2 += spectrumLength / numberOfLines;
+					bandIndex++;
+					bandLastBin += spectrumLength / numberOfLines;
 				}
 			}
 			texture.Apply();
