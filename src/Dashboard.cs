@@ -21,7 +21,7 @@ public class Dashboard : MonoBehaviour
             spacerWidth = 8;
         }
 
-        dashLayout.addChildren(new  PrivoDorSpacer((int)spacerWidth),
+        dashLayout.addChildren(new  PrivoDorSpacer(spacerWidth),
                                new  PrivoDorButton("", "dashboardSettingsBtn",
                                () =>  {
                                      SettingsDialog.ShowSettingsDialog();
@@ -32,7 +32,7 @@ public class Dashboard : MonoBehaviour
         if (currChapter != null) {
             if (currChapter.canPlay()) {
                 // info about chapter button
-                dashLayout.addChildren(new PrivoDorSpacer((int)spacerWidth),
+                dashLayout.addChildren(new PrivoDorSpacer(spacerWidth),
                                        new PrivoDorButton("", "dashboardAboutBtn",
                                        () => {
                                            return PrivoDor.showSoundsetInfo = !PrivoDor.showSoundsetInfo;
@@ -41,13 +41,13 @@ public class Dashboard : MonoBehaviour
 
             // edit button
             if (PrivoDor.isEditingMoods) {
-                dashLayout.addChildren(new PrivoDorSpacer((int)spacerWidth),
+                dashLayout.addChildren(new PrivoDorSpacer(spacerWidth),
                                        new PrivoDorButton("", "dashboardEditDoneBtn",
                                        () => {
                                            return PrivoDor.isEditingMoods = false;
                                        }));
             } else if (currChapter.canPlay()) {
-                dashLayout.addChildren(new PrivoDorSpacer((int)spacerWidth),
+                dashLayout.addChildren(new PrivoDorSpacer(spacerWidth),
                                        new PrivoDorButton("", "dashboardEditBtn",
                                        () => {
                                            return PrivoDor.isEditingMoods = true;
@@ -60,18 +60,18 @@ public class Dashboard : MonoBehaviour
                 // can set.
                 dashLayout.addChildren(new PrivoDorLabel(GUI.tooltip, "Label")
                                        .setWidth(oneshotPanelWidth)
-                                       .setHeight(50)
+                                       .setHeight(PrivoDor.dashboardHeight)
                                        .setAlignment(UIControlAlignment.Right));
             }
         }
 
         // stop button
         if (Fentetec.isStopped) {
-            dashLayout.addChildren(new PrivoDorSpacer((int)spacerWidth),
+            dashLayout.addChildren(new PrivoDorSpacer(spacerWidth),
                                    new PrivoDorButton("Stopped", "stoppedButton", (Func<bool>)null)
                                    .setIsDisabled(true));
         } else {
-            dashLayout.addChildren(new PrivoDorSpacer((int)spacerWidth),
+            dashLayout.addChildren(new PrivoDorSpacer(spacerWidth),
                                    new PrivoDorButton("Stop", "stopButton", () => {
                                        Fentetec.Stop();
                                    }).setIsDisabled(PrivoDor.uriModeEnabled));
@@ -120,7 +120,7 @@ public class Dashboard : MonoBehaviour
         }
 
         dashLayout.addChildren(
-            new PrivoDorSpacer((int)spacerWidth),
+            new PrivoDorSpacer(spacerWidth),
             new PrivoDorHorizontalSlider("mainVolumeSlider", 0, 1)
             .setMinWidth(50)
             .setMaxWidth(350)
@@ -141,7 +141,7 @@ public class Dashboard : MonoBehaviour
 
         // The form value is authoritative after seeding; it is read before render, so a slider
         // change takes effect on the next OnGUI call.
-        Fentetec.mainVolume = (float)FormStateManager.getFormValueAsFloat("dashboard", "mainVolumeSlider");
+        Fentetec.mainVolume = FormStateManager.getFormValueAsFloat("dashboard", "mainVolumeSlider");
 
         // if the main volume changes, update fade timings on any active mood players
         if (prevMainVol != Fentetec.mainVolume) {

@@ -156,19 +156,19 @@ public class PrivoDor : MonoBehaviour {
     // windowed size of about two thirds of the desktop, kept at 16:9 (0.5625) and never smaller
     // than 1024x576 scaled by the high DPI factor.
     if (!PlayerPrefs.HasKey("LastRunTime")) {
-      double minWidth = 576 * GUIScaler.high_dpi_scale;
-      double minHeight = 1024 * GUIScaler.high_dpi_scale;
+      double minHeight = 576 * GUIScaler.high_dpi_scale;
+      double minWidth = 1024 * GUIScaler.high_dpi_scale;
       double screenWidth = Screen.currentResolution.width;
       double screenHeight = Screen.currentResolution.height;
       // A ratio of height to width above 0.5625 means the desktop is taller than 16:9, so width
       // drives the size. Example: at 1920x1200 with a scale of 1, width = max(1024, 1278.7) =
       // 1278.7 and height = max(576, 719.3) = 719.3.
       if (screenHeight / screenWidth > 0.5625) {
-        screenWidth = Math.Max(minHeight, screenWidth * 0.666);
-        screenHeight = Math.Max(minWidth, screenWidth * 0.5625);
+        screenWidth = Math.Max(minWidth, screenWidth * 0.666);
+        screenHeight = Math.Max(minHeight, screenWidth * 0.5625);
       } else {
-        screenHeight = Math.Max(minWidth, screenHeight * 0.666);
-        screenWidth = Math.Max(minHeight, screenHeight / 0.5625);
+        screenHeight = Math.Max(minHeight, screenHeight * 0.666);
+        screenWidth = Math.Max(minWidth, screenHeight / 0.5625);
       }
       Screen.SetResolution((int)screenWidth, (int)screenHeight, false);
       Debug.Log("Set resolution: width=" + screenWidth + "; height=" + screenHeight);
@@ -557,7 +557,7 @@ public class PrivoDor : MonoBehaviour {
         //////////////////////////////////////////////
 
         // Full rect for soundset UI
-        Rect globalRect = new Rect(screenRect.xMin, screenRect.yMin, screenRect.width, screenRect.height-50);
+        Rect globalRect = new Rect(screenRect.xMin, screenRect.yMin, screenRect.width, screenRect.height-dashboardHeight);
 
         // The 'box' style gives us some good defaults
         GUIStyle boxStyle = GUI.skin.GetStyle("box");
@@ -708,7 +708,7 @@ public class PrivoDor : MonoBehaviour {
         //////////////////////////////////////////////
         // Draw dashboard
         //////////////////////////////////////////////
-        Dashboard.Draw(new Rect(screenRect.xMin, screenRect.yMax - 50, screenRect.width, 50), Convert.ToInt32(Fentetec.IsMobileDevice() || screenRect.width < 850 ? 0 : oneshotPanelWidth + boxStyle.padding.right));
+        Dashboard.Draw(new Rect(screenRect.xMin, screenRect.yMax - dashboardHeight, screenRect.width, dashboardHeight), Convert.ToInt32(Fentetec.IsMobileDevice() || screenRect.width < 850 ? 0 : oneshotPanelWidth + boxStyle.padding.right));
         
       }
 
@@ -1054,8 +1054,8 @@ public class PrivoDor : MonoBehaviour {
     // Main content
     PrivoDorLayout contentLayout = (new PrivoDorLayout("SoundsetTeaserItems")).setAllowScroll(true);
     PrivoDorLayout teaserLayout = (new PrivoDorLayout()).setDirection(UILayoutDirection.Horiz);
-    PrivoDorLayout featureList = new PrivoDorLayout();
-    PrivoDorLayout featureList2 = new PrivoDorLayout();
+    PrivoDorLayout moodFeatureList = new PrivoDorLayout();
+    PrivoDorLayout elementFeatureList = new PrivoDorLayout();
     PrivoDorLayout previewList = new PrivoDorLayout();
 
     purchaseLayout.addChildren(new PrivoDorControl[] {
@@ -1193,32 +1193,32 @@ public class PrivoDor : MonoBehaviour {
 
       if (co.Moods.Length > 0) {
        
-        featureList.addChildren(new PrivoDorControl[] {
+        moodFeatureList.addChildren(new PrivoDorControl[] {
           new PrivoDorLabel("Moods", "subHeadingText").setHeightFromContent(),
           new PrivoDorSpacer(0, 10)
         });
 
         for (_i = 0; _i < co.Moods.Length; ++_i) {
-            featureList.addChild(new PrivoDorLabel(co.Moods[_i], "multilinelabel").setHeightFromContent().setWordWrap(true));
+            moodFeatureList.addChild(new PrivoDorLabel(co.Moods[_i], "multilinelabel").setHeightFromContent().setWordWrap(true));
         }
       }
 
       if (co.Elements.Length > 0) {
        
-        featureList2.addChildren(new PrivoDorControl[] {
+        elementFeatureList.addChildren(new PrivoDorControl[] {
           new PrivoDorLabel("Elements", "subHeadingText").setHeightFromContent(),
           new PrivoDorSpacer(0, 10)
         });
 
         for (_i = 0; _i < co.Elements.Length; ++_i) {
-            featureList2.addChild(new PrivoDorLabel(co.Elements[_i], "multilinelabel").setHeightFromContent().setWordWrap(true));
+            elementFeatureList.addChild(new PrivoDorLabel(co.Elements[_i], "multilinelabel").setHeightFromContent().setWordWrap(true));
         }
       }
 
       // These counts include the heading label and spacer, so they are 0 only when no entries were
       // added at all.
-      int numMoods = featureList.getChildren().Count;
-      int numElements = featureList2.getChildren().Count;
+      int numMoods = moodFeatureList.getChildren().Count;
+      int numElements = elementFeatureList.getChildren().Count;
       
       if (numMoods > 0 || numElements > 0) {
         contentLayout.addChildren(new PrivoDorControl[] {
@@ -1228,11 +1228,11 @@ public class PrivoDor : MonoBehaviour {
         });
 
         if (numMoods > 0) {
-          contentLayout.addChild(featureList); 
+          contentLayout.addChild(moodFeatureList); 
         }
 
         if (numElements > 0) {
-          contentLayout.addChild(featureList2); 
+          contentLayout.addChild(elementFeatureList); 
         }
 
         contentLayout.addChild(new PrivoDorSpacer(0, 40));
@@ -1261,43 +1261,43 @@ public class PrivoDor : MonoBehaviour {
     } else if (!co.canPlay()) {
       if (co.IsDownloading()) {
 
-        string title = "";
+        string statusText = "";
 
         int progress = co.DownloadProgress();
 
         // A progress value of 101 marks the install step, and cancelling is not offered then. A
         // negative value means the download is queued. Otherwise the value is a percentage.
         if (progress == 101) {
-          title += "Installing...";
+          statusText += "Installing...";
         } else {
           buttons.Add(new PrivoDorButton("Cancel download").setWidthFromContent().setHeightFromContent().setAlignment(UIControlAlignment.Center).setWordWrap(true).setOnClick(delegate() {
               co.CancelDownload();
             }));
           if (progress < 0) {
-            title += "Queued for download";
+            statusText += "Queued for download";
           } else {
-            title += progress + "% complete";
+            statusText += progress + "% complete";
             float completeBitrate = co.GetDownloadAvgBitrate();
             int ETA = co.GetDownloadETA();
             if (ETA > 0) {
-              title += "\n\n(" + completeBitrate + "kB/s, ";
+              statusText += "\n\n(" + completeBitrate + "kB/s, ";
 
               // The ETA is in seconds. Values over an hour are shown as rounded hours (5400 gives
               // 2 hours) and over a minute as rounded minutes (90 gives 2 minutes). Exactly 3600
               // falls into minutes (60 minutes).
               if (ETA > 60*60) {
-                title += Mathf.RoundToInt(ETA/(60f*60f)) + " hours";
+                statusText += Mathf.RoundToInt(ETA/(60f*60f)) + " hours";
               } else if (ETA > 60) {
-                title += Mathf.RoundToInt(ETA/60f) + " minutes";
+                statusText += Mathf.RoundToInt(ETA/60f) + " minutes";
               } else {
-                title += ETA + " seconds";
+                statusText += ETA + " seconds";
               }
 
-              title += " remaining)";
+              statusText += " remaining)";
             }
           }
         }
-        DrawInfoPanel(rect, "Downloading " + co.Title, title, buttons.ToArray());
+        DrawInfoPanel(rect, "Downloading " + co.Title, statusText, buttons.ToArray());
 
       } else if (co.canDownload() && !co.IsDownloading()) {
 

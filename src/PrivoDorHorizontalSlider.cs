@@ -23,7 +23,6 @@ public class PrivoDorHorizontalSlider : PrivoDorWidget {
     /// Constructor
     /// </summary>
     public PrivoDorHorizontalSlider(string name, float min, float max) {
-        this.max = 1.0f; 
         this.name = name;
         this.min = min;
         this.max = max;

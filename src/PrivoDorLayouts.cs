@@ -370,8 +370,8 @@ public class PrivoDorLayout : PrivoDorControl
                 } else {
                     LayoutManager.setScrollTracker(null);
                     if (PrivoDor.uiDebugEnabled && debug) Debug.Log("PrivoDorLayout::renderControl: calling renderChildControls for non-scrolling area: rect=" + rect);
-                    Rect x = renderChildControls(new Rect(rect.xMin, rect.yMin, rect.width, rect.height), true);
-                    if (PrivoDor.uiDebugEnabled && debug) Debug.Log("PrivoDorLayout::renderControl: after renderChildControls: updated cachedBoundingRect=" + x);
+                    Rect childControlsBoundingRect = renderChildControls(new Rect(rect.xMin, rect.yMin, rect.width, rect.height), true);
+                    if (PrivoDor.uiDebugEnabled && debug) Debug.Log("PrivoDorLayout::renderControl: after renderChildControls: updated cachedBoundingRect=" + childControlsBoundingRect);
                 }
             }
             

@@ -41,7 +41,7 @@ public class PrivoDorToggle : PrivoDorWidget {
     /// <summary>
     /// Unboxes, so o must be a boxed bool or this throws InvalidCastException.
     /// </summary>
-    public virtual void getValue(object o) {
+    public virtual void setValue(object o) {
         _value = (bool)o;
     }
 
