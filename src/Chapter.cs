@@ -1038,7 +1038,7 @@ public class Chapter : EventBase
 	public virtual Hashtable GetRTI()
 	{
 		// update element and sample amplitudes and waits
-		float wtf;
+		float waitTime;
 		Dictionary <string, float> amps = new Dictionary<string, float>();
 		Dictionary <string, float> vols = new Dictionary<string, float>();
 		Dictionary <string, float> waits = new Dictionary<string, float>();
@@ -1056,7 +1056,6 @@ public class Chapter : EventBase
 				{
 					e = a.playlistItem.GetElement();
 					pe = a.playlistItem;
-					AudioClip currClip = a.audioSource.clip;
 					if (e.Title == "(dynamic element)")
 					{
 						break;
@@ -1074,13 +1073,13 @@ public class Chapter : EventBase
 
 				// pe is whatever the loop above last left, which may belong to another sample when
 				// this one has no playing source.
-				wtf = s.GetTimeRemaining(pe);
-				if (wtf > 0)
+				waitTime = s.GetTimeRemaining(pe);
+				if (waitTime > 0)
 				{
-					waits[s.Uuid] = wtf;	
+					waits[s.Uuid] = waitTime;	
 					if (s.addWaitToRTI)
 					{
-						resetWaits[s.Uuid] = wtf;
+						resetWaits[s.Uuid] = waitTime;
 						s.addWaitToRTI = false;
 					}					
 				}
@@ -1112,13 +1111,13 @@ public class Chapter : EventBase
 					{
 						amps[pe.Uuid] = amp;						
 					}
-					wtf = pe.GetTimeRemaining();
-					if (wtf > 0)
+					waitTime = pe.GetTimeRemaining();
+					if (waitTime > 0)
 					{
-						waits[pe.Uuid] = wtf;
+						waits[pe.Uuid] = waitTime;
 						if (pe.addWaitToRTI)
 						{
-							resetWaits[pe.Uuid] = wtf;
+							resetWaits[pe.Uuid] = waitTime;
 							pe.addWaitToRTI = false;
 						}				
 					}
@@ -1133,11 +1132,11 @@ public class Chapter : EventBase
 				amps[e.Slug] = GetAverageAmplitude(e.amplitudes);
 				e.amplitudes = new List<object>();
 				vols[e.Slug] = e.GetManualVolume();
-				wtf = e.TimeToWait();
-				waits[e.Slug] = wtf;
+				waitTime = e.TimeToWait();
+				waits[e.Slug] = waitTime;
 				if (e.addWaitToRTI)
 				{
-					resetWaits[e.Slug] = wtf;
+					resetWaits[e.Slug] = waitTime;
 					e.addWaitToRTI = false;
 				}
 			} 

@@ -797,11 +797,11 @@ public static class ChapterManager {
 
             // The non-greedy group splits at the first "::", so the chapter slug cannot contain
             // "::" but the item can.
-            Match match2 = System.Text.RegularExpressions.Regex.Match(decodedItemSlug, @"^(?<soundset_slug>.*?)::(?<item>.*?)$");
-            if (match2.Success)
+            Match itemSlugMatch = System.Text.RegularExpressions.Regex.Match(decodedItemSlug, @"^(?<soundset_slug>.*?)::(?<item>.*?)$");
+            if (itemSlugMatch.Success)
             {
-                var soundset_slug = match2.Groups["soundset_slug"].Value;
-                var item = match2.Groups["item"].Value;
+                var soundset_slug = itemSlugMatch.Groups["soundset_slug"].Value;
+                var item = itemSlugMatch.Groups["item"].Value;
                 ChapterOptions chapterOptions = GetChapterBySlug(soundset_slug);
                 if (chapterOptions != null && chapterOptions.chapter != null)
                 {

@@ -256,7 +256,7 @@ public class Element : EventBase {
 	public virtual void updateSampleVolumes() {
 		foreach (ActiveSound activeSound in activeSounds) {
 			// An override of -1 or lower means the chapter's InitialGain is used.
-			var chapterInitialGain = (float)chapter.InitialGain;
+			var chapterInitialGain = chapter.InitialGain;
 			if (overrideChapterInitialGain > -1) {
 				chapterInitialGain = overrideChapterInitialGain;
 			}
@@ -423,7 +423,7 @@ public class Element : EventBase {
 
 			sound.initialVolume = this.generateRandomRange(playlistItem, playlistItem.MinGain, playlistItem.MaxGain);
 
-			var initialGain = (float)this.chapter.InitialGain;
+			var initialGain = this.chapter.InitialGain;
 
 
 			playlistItem.Sample.getClip(sound, (AudioClip clip) => {
@@ -471,13 +471,13 @@ public class Element : EventBase {
 				// the left or right, so they pass beside the listener. The lower bound is
 				// asin(0.5/distance). For example, distance 2 gives about 14.5 degrees, and
 				// distances under 0.5 give NaN.
-				float angleMax = (float)(Mathf.Asin(0.5f / distance) * 180 / Math.PI);
-				if (angleMax > 45f) {
-					angleMax = 45f;
+				float angleMin = (float)(Mathf.Asin(0.5f / distance) * 180 / Math.PI);
+				if (angleMin > 45f) {
+					angleMin = 45f;
 				}
 				// Rounding a 0..1 value gives -1 or +1, which picks the side at random.
-				int neg = (int)((Mathf.Round(this.generateRandomRange(this, 0, 1)) * 2) - 1);
-				gameObject.transform.rotation *= Quaternion.AngleAxis(this.generateRandomRange(this, angleMax, 45) * neg, Vector3.up);
+				int side = (int)((Mathf.Round(this.generateRandomRange(this, 0, 1)) * 2) - 1);
+				gameObject.transform.rotation *= Quaternion.AngleAxis(this.generateRandomRange(this, angleMin, 45) * side, Vector3.up);
 			}
 		}
 		return gameObject;

@@ -637,15 +637,15 @@ public class MinionUiCtrl : MonoBehaviour
     /// The shared name and avatar fields show the most recent invitation. Each row is named after
     /// its id, and that name is what lookups by id match against.
     /// </summary>
-    public virtual void AddInvitation(JSONNode invitations)
+    public virtual void AddInvitation(JSONNode invitation)
     {
         InvitationsContainer.active = true;
-        String type = invitations["type"].Value;
-        String id = invitations["id"].Value;
-        String created_by = invitations["created_by"].Value;
-        String acceptUrl = invitations["accept_url"].Value;
-        String rejectUrl = invitations["reject_url"].Value;
-        String profileImgUrl = invitations["avatar_url"].Value;
+        String type = invitation["type"].Value;
+        String id = invitation["id"].Value;
+        String created_by = invitation["created_by"].Value;
+        String acceptUrl = invitation["accept_url"].Value;
+        String rejectUrl = invitation["reject_url"].Value;
+        String profileImgUrl = invitation["avatar_url"].Value;
 
 
 

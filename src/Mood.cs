@@ -79,15 +79,15 @@ public class Mood {
 	
 	public virtual void Start() {
 		Debug.Log("Start Mood: " + this.Title + " (" + this.chapter.Title + ")");
-		foreach (ElementParameter element in this.ElementParameters) {
-			element.Apply();
+		foreach (ElementParameter parameter in this.ElementParameters) {
+			parameter.Apply();
 		}
 	}
 	
 	public virtual void Stop() {
 		Debug.Log("Stop Mood: " + this.Title + " (" + this.chapter.Title + ")");
-		foreach (ElementParameter element in this.ElementParameters) {
-			element.UnApply();
+		foreach (ElementParameter parameter in this.ElementParameters) {
+			parameter.UnApply();
 		}
 	}
 

@@ -70,8 +70,8 @@ public class URIServer : MonoBehaviour {
 	    Listener.Start();
 	    ServerThread = new Thread(Listen);
 	    ServerThread.Start();         
-	  } catch (System.Net.Sockets.SocketException safe) {
-	  	Debug.LogException(safe, this);
+	  } catch (System.Net.Sockets.SocketException e) {
+	  	Debug.LogException(e, this);
 	  }
 	}
 	
