@@ -59,10 +59,10 @@ public class ActiveSound {
 		if (pos < fadeInDelay) {
 			attenuation = 0f;
 		} else if (pos - fadeInDelay < fadeInSamples) {
-			float fade = (float)(pos - fadeInDelay) * 1f / (float)fadeInSamples;
+			float fade = (pos - fadeInDelay) * 1f / fadeInSamples;
 			attenuation = Mathf.Lerp(0f, 1f, fade);
 		} else if (totalSamples > 0 && pos > totalSamples - fadeOutSamples) {
-			float fade = (totalSamples - pos) * 1f / (float)fadeOutSamples;
+			float fade = (totalSamples - pos) * 1f / fadeOutSamples;
 			attenuation = Mathf.Lerp(0f, 1f, fade);
 		}
 
@@ -99,7 +99,7 @@ public class ActiveSound {
 			return;
 		} else if (audioSource && audioSource.clip) {
 			if (this.soundSample.Duration != 0) {
-				this.expectedEnd = Time.fixedTime + (float)this.soundSample.Duration * 1f / 1000f;
+				this.expectedEnd = Time.fixedTime + this.soundSample.Duration * 1f / 1000f;
 			} else {
 				this.expectedEnd = Time.fixedTime + audioSource.clip.length;
 			}
@@ -155,8 +155,8 @@ public class ActiveSound {
 	}
 
 	public virtual void SetFadeInOutTime(float inSec, float outSec) {
-		float dur = (float)this.soundSample.Duration * 1f / 1000f;
-		this.totalSamples = (int)((float)audioSource.clip.frequency * dur);
+		float dur = this.soundSample.Duration * 1f / 1000f;
+		this.totalSamples = (int)(audioSource.clip.frequency * dur);
 		// Callers pass negative times, and the minus sign turns them into positive sample counts.
 		// For example, a 20 s clip at 44100 Hz with -2 s gives 88200 samples.
 		this.fadeInSamples = (int)(-1f * (inSec / dur) * this.totalSamples);
@@ -174,6 +174,6 @@ public class ActiveSound {
 		this.fadeOutSamples = (int)(audioSource.clip.frequency * fadeSec);
 		// Turns a fade into a new end: fading starts after waitSec and reaches silence fadeSec
 		// later, counted from the current sample.
-		this.totalSamples = (int)((float)currentSample + (float)audioSource.clip.frequency * (waitSec + fadeSec));
+		this.totalSamples = (int)(currentSample + audioSource.clip.frequency * (waitSec + fadeSec));
 	}
 }

@@ -125,7 +125,7 @@ public class AutoTriggerElement : Element {
 			return null;
 
 		if (RandomisePlaylist == PlaylistOrder.random) {
-			return Playlist[(int)this.generateRandomIntRange(this, 0, this.Playlist.Length)];
+			return Playlist[this.generateRandomIntRange(this, 0, this.Playlist.Length)];
 		}
 
 		// When the end is reached without repeat, nextPlayTime is reset to 0 and null is returned,

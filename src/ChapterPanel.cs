@@ -313,7 +313,7 @@ public class ChapterPanel : MonoBehaviour
                     // Drawn only on Repaint because it draws textures directly and handles no
                     // input.
                     if (Event.current.type.Equals(EventType.Repaint)) {
-                        float progress = (float)(currentOption.DownloadProgress() / 100f);
+                        float progress = currentOption.DownloadProgress() / 100f;
                         Rect progressBgRect = new Rect(buttonRect.xMin + 10, buttonRect.yMax - 17, buttonRect.width - 10, 2);
                         GUI.DrawTexture(progressBgRect, PrivoDor.progressBarBgTexture);
 

@@ -245,9 +245,9 @@ public class EditorCommandHandler
                 isGameMaster = isMe;
 
                 // These three periods replace the defaults and drive the timing in Update.
-                rtiAmpSamplePeriod = (float)dictParams["rti_amp_sample_period"].AsFloat;
-                rtiMinUpdatePeriod = (float)dictParams["rti_min_update_period"].AsFloat;
-                rtiUpdatePeriod = (float)dictParams["rti_update_period"].AsFloat;
+                rtiAmpSamplePeriod = dictParams["rti_amp_sample_period"].AsFloat;
+                rtiMinUpdatePeriod = dictParams["rti_min_update_period"].AsFloat;
+                rtiUpdatePeriod = dictParams["rti_update_period"].AsFloat;
                 Fentetec.SetPlayerStatus("Account: " + accountEmail + "\nFollowing: " + gmAccountEmail );
 
                 if (MinionUiCtrl.Instance != null)
@@ -505,12 +505,12 @@ public class EditorCommandHandler
                 break;
 
             case "set_volume":
-                float newMainVolume = (float)dictParams["volume"].AsFloat;
+                float newMainVolume = dictParams["volume"].AsFloat;
                 // Only a changed value is applied, so repeated values don't notify the conductor
                 // again.
                 if (newMainVolume != Fentetec.mainVolume) {
                     Debug.Log ("Setting global/master volume to " + newMainVolume);
-                    Fentetec.mainVolume = (float)newMainVolume;
+                    Fentetec.mainVolume = newMainVolume;
                     Fentetec.conductor.OnMainVolumeChange ();
                 }
                 break;
@@ -519,7 +519,7 @@ public class EditorCommandHandler
                 element = chapter.getElement(dictParams["id"].Value);
                 if (element != null)
                 {
-                    float new_volume = (float)dictParams["volume"].AsFloat;
+                    float new_volume = dictParams["volume"].AsFloat;
                     Debug.Log("Setting element volume of element " + element.Title + " to " + new_volume);
                     // Same call as for mood volumes, but with 0 as the second argument.
                     element.setUIControlTarget(new_volume, 0);

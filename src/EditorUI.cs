@@ -111,12 +111,12 @@ public class EditorUI : MonoBehaviour
         };
 
         float angle_step = 360.0f / (float)spinnerLines;
-        float alpha_step = (float)(1.0f / (float)spinnerLines);
+        float alpha_step = 1.0f / (float)spinnerLines;
 
         float angle = 0;
         // The phase fades from 1 to 0 across a turn, and each line adds 1/spinnerLines wrapped
         // into 0..1, so the brightest line moves around the circle.
-        float alpha = Mathf.Lerp(1.0f, 0.0f, (float)spinnerAngle / 360.0f);
+        float alpha = Mathf.Lerp(1.0f, 0.0f, spinnerAngle / 360.0f);
         for (; i < spinnerLines; i++)
         {
             // Trail 0.8 maps alpha 0.2..1 onto 0..1; lines below 0.2 are invisible.
@@ -186,7 +186,7 @@ public class EditorUI : MonoBehaviour
                         log2NFreqs = log2NFreqs * 2;
 
                         // Rectify and clip the frequency value
-                        float rectIFreq = (float)(Mathf.Log10(1.0f + band[currentBand] * 2000) * 60);
+                        float rectIFreq = Mathf.Log10(1.0f + band[currentBand] * 2000) * 60;
                         band[currentBand] = 0;
 
                         GUI.DrawTexture(new Rect(currentBand * maxBarWidth + maxBarWidth * 0.25f, Screen.height - rectIFreq, barWidth, rectIFreq), spectrumBarTexture);

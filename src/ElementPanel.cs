@@ -84,7 +84,7 @@ public class ElementPanel : MonoBehaviour
                 // WaitPercent is clamped to 0..1 because it drives the ring shader's _Cutoff
                 // directly.
                 float cut = Mathf.Clamp(e.WaitPercent(), 0, 1);
-                float amplitude = (float)e.GetAmplitude();
+                float amplitude = e.GetAmplitude();
 
                 PrivoDor.Instance.playRingMaterial.SetFloat("_Cutoff", cut);
                 // A NaN amplitude would reach the shader as NaN, so it falls back to full alpha.

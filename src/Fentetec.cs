@@ -118,7 +118,6 @@ public class Fentetec : MonoBehaviour {
    }
    public static void GuiZoomLevel(int value)
    {
-      PlayerPrefs.GetInt(ppKeyGuiZoomLevel);
       PlayerPrefs.SetInt(ppKeyGuiZoomLevel, value);
    }
 
@@ -821,7 +820,7 @@ NOsF/5oirpt9P/FlUQqmMGqz9IgcgA38corog14="};
             // If ProcessUriRequest returns true, the same URL is put back on the queue one second
             // later through CallLater. Enqueuing it directly here would make this while loop spin
             // forever within a single frame.
-            new CallLater((System.Action)delegate() { 
+            new CallLater(delegate() { 
                uriRequestQueue.Enqueue(url);
             }, 1.0f);
          }

@@ -125,8 +125,7 @@ public class MoodPanel : MonoBehaviour {
                 horizLayout.addChild(
                     new PrivoDorCustom(delegate(Rect rect2, bool draw, Mood data) {
                         if(draw) {
-                            var mood2 = (Mood)data;
-                            GUI.Box(new Rect(rect2.xMin + 50, rect2.yMin + 31, mood2.isCustom ? 300 : 240, 3), "", "box");
+                            GUI.Box(new Rect(rect2.xMin + 50, rect2.yMin + 31, data.isCustom ? 300 : 240, 3), "", "box");
                         }
                         return new Rect(0, 0, 0, 0);
                     }, mood)
@@ -143,7 +142,7 @@ public class MoodPanel : MonoBehaviour {
                     setOnClick(delegate (Mood data) {
                         // The mood comes from clickData. Clicking the mood that is playing stops
                         // it; any other mood is played.
-                        var theMood = (Mood)data;
+                        var theMood = data;
                         if(Fentetec.conductor.currentMood == theMood) {
                             Fentetec.conductor.StopMood();
                         }

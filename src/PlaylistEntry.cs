@@ -33,7 +33,7 @@ public class PlaylistEntry {
 	public virtual float GetLength() {
 		if (this.Sample != null) {
 			if (this.Sample.Duration != 0) {
-				return (float)Sample.Duration * 1f / 1000f;
+				return Sample.Duration * 1f / 1000f;
 			} else {
 				Debug.Log("*** WARNING ***: No duration for sample " + Sample.Title);
 			}

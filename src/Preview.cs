@@ -79,7 +79,7 @@ public class Preview {
 					hasStarted = true;
 					startTime = Time.time;
 					if (duration == 0) {
-						duration = (float)(previewSound.audioSource.clip.length + 1f);
+						duration = previewSound.audioSource.clip.length + 1f;
 					}
 					Debug.Log("Started playing preview with duration " + duration.ToString() + "s");
 				}

@@ -67,7 +67,7 @@ public class SettingsDialog:MonoBehaviour
 						// Checked against the live AudioSettings.speakerMode, so only the toggle
 						// for the active mode shows as on.
 						return ((AudioSpeakerMode)data["speakerMode"] ==
-						        (AudioSpeakerMode)AudioSettings.speakerMode) ? true : false;
+						        AudioSettings.speakerMode) ? true : false;
 					},
 					new Hashtable{
 						{ "speakerMode", mode },
@@ -304,18 +304,15 @@ public class SettingsDialog:MonoBehaviour
 								.setAlignment(UIControlAlignment.Right)
 								.setOnClick(
 									delegate(ChapterOptions data){
-										ChapterOptions d = data;
-
 										// The message uses the captured co, while the Yes handler
-										// gets d through the dialog's argument. Both point to the
+										// gets data through the dialog's argument. Both point to the
 										// row's soundset.
 										PrivoDor.ShowConfirmationDialog("Please confirm!",
 										                               "Are you sure you want to clear the data for '"+co.Title+"' from this device?",
 										                               "Yes!",
 										                               delegate(ChapterOptions cd){
-										                               	ChapterOptions c = cd;
-										                               	if(c != null){
-										                               		c.ClearData();
+										                               	if(cd != null){
+										                               		cd.ClearData();
 										                               	}
 										                               	// Reopened after clearing from a fresh layout, so
 										                               	// the cleared row is gone.
@@ -326,7 +323,7 @@ public class SettingsDialog:MonoBehaviour
 										                               delegate(){
 										                               	ShowClearSoundsetDataDialog();
 										                               },
-										                               d);
+										                               data);
 									},
 									co
 								),

@@ -146,7 +146,7 @@ public class SoundSample : EventBase {
 			if (activeSound.audioSource.isPlaying) {
 				// Remaining time is measured against Time.fixedTime; the longest remaining playing
 				// sound wins, and 0 is returned when none is playing.
-				var delta = (float)(activeSound.expectedEnd - Time.fixedTime);
+				var delta = activeSound.expectedEnd - Time.fixedTime;
 				if (delta > max) {
 					max = delta;
 				}
