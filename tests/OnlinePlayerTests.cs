@@ -8,13 +8,13 @@ using System.Threading;
 using Xunit;
 
 /// <summary>
-/// Jobs 13-17: the online player against the stand-in service's websocket, driven by the
+/// The online player against the stand-in service's websocket, driven by the
 /// service's messages and the screen's controls.
 /// </summary>
 public class OnlinePlayerTests
 {
     [Fact]
-    public void Job13_RetriesUntilTheServiceIsUpThenRequestsLinkup()
+    public void RetriesUntilTheServiceIsUpThenRequestsLinkup()
     {
         int port = Service.FreePort();
         using (Program player = new Program("online", port, Harness.TempFolder()))
@@ -48,7 +48,7 @@ public class OnlinePlayerTests
     }
 
     [Fact]
-    public void Job14_ShowsTheLinkupScreensOfTheServicesMessages()
+    public void ShowsTheLinkupScreensOfTheServicesMessages()
     {
         using (Service service = new Service())
         // With the domain "127.1" (127.0.0.1), the new backend "127." + domain is 127.127.0.1, a
@@ -124,7 +124,7 @@ public class OnlinePlayerTests
     }
 
     [Fact]
-    public void Job15_PreloadsAndPlaysWhatTheServiceCommands()
+    public void PreloadsAndPlaysWhatTheServiceCommands()
     {
         using (Service service = new Service())
         {
@@ -218,7 +218,7 @@ public class OnlinePlayerTests
     }
 
     [Fact]
-    public void Job16_ScreenControls()
+    public void ScreenControls()
     {
         using (Service service = new Service())
         {
@@ -273,7 +273,7 @@ public class OnlinePlayerTests
     }
 
     [Fact]
-    public void Job17_RunTimeSettingsRepointThePlayer()
+    public void RunTimeSettingsRepointThePlayer()
     {
         using (Service service = new Service())
         using (Service other = new Service())

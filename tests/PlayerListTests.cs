@@ -8,7 +8,7 @@ using System.Threading;
 using Xunit;
 
 /// <summary>
-/// Jobs 1-3 of the player, each from the start: the soundset list (with its fallbacks and
+/// The player, each from the start: the soundset list (with its fallbacks and
 /// dialogs), choosing and searching soundsets, and installing a free soundset.
 /// </summary>
 public class PlayerListTests

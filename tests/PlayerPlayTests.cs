@@ -8,7 +8,7 @@ using System.Threading;
 using Xunit;
 
 /// <summary>
-/// Jobs 4–8: playing the installed sample soundset (moods, one element, one-shots, custom moods,
+/// Playing the installed sample soundset (moods, one element, one-shots, custom moods,
 /// soundset info and teaser), and the playlist order rules the elements rest on.
 /// </summary>
 public class PlayerPlayTests

@@ -11,7 +11,7 @@ using System.Xml.Linq;
 using Xunit;
 
 /// <summary>
-/// Jobs 9–12 of the player: settings, sign-in, 3rd-party app links, notifications, sample memory
+/// The player's settings, sign-in, 3rd-party app links, notifications, sample memory
 /// and keep-alive.
 /// </summary>
 public class PlayerSettingsTests

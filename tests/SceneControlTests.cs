@@ -2,7 +2,7 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// Job 18: the scene controls of the online player, the spectrum view and the Android device calls.
+/// The scene controls of the online player, the spectrum view and the Android device calls.
 /// </summary>
 public class SceneControlTests
 {
