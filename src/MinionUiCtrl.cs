@@ -1016,7 +1016,7 @@ public class MinionUiCtrl : MonoBehaviour
         imgSoundSet.GetComponent<LayoutElement>().enabled = true;
 
         yield return new WaitForSeconds(0.01f);
-        imgSoundSet.GetComponent<LayoutElement>().preferredHeight = (float)imgSoundSet.GetComponent<RectTransform>().sizeDelta.x * (float)1 / imgSoundsetRatio;
+        imgSoundSet.GetComponent<LayoutElement>().preferredHeight = imgSoundSet.GetComponent<RectTransform>().sizeDelta.x * (float)1 / imgSoundsetRatio;
         imgSoundSetBorder.SetActive(true);
     }
 
